@@ -1,4 +1,11 @@
 using Obnerix.ComputeV1;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using App.Configuration;
+using Obnerix.Desktop;
+using Obnerix.Security;
+using Resources;
 using System.IO.Compression;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
@@ -62,6 +69,71 @@ namespace Obnerix.ComputeV1 {
             // measured. Without a policy it is 0, so callers that divide by it must check for zero
             // first.
             get { return Policy == null ? 0 : Policy.ReferenceUnitsPerSecond; }
+        }
+    }
+
+    /// <summary>
+    /// The start: the updater's command line goes to ReleaseTools; otherwise the launch options and
+    /// the installed network profile are read, a diagnostic mode runs, or a pending update is
+    /// handed off before the main window opens.
+    /// </summary>
+    internal static class Program
+    {
+        [STAThread]
+        private static int Main(string[] args)
+        {
+            // The executable sits one folder below the install root, which holds public/config.
+            return Run(args, Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(typeof(Program).Assembly.Location))));
+        }
+
+        internal static int Run(string[] args, string installRoot)
+        {
+            if (args.Length > 0 && args[0] == StringTable.GetString161()) return ReleaseTools.Program.Run(args);
+            LaunchOptions options;
+            try { options = LaunchOptions.Parse(args); options.ApplyManifest(installRoot); }
+            catch (Exception ex) { Console.Error.WriteLine(ex.Message); return 2; }
+            var serializer = new JavaScriptSerializer();
+            if (options.VerifyRelease)
+            {
+                try { Console.WriteLine(serializer.Serialize(ReleaseIntegrity.VerifyDirectory(installRoot))); return 0; }
+                catch (Exception ex) { Console.WriteLine(ex.Message); return 1; }
+            }
+            // A pending update is handed to the new release, and this instance stops; otherwise the
+            // mainnet data root is released to this instance and the background updater starts.
+            if (!options.Smoke && !options.BridgeTest)
+            {
+                if (!options.SkipUpdateHandoff && AutomaticUpdates.TryHandoffPending(installRoot, options.Language)) return 0;
+                options.Release();
+                AutomaticUpdates.PrepareAndLaunch(installRoot);
+            }
+            using (var bridge = new TerminalMessageBridge(options.DataRoot, Path.Combine(installRoot, "public", "kernels", StringTable.KernelAssetName()), options.Language))
+            {
+                if (options.Smoke)
+                {
+                    string reply = bridge.DispatchJson(serializer.Serialize(new Dictionary<string, object> { { "id", 1 }, { "action", StringTable.StatusKey() } }));
+                    Console.WriteLine(reply);
+                    return serializer.DeserializeObject(reply) is Dictionary<string, object> ? 0 : 1;
+                }
+                if (options.BridgeTest)
+                {
+                    for (string line; (line = Console.In.ReadLine()) != null;) if (line.Trim().Length > 0) Console.WriteLine(bridge.DispatchJson(line));
+                    return 0;
+                }
+                Application.EnableVisualStyles();
+                string page = InstalledDocumentPolicy.DataUri(File.ReadAllText(Path.Combine(installRoot, "public", "index.html")));
+                var form = new Form { Text = Application.ProductName, Width = 1100, Height = 760 };
+                var view = new WebView2 { Dock = DockStyle.Fill };
+                form.Controls.Add(view);
+                form.Load += async delegate
+                {
+                    await view.EnsureCoreWebView2Async();
+                    view.CoreWebView2.NavigationStarting += (sender, e) => { if (!InstalledDocumentPolicy.Matches(e.Uri, page)) e.Cancel = true; };
+                    view.CoreWebView2.WebMessageReceived += (sender, e) => view.CoreWebView2.PostWebMessageAsString(bridge.DispatchJson(e.TryGetWebMessageAsString()));
+                    view.CoreWebView2.Navigate(page);
+                };
+                Application.Run(form);
+                return 0;
+            }
         }
     }
 }
