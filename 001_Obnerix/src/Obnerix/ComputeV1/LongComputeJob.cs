@@ -302,7 +302,7 @@ namespace Obnerix.ComputeV1
             // The payload must be 1 to 1048576 bytes and the pixel block 4096 to 16777216 bytes,
             // and together they must fill exactly what is left of the body. Trailing or missing
             // bytes are rejected before anything is deserialized.
-            using(MemoryStream ms=new MemoryStream(body))using(BinaryReader r=new BinaryReader(ms)){string tag=Encoding.ASCII.GetString(r.ReadBytes(17));if(tag!="OBNERIX-WORKLOAD-1")throw new InvalidDataException("Unknown workload checkpoint format.");int payload=r.ReadInt32(),pbc=r.ReadInt32();if(payload<=0||payload>1048576||pbc<4096||pbc>16777216||ms.Length-ms.Position!=payload+pbc)throw new InvalidDataException("Invalid workload checkpoint payload lengths.");cp=BigSerializer().Deserialize<WorkloadCheckpoint>(Encoding.UTF8.GetString(r.ReadBytes(payload)));pixels=r.ReadBytes(pbc);if(cp==null)throw new InvalidDataException("Missing workload checkpoint metadata.");cp.SnapshotHash=Engine.BytesToHex(digest);}
+            using(MemoryStream ms=new MemoryStream(body))using(BinaryReader r=new BinaryReader(ms)){string tag=Encoding.ASCII.GetString(r.ReadBytes(18));if(tag!="OBNERIX-WORKLOAD-1")throw new InvalidDataException("Unknown workload checkpoint format.");int payload=r.ReadInt32(),pbc=r.ReadInt32();if(payload<=0||payload>1048576||pbc<4096||pbc>16777216||ms.Length-ms.Position!=payload+pbc)throw new InvalidDataException("Invalid workload checkpoint payload lengths.");cp=BigSerializer().Deserialize<WorkloadCheckpoint>(Encoding.UTF8.GetString(r.ReadBytes(payload)));pixels=r.ReadBytes(pbc);if(cp==null)throw new InvalidDataException("Missing workload checkpoint metadata.");cp.SnapshotHash=Engine.BytesToHex(digest);}
         }
     }
 }
