@@ -369,5 +369,38 @@ namespace Obnerix.Desktop {
       record[StringTable.CachedString739()] = StringTable.CachedString747();
       return record;
     }
+    /// <summary>
+    /// Local compute state for the readiness report: the long-compute progress of the selected
+    /// device, bound to its saved result record.
+    /// </summary>
+    Dictionary<string, object> ComputeStatus() {
+      var progress = workloadProgress;
+      var record = FindSavedRecord();
+      var complete = progress != null && progress.State == StringTable.CachedString393();
+      var state = calibrationTask != null ? StringTable.Oc() : progress != null ? progress.State : record != null ? StringTable.OR() : StringTable.Oq();
+      return new Dictionary<string, object> {
+        { StringTable.CachedString606(), new Dictionary<string, object> { { StringTable.CachedString176(), state } } },
+        { StringTable.CachedString566(), complete && record != null }, { StringTable.CachedString195(), record == null ? null : GetString2(record, StringTable.bG()) },
+        { StringTable.CachedString396(), record == null ? null : GetString2(record, StringTable.bf()) }, { StringTable.CachedString176(), complete ? StringTable.CachedString178() : state },
+        { StringTable.CachedString629(), progress != null && !string.IsNullOrEmpty(progress.RecoveryNote) }, { StringTable.CachedString635(), (progress == null ? 0L : progress.CompletedWorkUnits).ToString(CultureInfo.InvariantCulture) },
+        { StringTable.CachedString637(), complete }, { StringTable.CachedString643(), energyLedger2.SampleCount > 0 }, { StringTable.CachedString672(), isApplyingResult }
+      };
+    }
+    /// <summary>
+    /// Local compute can run: the feature is on, a valid policy is loaded and the selected device
+    /// is a usable compute device.
+    /// </summary>
+    bool ComputeRuntimeReady() {
+      var gpu = GetSelectedGpu();
+      return chainMonitor.LocalGpuComputeEnabled && workloadPolicy != null && gpu != null && !gpu.IsUnavailable && !String.IsNullOrWhiteSpace(gpu.ComputeDeviceKey);
+    }
+    /// <summary>
+    /// The protocol reports the chain as final for this client.
+    /// </summary>
+    bool ChainIsTerminal() { return GetBool(protocolMonitor.Snapshot(), StringTable.CachedString570()); }
+    /// <summary>
+    /// Work a state counts for its share: its private iteration figure.
+    /// </summary>
+    static int GetContributionUnits(Dictionary<string,object> state) { return D(state); }
   }
 }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Numerics;
 using System.Threading;
 using System.Web.Script.Serialization;
+using App.Configuration;
 using Resources;
 
 namespace Obnerix.Desktop
@@ -296,6 +297,31 @@ namespace Obnerix.Desktop
         private EnergyLedger energyLedger2 = new EnergyLedger();
         private string errorText2 = StringTable.Empty();
         private DateTime lastCheckpointUtc = DateTime.MinValue;
+        private readonly string cacheDirectory;
+        private readonly string binaryPath;
+        private readonly string configPath;
+        private readonly string settingsPath;
+        private readonly JavaScriptSerializer serializer;
+        private Dictionary<string, object> calibrationStore;
+        private Dictionary<string, object> statusSnapshot;
+        private readonly ChainRpcMonitor chainMonitor;
+        private readonly ProtocolRpcMonitor protocolMonitor;
+        private readonly UserNodeBackend userNode;
+        private readonly WalletCrypto walletCrypto;
+        private bool isDisposed;
+        private System.Threading.Timer refreshTimer;
+        private Obnerix.ComputeV1.Job activeJob;
+        private Obnerix.ComputeV1.Progress jobProgress;
+        private bool isJobFinished;
+        private bool cancelRequested;
+        private GpuInfo activeDevice;
+        private double? bestScore;
+        private double? energyWh;
+        private int attemptCount;
+        private long completedWorkItems;
+        private double accumulatedSeconds2;
+        private Obnerix.ComputeV1.LongComputeJob computeJob;
+        private System.Threading.Tasks.Task<Obnerix.ComputeV1.WorkloadCalibration> calibrationTask;
 
         /// <summary>
         /// Both paths are turned into full paths straight away, so later Path.Combine calls do not
@@ -334,6 +360,7 @@ namespace Obnerix.Desktop
             chainMonitor = new ChainRpcMonitor(Path.Combine(configDirectory, StringTable.CachedString481()));
             protocolMonitor = new ProtocolRpcMonitor(Path.Combine(configDirectory, StringTable.ProtocolConfigFileName()));
             userNode = new UserNodeBackend(cacheDirectory);
+            walletCrypto = new WalletCrypto();
             // Polling starts before the optional subsystems are initialized, so timer ticks can
             // run while setup is still going on.
             StartPolling();
@@ -707,7 +734,7 @@ namespace Obnerix.Desktop
         {
             if (!isActive && calibrationTask == null)
             {
-                if (longComputeJob == null || (longComputeJob.Poll().IsFinished && (longComputeJob.Poll().State != StringTable.CachedString393() || isCalibrating)))
+                if (computeJob == null || (computeJob.Poll().IsFinished && (computeJob.Poll().State != StringTable.CachedString393() || isCalibrating)))
                 {
                     return activeJob != null && !activeJob.Poll().IsFinished;
                 }
@@ -743,6 +770,227 @@ namespace Obnerix.Desktop
                 return null;
             }
             return devices[selectedIndex];
+        }
+
+        /// <summary>
+        /// One power reading of a job, at its run time in seconds.
+        /// </summary>
+        private sealed class IterationSample
+        {
+            public double Seconds { get; set; }
+            public double Watts { get; set; }
+        }
+
+        /// <summary>
+        /// Timer tick: refreshes the devices' telemetry and the wallet state. The sample query runs
+        /// outside the lock; a failure is dropped, the next tick tries again.
+        /// </summary>
+        private void OnRefreshTick(object state)
+        {
+            FileHelper.A(() =>
+            {
+                List<GpuSample> samples = GetSamples();
+                lock (syncLock)
+                {
+                    if (isDisposed) return;
+                    ApplyTelemetry(samples);
+                    RefreshState();
+                }
+            });
+        }
+
+        /// <summary>
+        /// The wallet session comes from the chain profile: its chain id and genesis hash bind
+        /// every stored record and every signer call.
+        /// </summary>
+        private void InitializeWallet()
+        {
+            sessionInfo = chainMonitor.Snapshot();
+            hasRefreshRequest = true;
+            connectionStatus = StringTable.hC();
+        }
+
+        /// <summary>
+        /// A session exists and the loaded balance document reports the ready status.
+        /// </summary>
+        private bool IsWalletReady()
+        {
+            return aB() && balanceDocument != null && GetString2(balanceDocument, StringTable.CachedString549()) == StringTable.CachedString550();
+        }
+
+        /// <summary>
+        /// State requests go to the signer at once. The four transfer commands run on the request
+        /// worker with the page's request; the device, device version and revision are recorded so
+        /// a change while the command runs makes its submit checks fail.
+        /// </summary>
+        private void SubmitWalletAction(string command, Dictionary<string, object> args)
+        {
+            RequireCondition(!canResume && CanSubmit(), StringTable.Mn());
+            if (!IsActiveStatus(command))
+            {
+                a(command, args);
+                return;
+            }
+            pendingRequest = new Dictionary<string, object>(args);
+            chainLabel2 = command;
+            authorizedDeviceId = GetDeviceId();
+            lastDeviceVersion = deviceVersion;
+            currentRevision = expectedRevision;
+            isRestarting = true;
+            canResume = true;
+            StartWorkerThread(command);
+        }
+
+        /// <summary>
+        /// The account state is the protocol snapshot while it matches the monitored chain.
+        /// </summary>
+        private void RefreshProtocolState()
+        {
+            accountState = HasValidChainSnapshot() ? protocolMonitor.Snapshot() : null;
+        }
+
+        /// <summary>
+        /// Reads the community baseline that ships beside the kernel and sets up the record roots.
+        /// A missing baseline leaves the community part without one, so starting it is refused; a
+        /// baseline that fails its checks is kept as the community error.
+        /// </summary>
+        private void LoadSettings()
+        {
+            activeRoot = Path.Combine(cacheDirectory, StringTable.Cd());
+            backupRoot = activeRoot;
+            try
+            {
+                age = ReadCacheFile(Path.Combine(Path.GetDirectoryName(binaryPath), StringTable.ci()), false);
+                baselineMeta = AsDictionary(GetValue(age, StringTable.CachedString451()));
+                hasBaseline = baselineMeta != null;
+                if (!hasBaseline)
+                {
+                    return;
+                }
+                declaredWatts = A(baselineMeta, StringTable.cx(), 0d);
+                ValidateHeader(AsDictionary(GetValue(age, StringTable.Bo())) ?? new Dictionary<string, object>());
+                ResolveStorageRoots(GetString2(baselineMeta, StringTable.BJ()));
+                ApplyRootMode(age);
+                G();
+            }
+            catch (Exception exception)
+            {
+                baselineMeta = null;
+                hasBaseline = false;
+                hasError = true;
+                errorText = exception.Message;
+            }
+        }
+
+        /// <summary>
+        /// Starts the community proof-of-work run on the selected device. The run clock and the
+        /// energy ledger start fresh; the search runs on a task that the stop action and Dispose
+        /// cancel.
+        /// </summary>
+        private void StartCommunity()
+        {
+            if (IsBusy())
+            {
+                throw new InvalidOperationException(PickMessage(StringTable.JobBusyText(), StringTable.JobBusyTextAlt()));
+            }
+            if (devices.Count == 0)
+            {
+                RefreshDevices();
+            }
+            GpuInfo selected = GetSelectedGpu();
+            if (selected == null || string.IsNullOrWhiteSpace(selected.ComputeDeviceKey))
+            {
+                throw new InvalidOperationException(PickMessage(StringTable.NoComputeDeviceText(), StringTable.NoComputeDeviceTextAlt()));
+            }
+            RequireCondition(hasBaseline && !string.IsNullOrEmpty(chainLabel), StringTable.CachedString490());
+            GpuInfo gpu = CloneGpu(selected);
+            energyLedger = new EnergyLedger();
+            accumulatedSeconds = 0d;
+            fileHasher = System.Diagnostics.Stopwatch.StartNew();
+            isActive = true;
+            isRunning = true;
+            isPaused = false;
+            hasError = false;
+            errorText = StringTable.Empty();
+            lastAction = StringTable.CachedString383();
+            linkedStopSource = CancellationTokenSource.CreateLinkedTokenSource(shutdownSource.Token);
+            CancellationToken token = linkedStopSource.Token;
+            computeTask = System.Threading.Tasks.Task.Run(() => RunCommunity(gpu, token), token);
+        }
+
+        /// <summary>
+        /// Searches nonces in batches against the current target and submits each find; the run
+        /// ends on stop, on an exhausted nonce space or on the first error, which is kept for the
+        /// report.
+        /// </summary>
+        private void RunCommunity(GpuInfo gpu, CancellationToken token)
+        {
+            double lastTelemetryAt = -1.5;
+            try
+            {
+                SaveDeviceRecord(gpu, token);
+                using (var session = new Obnerix.ComputeV1.CommunityPowSession(gpu.ComputeDeviceKey, Obnerix.Security.ReleaseAssets.ReadText(StringTable.uf())))
+                {
+                    ulong nonce = 0;
+                    while (!token.IsCancellationRequested)
+                    {
+                        SampleEnergyIfDue(gpu, ref lastTelemetryAt);
+                        string prefix, target;
+                        lock (syncLock)
+                        {
+                            prefix = GetString2(hasPrevious ? lastSnapshot : baselineMeta, StringTable.BU());
+                            target = hasPrevious ? ResolveKey(lastSnapshot) : GetString2(baselineMeta, StringTable.ak());
+                        }
+                        Obnerix.ComputeV1.CommunityPowResult found = session.Search(prefix, target, nonce, session.RecommendedCandidateCount, token, null);
+                        if (found.Cancelled || found.NonceSpaceExhausted && !found.Found) { break; }
+                        nonce = ulong.Parse(found.NextNonceDecimal, CultureInfo.InvariantCulture);
+                        if (!found.Found) { continue; }
+                        token.ThrowIfCancellationRequested();
+                        var replacement = A(StringTable.ch(), StringTable.Ds() + prefix, new Dictionary<string, object> { { StringTable.CachedString388(), found.NonceDecimal }, { StringTable.CachedString396(), found.Hash }, { StringTable.BS(), gpu.DeviceId } });
+                        lock (syncLock)
+                        {
+                            A(replacement, gpu.DeviceId, baselineSignature);
+                            var envelope = new Dictionary<string, object> { { StringTable.cu(), replacement }, { StringTable.cz(), rootMode }, { StringTable.CF(), StringTable.ct() }, { StringTable.BJ(), GetString2(baselineMeta, StringTable.BJ()) }, { StringTable.BS(), gpu.DeviceId } };
+                            c(envelope);
+                            WriteJsonAtomically(B(gpu.DeviceId), envelope);
+                            hasPrevious = true;
+                        }
+                    }
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            catch (Exception exception)
+            {
+                lock (syncLock) { hasError = true; errorText = exception.Message; }
+            }
+            finally
+            {
+                lock (syncLock) { StopRunTimer(); isRunning = false; }
+            }
+        }
+
+        /// <summary>
+        /// Stops the community run: the search is cancelled, the run clock stopped and the chain
+        /// record lock released.
+        /// </summary>
+        private void StopActiveRun()
+        {
+            if (linkedStopSource != null)
+            {
+                linkedStopSource.Cancel();
+            }
+            StopRunTimer();
+            isActive = false;
+            isRunning = false;
+            isPaused = false;
+            lastAction = StringTable.StatusNotRun();
+            if (journalStream != null)
+            {
+                journalStream.Dispose();
+                journalStream = null;
+            }
         }
     }
 }

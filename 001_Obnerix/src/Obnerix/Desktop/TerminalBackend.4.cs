@@ -14,6 +14,10 @@ namespace Obnerix.Desktop
 {
     public sealed partial class TerminalBackend : IDisposable
     {
+        private static readonly object refreshLock = new object();
+        private static List<GpuSample> cachedSamples = new List<GpuSample>();
+        private static long lastRefreshTicks;
+
         private void RefreshDevices()
         {
             if (IsBusy()) return;
@@ -513,6 +517,76 @@ namespace Obnerix.Desktop
             // normalized PCI bus id, the same name, and that exactly one present device has that
             // bus id, so two cards reporting the same bus id never claim one record.
             return !string.IsNullOrWhiteSpace(device.PciBusId) && EqualsIgnoreCase(NormalizeKey(GetString2(record, Resources.StringTable.@in())), NormalizeKey(device.PciBusId)) && EqualsIgnoreCase(GetString2(record, Resources.StringTable.im()), device.Name) && devices.Count(d => d.PciBusId != null && string.Equals(NormalizeKey(d.PciBusId), NormalizeKey(device.PciBusId), StringComparison.OrdinalIgnoreCase)) == 1;
+        }
+
+        /// <summary>
+        /// One listed device as the page sees it. Telemetry values are null when not reported.
+        /// </summary>
+        public sealed class GpuInfo
+        {
+            public int Index { get; set; }
+            public string Name { get; set; }
+            public string DeviceId { get; set; }
+            public string LegacyDeviceId { get; set; }
+            public double? MemoryMB { get; set; }
+            public double? TemperatureC { get; set; }
+            public double? UtilizationPct { get; set; }
+            public double? PowerW { get; set; }
+            public string DriverVersion { get; set; }
+            public string ComputeDeviceKey { get; set; }
+            public string PciBusId { get; set; }
+            public string OpenClUuid { get; set; }
+            public string IdSource { get; set; }
+            public string Attestation { get; set; }
+            public string TelemetryStatus { get; set; }
+            public string TelemetrySource { get; set; }
+            public string TelemetrySampledUtc { get; set; }
+            /// <summary>
+            /// Stopwatch tick of the sample the telemetry came from; 0 when none was applied.
+            /// </summary>
+            [ScriptIgnore]
+            public long A { get; set; }
+            /// <summary>
+            /// Seconds since the applied sample was taken, or null when no sample was applied.
+            /// </summary>
+            public double? TelemetryAgeSeconds { get { return A == 0 ? (double?)null : (Stopwatch.GetTimestamp() - A) / (double)Stopwatch.Frequency; } }
+            public bool IsUnavailable { get { return TelemetryStatus == Resources.StringTable.StatusUnavailable(); } }
+        }
+
+        /// <summary>
+        /// One nvidia-smi CSV row: name, uuid, pci bus id, memory, driver, temperature, load, power.
+        /// </summary>
+        private sealed class GpuSample
+        {
+            public string Name { get; set; }
+            public string Uuid { get; set; }
+            public string Pci { get; set; }
+            public double? Memory { get; set; }
+            public string Driver { get; set; }
+            public double? Temperature { get; set; }
+            public double? Load { get; set; }
+            public double? Power { get; set; }
+            public string SampledUtc { get; set; }
+            public long SampleTick { get; set; }
+        }
+
+        /// <summary>
+        /// A device result record, as RecordResult writes it, that is not marked as removed.
+        /// </summary>
+        private static bool IsDeviceRecord(Dictionary<string, object> record)
+        {
+            return record != null && GetString2(record, Resources.StringTable.Bd()) == Resources.StringTable.BE() && !GetBool(record, Resources.StringTable.Be()) && !string.IsNullOrEmpty(GetString2(record, Resources.StringTable.bG()));
+        }
+
+        /// <summary>
+        /// Records keep no compute key of their own, so the key is read from the record's result.
+        /// A result that cannot be loaded counts as no match.
+        /// </summary>
+        private bool RecordMatchesComputeKey(Dictionary<string, object> record, string computeKey)
+        {
+            if (string.IsNullOrEmpty(computeKey)) return false;
+            try { return EqualsIgnoreCase(LoadResult(record).DeviceKey, computeKey); }
+            catch { return false; }
         }
     }
 }

@@ -16,6 +16,25 @@ using Resources;
 
 namespace Obnerix.Desktop {
     public sealed partial class TerminalBackend : IDisposable {
+        private Dictionary<string, object> balanceDocument;
+        private Dictionary<string, object> chainDocument;
+        private Dictionary<string, object> accountState;
+        private Dictionary<string, object> nodeStatus;
+        private Dictionary<string, object> chainStatus;
+        private object lastResponse;
+        private HttpWebRequest activeRequest;
+        private bool canResume;
+        private bool isSynced;
+        private bool isRetryAllowed;
+        private bool isAwaitingData;
+        private bool hasRefreshRequest;
+        private bool hasDeviceSeen;
+        private bool isRestarting;
+        private long deviceVersion;
+        private long lastDeviceVersion;
+        private long expectedRevision;
+        private long currentRevision;
+
         private Dictionary<string, object> BuildStatus() {
             Dictionary<string, object> record = FindSavedRecord();
             string recordKey = k(record);
@@ -614,6 +633,164 @@ namespace Obnerix.Desktop {
                         if (CanSubmit()) {
                             jobOwner = StringTable.nH();
                         }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// SHA-256 of the record's canonical JSON; empty for no record.
+        /// </summary>
+        private static string ComputeRecordDigest(Dictionary<string, object> record) {
+            return record == null ? StringTable.m() : ComputeSha256Hex(Encoding.UTF8.GetBytes(SerializeCanonical(record)));
+        }
+
+        private static string k(Dictionary<string, object> record) {
+            return ComputeRecordDigest(record);
+        }
+
+        /// <summary>
+        /// The message shown for a failed wallet step: the backend's own check messages are kept,
+        /// anything else becomes the node's generic error, as SendRpcRequest does.
+        /// </summary>
+        private static string a(Exception error) {
+            return error is InvalidDataException ? error.Message : StringTable.NN();
+        }
+
+        /// <summary>
+        /// Asks the signer for the wallet state of the selected record. The answer becomes the
+        /// balance document for this session and record.
+        /// </summary>
+        private void a(string command, Dictionary<string, object> request) {
+            Dictionary<string, object> reply = InvokeSigner(command, request);
+            Dictionary<string, object> record = FindSavedRecord();
+            balanceDocument = reply;
+            chainDocument = reply;
+            lastResponse = null;
+            sessionKey = GetString2(record, StringTable.bG());
+            expectedHash = k(record);
+            endpointUrl = GetString2(reply, StringTable.bt());
+            connectionStatus = GetString2(reply, StringTable.CachedString549());
+            agreementState = StringTable.m();
+            isAwaitingData = true;
+            ApplyStoredWallet(reply);
+        }
+
+        /// <summary>
+        /// A wallet session exists: the wallet part was initialized from a chain profile.
+        /// </summary>
+        private bool aB() {
+            return sessionInfo != null && chainMonitor.WalletIntegrationEnabled;
+        }
+
+        /// <summary>
+        /// The wallet grant is held once a sync has completed.
+        /// </summary>
+        private bool ab() {
+            return aB() && isSynced;
+        }
+
+        private bool Z() {
+            return chainMonitor.ClientReadOnly;
+        }
+
+        /// <summary>
+        /// Whether the wallet action may be offered: a session is needed, and the actions that
+        /// write (prepare, submit, refresh, retry) also need a client that is not read-only.
+        /// </summary>
+        private bool j(string action) {
+            return aB() && (!IsActiveStatus(action) || !chainMonitor.ClientReadOnly);
+        }
+
+        private static bool RequiresWalletGrant(Dictionary<string, object> balance) {
+            return GetBool(balance, StringTable.lO());
+        }
+
+        private static bool K(Dictionary<string, object> balance) {
+            return RequiresWalletGrant(balance);
+        }
+
+        /// <summary>
+        /// The wallet store key of one kind of record for one id, bound to this chain.
+        /// </summary>
+        private string ResolveDataPath(string kind, string id) {
+            return kind + ComputeSha256Hex(Encoding.UTF8.GetBytes(y() + StringTable.Z() + (id ?? StringTable.m()).ToLowerInvariant()));
+        }
+
+        private string E(string kind, string id) {
+            return ResolveDataPath(kind, id);
+        }
+
+        private string GetChainId() {
+            return GetString2(sessionInfo, StringTable.Ch());
+        }
+
+        private string y() {
+            return GetChainId();
+        }
+
+        private Dictionary<string, object> GetSignerSession() {
+            return sessionInfo;
+        }
+
+        private Dictionary<string, object> aA() {
+            return GetSignerSession();
+        }
+
+        /// <summary>
+        /// One call to the signer behind the validated node endpoint; its answer must be a JSON
+        /// object.
+        /// </summary>
+        private Dictionary<string, object> InvokeSigner(string method, Dictionary<string, object> request) {
+            Dictionary<string, object> reply = B(SendRpcRequest(GetValidatedRpcUrl(), method, new object[] { request }));
+            RequireCondition(reply != null, StringTable.NH());
+            return reply;
+        }
+
+        private Dictionary<string, object> A(string method, Dictionary<string, object> request) {
+            return InvokeSigner(method, request);
+        }
+
+        /// <summary>
+        /// The follow-up state request for a finished transfer of this sender.
+        /// </summary>
+        private object PostRequest(string address) {
+            return InvokeSigner(StringTable.hm(), new Dictionary<string, object> { { StringTable.Np(), address } });
+        }
+
+        /// <summary>
+        /// Aborts the request once the time is up; disposing the timer first cancels the abort.
+        /// </summary>
+        private static System.Threading.Timer A(HttpWebRequest request, int milliseconds) {
+            return new System.Threading.Timer(state => { try { request.Abort(); } catch { } }, null, milliseconds, Timeout.Infinite);
+        }
+
+        /// <summary>
+        /// Runs one wallet command off the request thread. HandleRequest gets the balance document
+        /// and the page's request as they were when the command was queued; a failure is recorded
+        /// only while submissions still hold for the device.
+        /// </summary>
+        private sealed class RequestWorker {
+            public string token;
+            public TerminalBackend anh;
+
+            public void A() {
+                Dictionary<string, object> payload, request;
+                lock (anh.syncLock) {
+                    payload = anh.balanceDocument;
+                    request = anh.pendingRequest;
+                }
+                try {
+                    anh.HandleRequest(token, payload, request);
+                } catch (Exception error) {
+                    lock (anh.syncLock) {
+                        if (anh.CanSubmit()) anh.SetFailure(error);
+                    }
+                } finally {
+                    lock (anh.syncLock) {
+                        anh.canResume = false;
+                        anh.isRestarting = false;
+                        anh.pendingRequest = null;
                     }
                 }
             }

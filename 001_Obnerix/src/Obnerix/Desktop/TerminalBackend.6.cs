@@ -16,6 +16,21 @@ namespace Obnerix.Desktop
 {
     public sealed partial class TerminalBackend : IDisposable
     {
+        private string kernelPath;
+        private string policyPath;
+        private string runDirectory;
+        private WorkloadPolicy workloadPolicy;
+        private WorkloadProgress workloadProgress;
+        private Timer pollTimer;
+        private CancellationTokenSource calibrationCts;
+        private GpuInfo calibrationDevice;
+        private bool isCalibrating;
+        private bool isApplyingResult;
+        /// <summary>
+        /// The open device-folder lock file; holding it is the compute device lease.
+        /// </summary>
+        private FileStream cacheStream;
+
         /// <summary>
         /// Runs one wallet command in three phases: prepare (estimate and hold a pending transfer),
         /// submit (sign, save, broadcast) and refresh or retry of the stored record. Every request
@@ -428,8 +443,8 @@ namespace Obnerix.Desktop
                 energyLedger2 = LoadComputeEnergy(computeDirectory);
                 // Run time continues from the time saved in the ledger, so the energy counts span
                 // resumed sessions.
-                baseRunSeconds = energyLedger2.ObservedRunSeconds;
-                runStopwatch = Stopwatch.StartNew();
+                accumulatedSeconds = energyLedger2.ObservedRunSeconds;
+                fileHasher = Stopwatch.StartNew();
                 artworkTitle = StringTable.m();
                 runDirectory = computeDirectory;
                 activeDevice = CloneGpu(gpu);
@@ -854,6 +869,136 @@ namespace Obnerix.Desktop
                 { StringTable.jJ(), progress.DispatchCount },
                 { StringTable.CachedString449(), StringTable.Ov() }
             };
+        }
+
+        /// <summary>
+        /// The energy ledger saved in a run folder, or a new one when the run has none yet.
+        /// </summary>
+        private EnergyLedger LoadComputeEnergy(string directory)
+        {
+            string path = Path.Combine(directory, StringTable.CachedString465());
+            if (!File.Exists(path))
+            {
+                return new EnergyLedger();
+            }
+            FileHelper.A(cacheDirectory, path);
+            return serializer.Deserialize<EnergyLedger>(new UTF8Encoding(false, true).GetString(FileHelper.A(path, 1048576))) ?? new EnergyLedger();
+        }
+
+        /// <summary>
+        /// Writes the long-compute energy ledger into the run folder, with the run clock brought up
+        /// to date first.
+        /// </summary>
+        private void SaveEnergyCheckpoint()
+        {
+            if (string.IsNullOrEmpty(runDirectory))
+            {
+                return;
+            }
+            UpdateEnergyClock();
+            WriteJsonAtomically(Path.Combine(runDirectory, StringTable.CachedString465()), energyLedger2);
+            lastCheckpointUtc = DateTime.UtcNow;
+        }
+
+        private void UpdateEnergyClock()
+        {
+            if (fileHasher != null)
+            {
+                energyLedger2.ObservedRunSeconds = CurrentRunSeconds();
+            }
+        }
+
+        /// <summary>
+        /// Adds the running interval into the counted time once and drops the stopwatch.
+        /// </summary>
+        private void StopEnergyClock()
+        {
+            if (fileHasher == null)
+            {
+                return;
+            }
+            UpdateEnergyClock();
+            accumulatedSeconds = energyLedger2.ObservedRunSeconds;
+            fileHasher = null;
+        }
+
+        /// <summary>
+        /// Run time that no pair of power samples covers.
+        /// </summary>
+        private double GetEnergyGapSeconds(double observedRunSeconds)
+        {
+            return Math.Max(0d, observedRunSeconds - energyLedger2.CoveredSeconds);
+        }
+
+        private void ReleaseComputeDeviceLease()
+        {
+            if (cacheStream != null)
+            {
+                cacheStream.Dispose();
+                cacheStream = null;
+            }
+        }
+
+        /// <summary>
+        /// Removes the calibration profile saved for the record's device, under the settings lock.
+        /// </summary>
+        private void ClearCalibration(Dictionary<string, object> record)
+        {
+            string deviceId = GetString2(record, StringTable.Bs());
+            using (FileOpener.OpenWithRetry(cacheDirectory, StringTable.Jk(), 10000, CancellationToken.None, StringTable.JL()))
+            {
+                Dictionary<string, object> file = ReadCacheFile(settingsPath, false) ?? new Dictionary<string, object>();
+                Dictionary<string, object> profiles = GetValue(file, StringTable.nt()) as Dictionary<string, object>;
+                if (profiles != null && profiles.Remove(deviceId))
+                {
+                    WriteJsonAtomically(settingsPath, file);
+                }
+                calibrationStore = file;
+            }
+        }
+
+        private static double? EstimateWallSeconds(long totalWorkUnits, double unitsPerSecond)
+        {
+            return unitsPerSecond > 0 ? totalWorkUnits / unitsPerSecond : (double?)null;
+        }
+
+        /// <summary>
+        /// Timer tick: advances the compute job outside any request. A failure is kept as the compute
+        /// error, since no caller is there to receive it.
+        /// </summary>
+        private void OnPollTimer(object state)
+        {
+            lock (syncLock)
+            {
+                if (isDisposed)
+                {
+                    return;
+                }
+                try
+                {
+                    PollJob2();
+                }
+                catch (Exception ex)
+                {
+                    errorText2 = ex.Message;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The calibration run handed to Task.Run: it measures the device cloned at start with the
+        /// release's workload kernel.
+        /// </summary>
+        private sealed class CalibrationContext
+        {
+            public TerminalBackend owner;
+            public string source;
+            public CancellationToken token;
+
+            public WorkloadCalibration Run()
+            {
+                return WorkloadEngine.Calibrate(owner.calibrationDevice.ComputeDeviceKey, owner.calibrationDevice.DeviceId, source, owner.workloadPolicy, token);
+            }
         }
     }
 }

@@ -11,6 +11,16 @@ using Resources;
 
 namespace Obnerix.Desktop {
   public sealed partial class TerminalBackend : IDisposable {
+    private Obnerix.ComputeV1.Result cachedResult;
+    private string cachedResultFile;
+    private string contextSeed;
+    private string cachedFinalHash;
+    private string lastError;
+    private Task computeTask;
+    private Task monitorTask;
+    private Task workloadTask;
+    private CancellationTokenSource linkedStopSource;
+
     private void RecordResult(Obnerix.ComputeV1.Result result) {
       ValidateResultFiles(result, ResolveSafePath(result.ResultFile)); var id = StringTable.bE() + result.FinalHash.ToUpperInvariant(); var svgPath = Path.Combine(Path.GetDirectoryName(result.ResultFile), id + StringTable.iO()); WriteSvgDocument(result, id, svgPath);
       var record = new Dictionary<string, object> { { StringTable.bG(), id }, { StringTable.iB(), StringTable.io() }, { StringTable.db(), StringTable.dC() }, { StringTable.iP(), StringTable.ip() }, { StringTable.iQ(), StringTable.m() }, { StringTable.Bd(), StringTable.BE() }, { StringTable.Be(), false }, { StringTable.Bs(), activeDevice.DeviceId }, { StringTable.im(), activeDevice.Name }, { StringTable.ic(), activeDevice.DriverVersion }, { StringTable.iq(), activeDevice.MemoryMB }, { StringTable.@in(), activeDevice.PciBusId }, { StringTable.iN(), activeDevice.OpenClUuid }, { StringTable.iR(), result.InputHash }, { StringTable.ir(), result.CreatedUtc }, { StringTable.iS(), result.ElapsedSeconds + accumulatedSeconds2 }, { StringTable.BF(), StringTable.@is() }, { StringTable.iT(), result.Iterations }, { StringTable.it(), result.WorkItems + completedWorkItems }, { StringTable.CachedString446(), energyWh }, { StringTable.CachedString447(), iterationTimings.Count }, { StringTable.CachedString448(), iterationTimings.Count >= 2 ? iterationTimings[iterationTimings.Count - 1].Seconds - iterationTimings[0].Seconds : 0d }, { StringTable.bh(), result.Algorithm }, { StringTable.iU(), result.ComputeDeviceName }, { StringTable.iu(), result.InputHash }, { StringTable.iV(), result.KernelHash }, { StringTable.iv(), result.ArtDna }, { StringTable.iW(), result.StyleSignature }, { StringTable.iw(), StringTable.iX() }, { StringTable.ix(), attemptCount }, { StringTable.iY(), completedWorkItems }, { StringTable.iy(), accumulatedSeconds2 }, { StringTable.iZ(), result.ResultFile }, { StringTable.iz(), StringTable.m() }, { StringTable.JA(), svgPath }, { StringTable.Ja(), HashFile(svgPath) }, { StringTable.bf(), result.FinalHash } }; AddBaselineFields(record); WriteStatusFields(record);
@@ -188,5 +198,70 @@ namespace Obnerix.Desktop {
       lock (syncLock) { if (isDisposed) throw new ObjectDisposedException(StringTable.bi()); if (force) { if (devices.Count == 0) RefreshDevices(); RefreshVerification(); } return serializer.Serialize(BuildVerificationReport()); }
     }
     private static string GetFileSignature(string path) { try { var fi = new FileInfo(path); return fi.Exists ? fi.FullName + StringTable.S() + fi.Length + StringTable.S() + fi.LastWriteTimeUtc.Ticks : StringTable.jz() + path; } catch { return StringTable.bb() + path; } }
+    /// <summary>
+    /// Throws InvalidDataException with the given message when the condition does not hold.
+    /// </summary>
+    private static void RequireCondition(bool condition, string message) { if (!condition) throw new InvalidDataException(message); }
+    private static System.Web.Script.Serialization.JavaScriptSerializer CreateJsonSerializer() { return new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 67108864, RecursionLimit = 128 }; }
+    /// <summary>
+    /// A value that is not a JSON object gives null, so the caller's own check reports it.
+    /// </summary>
+    private static Dictionary<string,object> AsDictionary(object value) { return value as Dictionary<string,object>; }
+    private static Dictionary<string,object> B(object value) { return AsDictionary(value); }
+    /// <summary>
+    /// A missing key yields the fallback; a present value that is not a finite number throws
+    /// InvalidDataException naming the key.
+    /// </summary>
+    private static double GetDouble(Dictionary<string,object> record, string key, double fallback) { var value=GetValue(record,key); if(value==null) return fallback; double parsed; if(!double.TryParse(Convert.ToString(value,System.Globalization.CultureInfo.InvariantCulture),System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out parsed)||double.IsNaN(parsed)||double.IsInfinity(parsed)) throw new InvalidDataException(StringTable.jy()+key); return parsed; }
+    private static double A(Dictionary<string,object> record, string key, double fallback) { return GetDouble(record, key, fallback); }
+    /// <summary>
+    /// Returns the checked result of a device record, or null when there is no device record. A
+    /// record whose files or binding fail the checks throws.
+    /// </summary>
+    private Obnerix.ComputeV1.Result VerifyResult(Dictionary<string,object> record) { return record == null || !IsDeviceRecord(record) ? null : LoadResult(record); }
+    /// <summary>
+    /// The result must name the file it was read from, and its raw pixel and image files must sit
+    /// beside it.
+    /// </summary>
+    private void ValidateResultFiles(Obnerix.ComputeV1.Result result, string resultPath) {
+      RequireCondition(result != null && !string.IsNullOrWhiteSpace(result.ResultFile) && string.Equals(ResolveSafePath(result.ResultFile), resultPath, StringComparison.OrdinalIgnoreCase) && File.Exists(resultPath), StringTable.CachedString417());
+      RequireCondition(File.Exists(ResolveSiblingPath(result.RawPixelsFile, resultPath, null)) && File.Exists(ResolveSiblingPath(result.ImageFile, resultPath, null)), StringTable.CachedString417());
+    }
+    /// <summary>
+    /// The record must describe exactly this result: id, hashes, device and result file.
+    /// </summary>
+    private void ValidateResultBinding(Dictionary<string,object> record, Obnerix.ComputeV1.Result result) {
+      RequireCondition(GetString2(record, StringTable.bG()) == StringTable.bE() + result.FinalHash.ToUpperInvariant() && EqualsIgnoreCase(GetString2(record, StringTable.bf()), result.FinalHash) && GetString2(record, StringTable.iv()) == result.ArtDna && GetString2(record, StringTable.iV()) == result.KernelHash && GetString2(record, StringTable.iu()) == result.InputHash && EqualsIgnoreCase(GetString2(record, StringTable.Bs()), result.HardwareId) && string.Equals(ResolveSafePath(GetString2(record, StringTable.iZ())), ResolveSafePath(result.ResultFile), StringComparison.OrdinalIgnoreCase), StringTable.CachedString417());
+    }
+    /// <summary>
+    /// Full path of a file that must lie inside the data root.
+    /// </summary>
+    private string ResolveSafePath(string path) { RequireCondition(!string.IsNullOrWhiteSpace(path), StringTable.CachedString417()); var full = FileHelper.NormalizePath(path); FileHelper.EnsureWithin(cacheDirectory, full); return full; }
+    /// <summary>
+    /// Full path of a file that must sit in the same folder as the anchor file, and carry the
+    /// given file name when one is given.
+    /// </summary>
+    private string ResolveSiblingPath(string path, string anchor, string fileName) { var full = ResolveSafePath(path); RequireCondition(string.Equals(Path.GetDirectoryName(full), Path.GetDirectoryName(ResolveSafePath(anchor)), StringComparison.OrdinalIgnoreCase) && (fileName == null || string.Equals(Path.GetFileName(full), fileName, StringComparison.OrdinalIgnoreCase)), StringTable.CachedString417()); return full; }
+    /// <summary>
+    /// The saved result of the selected device, checked again from its files.
+    /// </summary>
+    private object BuildVerificationReport() {
+      var record = FindSavedRecord(); Obnerix.ComputeV1.Result result = null; string error = StringTable.m();
+      try { result = VerifyResult(record); } catch (Exception ex) { error = ex.Message; }
+      return new Dictionary<string, object> { { StringTable.Jo(), result != null ? StringTable.jd() : record == null ? StringTable.Oq() : StringTable.IU() }, { StringTable.je(), GetDeviceId() }, { StringTable.bG(), record == null ? null : GetString2(record, StringTable.bG()) }, { StringTable.bf(), result == null ? null : result.FinalHash }, { StringTable.bU(), error } };
+    }
+    /// <summary>
+    /// Drops the cached result and re-reads the ledger, so the next report checks the files on disk.
+    /// </summary>
+    private void RefreshVerification() { cachedResult = null; contextSeed = null; statusSnapshot = LoadCacheDocument(); }
+    private void StopTelemetry() { if (pollTimer != null) { pollTimer.Dispose(); pollTimer = null; } StopEnergyClock(); }
+    /// <summary>
+    /// A result made under a community baseline records which baseline and mode it belongs to.
+    /// </summary>
+    private void AddBaselineFields(Dictionary<string,object> record) { if (!hasBaseline) return; record[StringTable.BJ()] = GetString2(baselineMeta, StringTable.BJ()); record[StringTable.BI()] = GetBool(baselineMeta, StringTable.BI()); record[StringTable.Dh()] = GetString2(lastSnapshot, StringTable.Dh()); }
+    /// <summary>
+    /// Copies the baseline fields AddBaselineFields put on a record into its verification block.
+    /// </summary>
+    private static void CopyChainFields(Dictionary<string,object> target, Dictionary<string,object> record) { foreach (var field in new[] { StringTable.BJ(), StringTable.BI(), StringTable.Dh() }) if (record != null && record.ContainsKey(field)) target[field] = record[field]; }
   }
 }

@@ -15,6 +15,36 @@ namespace Obnerix.Desktop
 {
     public sealed partial class TerminalBackend : IDisposable
     {
+    /// <summary>
+    /// The run clock: seconds counted before the current stopwatch started, and the stopwatch of
+    /// the running interval (null while paused).
+    /// </summary>
+    private System.Diagnostics.Stopwatch fileHasher;
+    private double accumulatedSeconds;
+    private Dictionary<string, object> lastSnapshot;
+    private Dictionary<string, object> baselineMeta;
+    private Dictionary<string, object> age;
+    private Dictionary<string, object> sessionInfo;
+    private Dictionary<string, object> lastSettingsSnapshot;
+    private Dictionary<string, object> pendingRequest;
+    private bool hasBaseline;
+    private bool hasPrevious;
+    private bool hasError;
+    private bool isActive;
+    private bool isRunning;
+    private bool isPaused;
+    private bool isBenchmarking;
+    private bool isLoaded;
+    private double declaredWatts;
+    private double bonusValue;
+    private string chainLabel;
+    private string activeRoot;
+    private string activeRootPath;
+    private string sharedRootPath;
+    private string previousRoot;
+    private string backupRoot;
+    private FileStream journalStream;
+
     private void StopRunTimer()
     {
         // The stopwatch's elapsed time is added into the total once and the stopwatch is dropped,
@@ -424,5 +454,166 @@ namespace Obnerix.Desktop
         if (balance == null || !GetBool(balance, StringTable.CachedString540()) || !GetBool(balance, StringTable.CachedString541()) || GetBool(balance, StringTable.CachedString542()) || GetString2(balance, StringTable.Ch()) != StringTable.CachedString484() || !EqualsIgnoreCase(GetString2(balance, StringTable.Ci()), StringTable.CachedString524()) || GetString2(balance, StringTable.bt()) != StringTable.aN() || !EqualsIgnoreCase(GetString2(balance, StringTable.CachedString396()), StringTable.CachedString500()) || GetString2(balance, StringTable.Bw()) != StringTable.CachedString501() || !IsWellFormedRecord(GetValue(balance, StringTable.CachedString451()) as Dictionary<string, object>)) { return null; }
         return record;
     }
+
+    /// <summary>
+    /// Energy measured over a run. Each power sample closes a trapezoid with the sample before it
+    /// unless the interval was broken in between, so paused time is never integrated. The
+    /// properties are public so the ledger is saved with the run and read back on resume.
+    /// </summary>
+    private sealed class EnergyLedger
+    {
+        private double? lastSeconds;
+        private double? lastWatts;
+        public double ObservedRunSeconds { get; set; }
+        public double CoveredSeconds { get; set; }
+        public double MeasuredWh { get; set; }
+        public int SampleCount { get; set; }
+        public double? PeakTemperatureC { get; set; }
+        public double? AveragePowerW { get { return CoveredSeconds > 0 ? MeasuredWh * 3600d / CoveredSeconds : (double?)null; } }
+
+        public void BreakInterval() { lastSeconds = null; lastWatts = null; }
+
+        public void Sample(double runSeconds, double? watts, double? celsius)
+        {
+            if (runSeconds > ObservedRunSeconds) { ObservedRunSeconds = runSeconds; }
+            if (celsius.HasValue && (!PeakTemperatureC.HasValue || celsius.Value > PeakTemperatureC.Value)) { PeakTemperatureC = celsius; }
+            // A missing reading breaks the interval, so the gap is not filled with a guess.
+            if (!watts.HasValue) { BreakInterval(); return; }
+            SampleCount++;
+            // Watts times seconds divided by 3600 gives Wh: 100 W then 120 W 36 s apart is 1.1 Wh.
+            if (lastSeconds.HasValue && runSeconds > lastSeconds.Value)
+            {
+                MeasuredWh += (lastWatts.Value + watts.Value) / 2d * (runSeconds - lastSeconds.Value) / 3600d;
+                CoveredSeconds += runSeconds - lastSeconds.Value;
+            }
+            lastSeconds = runSeconds;
+            lastWatts = watts;
+        }
+    }
+
+    /// <summary>
+    /// Reloads the selected device's saved chain record while no run is active.
+    /// </summary>
+    private void G()
+    {
+        GpuInfo gpu = GetSelectedGpu();
+        if (gpu == null || isActive || string.IsNullOrEmpty(backupRoot)) { return; }
+        string path = B(gpu.DeviceId);
+        if (!File.Exists(path)) { return; }
+        FileHelper.A(backupRoot, path);
+        c(CreateJsonSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(FileHelper.A(path, 2097152))));
+        isLoaded = true;
+        hasPrevious = true;
+    }
+
+    /// <summary>
+    /// Journals the run's energy into the held chain record lock file, so a crash leaves the last
+    /// figures beside the record.
+    /// </summary>
+    private void g()
+    {
+        if (journalStream == null) { return; }
+        byte[] bytes = new UTF8Encoding(false).GetBytes(serializer.Serialize(energyLedger));
+        journalStream.SetLength(0);
+        journalStream.Write(bytes, 0, bytes.Length);
+        journalStream.Flush(true);
+    }
+
+    /// <summary>
+    /// The device the loaded chain state belongs to.
+    /// </summary>
+    private string H() { return lastSnapshot == null ? null : GetString2(lastSnapshot, StringTable.BS()); }
+
+    /// <summary>
+    /// Drops a loaded chain state that belongs to another device than the one selected, unless a
+    /// run is active.
+    /// </summary>
+    private void a(GpuInfo gpu)
+    {
+        if (isActive || lastSnapshot == null || gpu != null && (EqualsIgnoreCase(H(), gpu.DeviceId) || EqualsIgnoreCase(H(), gpu.DeviceId.ToUpperInvariant()))) { return; }
+        lastSnapshot = null;
+        hasPrevious = false;
+        isLoaded = false;
+        baselineSignature = StringTable.Empty();
+    }
+
+    /// <summary>
+    /// Takes a chain record envelope as the current state once its protected state passes the
+    /// update checks against the state before it.
+    /// </summary>
+    private void c(Dictionary<string, object> envelope)
+    {
+        Dictionary<string, object> state = AsDictionary(GetValue(envelope, StringTable.cu()));
+        RequireCondition(state != null, StringTable.CachedString493());
+        ApplyUpdate(state);
+        lastSnapshot = state;
+        BigInteger earned;
+        if (TryParseDecimal(GetString2(state, StringTable.cX()), out earned)) { lifetimeEarned = earned; }
+    }
+
+    /// <summary>
+    /// The artwork source a chain document names by hash; without a hash, the release artwork.
+    /// </summary>
+    private static string C(Dictionary<string, object> document)
+    {
+        string hash = GetString2(document, StringTable.iV());
+        return string.IsNullOrEmpty(hash) ? Obnerix.Security.ReleaseAssets.ReadText(StringTable.Ip()) : Obnerix.Security.ReleaseAssets.ReadArtworkByHash(hash);
+    }
+
+    /// <summary>
+    /// A key's id: the SHA-256 hex of its public modulus followed by its exponent.
+    /// </summary>
+    private static string a(RSACryptoServiceProvider key)
+    {
+        RSAParameters parameters = key.ExportParameters(false);
+        byte[] material = new byte[parameters.Modulus.Length + parameters.Exponent.Length];
+        Buffer.BlockCopy(parameters.Modulus, 0, material, 0, parameters.Modulus.Length);
+        Buffer.BlockCopy(parameters.Exponent, 0, material, parameters.Modulus.Length, parameters.Exponent.Length);
+        return ComputeSha256Hex(material);
+    }
+
+    /// <summary>
+    /// The public key a baseline carries, read as RSA parameters; a missing or malformed key is
+    /// refused with the signature message.
+    /// </summary>
+    private static RSACryptoServiceProvider B(Dictionary<string, object> jwk)
+    {
+        RSAParameters parameters;
+        try { parameters = CreateJsonSerializer().ConvertToType<RSAParameters>(jwk); }
+        catch (Exception) { throw new InvalidDataException(StringTable.Cu()); }
+        RequireCondition(jwk != null && parameters.Modulus != null && parameters.Modulus.Length == 256 && parameters.Exponent != null && parameters.Exponent.Length > 0, StringTable.Cu());
+        var key = new RSACryptoServiceProvider();
+        key.ImportParameters(parameters);
+        return key;
+    }
+
+    /// <summary>
+    /// The saved chain record file of a device.
+    /// </summary>
+    private string B(string deviceId) { return Path.Combine(backupRoot, ComputeSha256Hex(Encoding.UTF8.GetBytes(deviceId.ToUpperInvariant())) + StringTable.cT()); }
+
+    /// <summary>
+    /// One chain call on the validated node endpoint: the method with the state id and, when
+    /// given, the body. The answer must be a JSON object.
+    /// </summary>
+    private Dictionary<string, object> A(string method, string id, Dictionary<string, object> body)
+    {
+        Dictionary<string, object> reply = B(SendRpcRequest(GetValidatedRpcUrl(), method, body == null ? new object[] { id } : new object[] { id, body }));
+        RequireCondition(reply != null, StringTable.CachedString494());
+        return reply;
+    }
+
+    /// <summary>
+    /// A state handed out by the chain must be for this baseline, this device and this key.
+    /// </summary>
+    private void A(Dictionary<string, object> state, string deviceId, string visitor)
+    {
+        RequireCondition(state != null && GetString2(state, StringTable.BJ()) == GetString2(baselineMeta, StringTable.BJ()) && EqualsIgnoreCase(GetString2(state, StringTable.BS()), deviceId) && GetString2(state, StringTable.BT()) == visitor, StringTable.CachedString494());
+    }
+
+    /// <summary>
+    /// The private iteration figure of a state or receipt.
+    /// </summary>
+    private static int D(Dictionary<string, object> record) { return GetInt(record, StringTable.Dk(), 0); }
     }
 }

@@ -11,7 +11,7 @@ namespace Obnerix.Desktop
         /// Every request is forwarded to this worker under the sync lock, so the worker only ever
         /// sees one call at a time.
         /// </summary>
-        private readonly MultiGpuCoordinator worker;
+        private readonly TerminalBackend worker;
         private readonly object sync = new object();
         private bool disposed;
 
@@ -20,7 +20,7 @@ namespace Obnerix.Desktop
         /// </summary>
         public TerminalMessageBridge(string dataRoot, string kernelPath, string language)
         {
-            worker = new MultiGpuCoordinator(dataRoot, kernelPath);
+            worker = new TerminalBackend(dataRoot, kernelPath);
             if (!string.IsNullOrEmpty(language))
             {
                 worker.HandleJson("language", Serializer().Serialize(new Dictionary<string, object> { { "language", language } }));
