@@ -460,7 +460,7 @@ namespace Obnerix.Desktop
     /// unless the interval was broken in between, so paused time is never integrated. The
     /// properties are public so the ledger is saved with the run and read back on resume.
     /// </summary>
-    private sealed class EnergyLedger
+    internal sealed class EnergyLedger
     {
         private double? lastSeconds;
         private double? lastWatts;

@@ -16,14 +16,15 @@ namespace Obnerix.Desktop
         private bool disposed;
 
         /// <summary>
-        /// An empty or null language sends nothing, and the worker keeps its own default.
+        /// The language is the worker's render mode, kept in its settings. An empty or null
+        /// language sends nothing, and the worker keeps its own default.
         /// </summary>
         public TerminalMessageBridge(string dataRoot, string kernelPath, string language)
         {
             worker = new TerminalBackend(dataRoot, kernelPath);
             if (!string.IsNullOrEmpty(language))
             {
-                worker.HandleJson("language", Serializer().Serialize(new Dictionary<string, object> { { "language", language } }));
+                worker.HandleJson(Resources.StringTable.ActionRenderMode(), Serializer().Serialize(new Dictionary<string, object> { { Resources.StringTable.ActionRenderMode(), language } }));
             }
         }
 
@@ -80,15 +81,16 @@ namespace Obnerix.Desktop
                 lock (sync)
                 {
                     if (disposed) throw new ObjectDisposedException("TerminalMessageBridge is already disposed");
-                    // Both public wallet actions go to the worker as describeTransaction. The
-                    // original action name is still used below to build the projection.
-                    payload = worker.HandleJson(PublicWalletPresentation.IsAction(action) ? "describeTransaction" : action, serializer.Serialize(args));
+                    // Both public wallet actions go to the worker as its wallet refresh, whose
+                    // reply carries the wallet state. The original action name is still used
+                    // below to build the projection.
+                    payload = worker.HandleJson(PublicWalletPresentation.IsAction(action) ? Resources.StringTable.ActionRefreshWallet() : action, serializer.Serialize(args));
                 }
                 object state = serializer.DeserializeObject(payload);
                 var stateMap = state as Dictionary<string, object>;
                 // The worker reports failure through a string error field. A payload that is not
                 // an object, or an error that is not a string, counts as success.
-                string stateError = stateMap != null && stateMap.TryGetValue("error", out object stateErrorValue) ? stateErrorValue as string : null;
+                string stateError = stateMap != null && stateMap.TryGetValue(Resources.StringTable.bU(), out object stateErrorValue) ? stateErrorValue as string : null;
                 if (string.IsNullOrEmpty(stateError) && PublicWalletPresentation.IsAction(action))
                 {
                     // Resolve throws when a fact does not match, and the catch then turns the
