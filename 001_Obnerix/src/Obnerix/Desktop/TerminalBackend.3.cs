@@ -929,7 +929,7 @@ namespace Obnerix.Desktop
             try
             {
                 SaveDeviceRecord(gpu, token);
-                using (var session = new Obnerix.ComputeV1.CommunityPowSession(gpu.ComputeDeviceKey, Obnerix.Security.ReleaseAssets.ReadText(StringTable.uf())))
+                using (var session = new Obnerix.ComputeV1.CommunityPowSession(gpu.ComputeDeviceKey, Obnerix.Security.ReleaseAssets.ReadText(StringTable.CachedString384())))
                 {
                     ulong nonce = 0;
                     while (!token.IsCancellationRequested)

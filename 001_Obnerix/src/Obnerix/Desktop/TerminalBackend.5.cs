@@ -673,6 +673,8 @@ namespace Obnerix.Desktop {
             connectionStatus = GetString2(reply, StringTable.CachedString549());
             agreementState = StringTable.m();
             isAwaitingData = true;
+            // A completed sync is what grants the wallet (RequiresWalletGrant).
+            if (command == StringTable.ActionWalletSync()) isSynced = true;
             ApplyStoredWallet(reply);
         }
 
