@@ -967,16 +967,21 @@ namespace Obnerix.Desktop
             }
             finally
             {
-                lock (syncLock) { StopRunTimer(); isRunning = false; }
+                lock (syncLock) { StopActiveRun(); }
             }
         }
 
         /// <summary>
-        /// Stops the community run: the search is cancelled, the run clock stopped and the chain
-        /// record lock released.
+        /// Ends the community run, on the stop action or when the run task ends: the search is
+        /// cancelled, the run clock stopped and the chain record lock released. Without an active
+        /// run it does nothing, so the clock of a long-compute job is left alone.
         /// </summary>
         private void StopActiveRun()
         {
+            if (!isActive)
+            {
+                return;
+            }
             if (linkedStopSource != null)
             {
                 linkedStopSource.Cancel();
