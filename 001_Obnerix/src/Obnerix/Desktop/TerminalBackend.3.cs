@@ -494,7 +494,9 @@ namespace Obnerix.Desktop
                     }
                     else if (actionKey == StringTable.ActionStartCommunity()) { StartCommunity(); }
                     else if (actionKey == StringTable.ActionStopCommunity()) { StopActiveRun(); }
-                    else if (actionKey == StringTable.ActionRefreshWallet()) { RefreshState(); }
+                    // The bridge sends the public wallet actions as describeTransaction; the
+                    // answer is the wallet state a refresh gives.
+                    else if (actionKey == StringTable.ActionRefreshWallet() || actionKey == "describetransaction") { RefreshState(); }
                     else if (actionKey == StringTable.ActionStartJob()) { PollJob(); StartJob(args); }
                     else if (actionKey == StringTable.ActionStartLongCompute())
                     {
@@ -547,6 +549,9 @@ namespace Obnerix.Desktop
                         RenameArtwork(GetString2(args, StringTable.ActionRenameArtwork()));
                     }
                     else if (actionKey == StringTable.ActionRenderMode()) { SetRenderMode(GetString2(args, StringTable.ActionRenderMode())); }
+                    // The page's language, sent by the bridge, is the render mode (the text
+                    // PickMessage chooses), kept in the settings.
+                    else if (actionKey == "language") { SetRenderMode(GetString2(args, "language")); }
                     else if (actionKey == StringTable.ActionExportImage())
                     {
                         if (GetChainReport() != null) { responseMessage = RenderPreviewImage(); }

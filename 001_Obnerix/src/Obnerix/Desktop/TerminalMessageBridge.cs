@@ -16,15 +16,14 @@ namespace Obnerix.Desktop
         private bool disposed;
 
         /// <summary>
-        /// The language is the worker's render mode, kept in its settings. An empty or null
-        /// language sends nothing, and the worker keeps its own default.
+        /// An empty or null language sends nothing, and the worker keeps its own default.
         /// </summary>
         public TerminalMessageBridge(string dataRoot, string kernelPath, string language)
         {
             worker = new TerminalBackend(dataRoot, kernelPath);
             if (!string.IsNullOrEmpty(language))
             {
-                worker.HandleJson(Resources.StringTable.ActionRenderMode(), Serializer().Serialize(new Dictionary<string, object> { { Resources.StringTable.ActionRenderMode(), language } }));
+                worker.HandleJson("language", Serializer().Serialize(new Dictionary<string, object> { { "language", language } }));
             }
         }
 
@@ -81,10 +80,9 @@ namespace Obnerix.Desktop
                 lock (sync)
                 {
                     if (disposed) throw new ObjectDisposedException("TerminalMessageBridge is already disposed");
-                    // Both public wallet actions go to the worker as its wallet refresh, whose
-                    // reply carries the wallet state. The original action name is still used
-                    // below to build the projection.
-                    payload = worker.HandleJson(PublicWalletPresentation.IsAction(action) ? Resources.StringTable.ActionRefreshWallet() : action, serializer.Serialize(args));
+                    // Both public wallet actions go to the worker as describeTransaction. The
+                    // original action name is still used below to build the projection.
+                    payload = worker.HandleJson(PublicWalletPresentation.IsAction(action) ? "describeTransaction" : action, serializer.Serialize(args));
                 }
                 object state = serializer.DeserializeObject(payload);
                 var stateMap = state as Dictionary<string, object>;
