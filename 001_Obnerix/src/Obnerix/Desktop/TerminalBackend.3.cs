@@ -824,18 +824,13 @@ namespace Obnerix.Desktop
         }
 
         /// <summary>
-        /// State requests go to the signer at once. The four transfer commands run on the request
-        /// worker with the page's request; the device, device version and revision are recorded so
-        /// a change while the command runs makes its submit checks fail.
+        /// Queues one wallet command for HandleRequest on the request worker, with the page's
+        /// request. The device, device version and revision are recorded, so a change while the
+        /// command runs makes its submit checks fail. One command runs at a time.
         /// </summary>
         private void SubmitWalletAction(string command, Dictionary<string, object> args)
         {
             RequireCondition(!canResume && CanSubmit(), StringTable.Mn());
-            if (!IsActiveStatus(command))
-            {
-                a(command, args);
-                return;
-            }
             pendingRequest = new Dictionary<string, object>(args);
             chainLabel2 = command;
             authorizedDeviceId = GetDeviceId();

@@ -673,8 +673,6 @@ namespace Obnerix.Desktop {
             connectionStatus = GetString2(reply, StringTable.CachedString549());
             agreementState = StringTable.m();
             isAwaitingData = true;
-            // A completed sync is what grants the wallet (RequiresWalletGrant).
-            if (command == StringTable.ActionWalletSync()) isSynced = true;
             ApplyStoredWallet(reply);
         }
 
@@ -784,6 +782,8 @@ namespace Obnerix.Desktop {
                 }
                 try {
                     anh.HandleRequest(token, payload, request);
+                    // A completed sync is what grants the wallet (RequiresWalletGrant).
+                    if (token == StringTable.ActionWalletSync()) lock (anh.syncLock) anh.isSynced = true;
                 } catch (Exception error) {
                     lock (anh.syncLock) {
                         if (anh.CanSubmit()) anh.SetFailure(error);
