@@ -52,7 +52,7 @@ namespace Microsoft.Web.WebView2.WinForms
         private readonly Label document = new Label { Dock = DockStyle.Top, Height = 24, Text = "WebView2 stand-in: type a web message and press Enter" };
         private readonly TextBox message = new TextBox { Dock = DockStyle.Fill };
         private readonly Button send = new Button { Dock = DockStyle.Right, Width = 160, Text = "Post web message" };
-        private readonly TextBox replies = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false };
+        private readonly TextBox replies = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
 
         public WebView2()
         {
