@@ -101,6 +101,7 @@ namespace Obnerix.Tests
             Assert.NotEqual(StringTable.UnknownActionText(), reply["error"]);
             Assert.True(File.Exists(Path.Combine(root, "data", StringTable.Jk())));
         }
+
         // A feature is on only for a real boolean true in the profile's manifest, and the client
         // may write only when the profile says read-only is false; no profile leaves all off.
         [Fact]
