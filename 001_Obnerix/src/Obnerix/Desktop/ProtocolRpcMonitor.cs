@@ -10,7 +10,8 @@ namespace Obnerix.Desktop
     /// profile, for its state about the artifact the terminal holds. The snapshot is the server's
     /// own answer, which the backend checks against the chain it expects; a failed request gives
     /// the failure status and its message, and without a config nothing is asked and the status
-    /// stays empty.
+    /// stays empty. The code does not name the request: the method (the protocol status action's
+    /// token) and its two parameters are kept to this minimum.
     /// </summary>
     internal sealed class ProtocolRpcMonitor : IDisposable
     {

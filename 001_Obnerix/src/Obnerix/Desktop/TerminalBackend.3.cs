@@ -360,7 +360,7 @@ namespace Obnerix.Desktop
             chainMonitor = new ChainRpcMonitor(Path.Combine(configDirectory, StringTable.CachedString481()));
             protocolMonitor = new ProtocolRpcMonitor(Path.Combine(configDirectory, StringTable.ProtocolConfigFileName()));
             userNode = new UserNodeBackend(cacheDirectory);
-            walletCrypto = new WalletCrypto();
+            walletCrypto = new WalletCrypto(cacheDirectory);
             // Polling starts before the optional subsystems are initialized, so timer ticks can
             // run while setup is still going on.
             StartPolling();
@@ -852,7 +852,8 @@ namespace Obnerix.Desktop
         /// <summary>
         /// Reads the community baseline that ships beside the kernel and sets up the record roots.
         /// A missing baseline leaves the community part without one, so starting it is refused; a
-        /// baseline that fails its checks is kept as the community error.
+        /// baseline that fails its checks is kept as the community error. The code does not name
+        /// the baseline's file; it is read under the key SaveDeviceRecord reads from it.
         /// </summary>
         private void LoadSettings()
         {
@@ -967,7 +968,9 @@ namespace Obnerix.Desktop
             }
             finally
             {
-                lock (syncLock) { StopActiveRun(); }
+                // A run stopped and started again meanwhile has its own token: only this run's end
+                // stops the run.
+                lock (syncLock) { if (linkedStopSource != null && linkedStopSource.Token == token) StopActiveRun(); }
             }
         }
 

@@ -782,8 +782,9 @@ namespace Obnerix.Desktop {
                 }
                 try {
                     anh.HandleRequest(token, payload, request);
-                    // A completed sync is what grants the wallet (RequiresWalletGrant).
-                    if (token == StringTable.ActionWalletSync()) lock (anh.syncLock) anh.isSynced = true;
+                    // A completed sync is what grants the wallet (RequiresWalletGrant), unless the
+                    // device changed while it ran.
+                    if (token == StringTable.ActionWalletSync()) lock (anh.syncLock) if (anh.CanSubmit()) anh.isSynced = true;
                 } catch (Exception error) {
                     lock (anh.syncLock) {
                         if (anh.CanSubmit()) anh.SetFailure(error);

@@ -11,7 +11,9 @@ namespace Obnerix.Desktop
     /// The user's own node, reached over JSON-RPC at the loopback or secure URL named in the data
     /// root's user-node.json. The node actions are sent to it under their own names; a request
     /// runs in the background and its answer, or failure, shows in the snapshot. Without that
-    /// file the node is unavailable and nothing is sent.
+    /// file the node is unavailable and nothing is sent. The code names neither that file nor the
+    /// node's methods and answer fields: the file name, the action tokens as methods and the
+    /// signature answer's "node" and "signature" are kept to this minimum.
     /// </summary>
     internal sealed class UserNodeBackend : IDisposable
     {

@@ -13,11 +13,16 @@ namespace Obnerix.Desktop
     /// The wallet's records at rest, each a JSON object encrypted with the current user's data
     /// protection key (DPAPI on Windows, Mono's per-user key store elsewhere), so only this user
     /// on this machine can read them and a changed file fails to decrypt. A key names its file in
-    /// the per-user wallet folder; a key that is already a full path names that file itself.
+    /// the backend's data root.
     /// </summary>
     internal sealed class WalletCrypto
     {
-        private readonly string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Obnerix", "wallet");
+        private readonly string directory;
+
+        public WalletCrypto(string dataRoot)
+        {
+            directory = dataRoot;
+        }
 
         public bool Exists(string key)
         {
@@ -58,7 +63,7 @@ namespace Obnerix.Desktop
             try { sealedRecord = ProtectedData.Protect(plain, Encoding.UTF8.GetBytes(key), DataProtectionScope.CurrentUser); }
             finally { Array.Clear(plain, 0, plain.Length); }
             FileHelper.CreateDirectory(Path.GetDirectoryName(path), path);
-            string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            string temp = Path.Combine(Path.GetDirectoryName(path), StringTable.jY() + Guid.NewGuid().ToString(StringTable.CachedString547()) + StringTable.CachedString548());
             try { FileHelper.Write(temp, sealedRecord); if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path); }
             finally { if (File.Exists(temp)) File.Delete(temp); }
         }
