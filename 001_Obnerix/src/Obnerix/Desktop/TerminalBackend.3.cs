@@ -903,7 +903,7 @@ namespace Obnerix.Desktop
             {
                 throw new InvalidOperationException(PickMessage(StringTable.NoComputeDeviceText(), StringTable.NoComputeDeviceTextAlt()));
             }
-            RequireCondition(hasBaseline && !string.IsNullOrEmpty(chainLabel), StringTable.CachedString490());
+            RequireCondition(hasBaseline, StringTable.CachedString490());
             GpuInfo gpu = CloneGpu(selected);
             energyLedger = new EnergyLedger();
             accumulatedSeconds = 0d;
