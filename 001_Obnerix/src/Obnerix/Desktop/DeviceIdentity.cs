@@ -39,7 +39,7 @@ namespace Obnerix.Desktop
 
         public static string SoftwareId(Guid hostNamespace, string deviceId)
         {
-            return SoftwareGuid(hostNamespace, deviceId ?? string.Empty).ToString("D");
+            return SoftwareGuid(hostNamespace, deviceId ?? string.Empty).ToString();
         }
 
         /// <summary>
