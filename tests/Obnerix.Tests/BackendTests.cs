@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Web.Script.Serialization;
@@ -10,33 +9,11 @@ namespace Obnerix.Tests
 {
     /// <summary>
     /// The device, job, result and settings actions, sent through TerminalMessageBridge as the
-    /// page sends them. Each test has its own data root; the kernel path sits two levels below it
-    /// so the backend's config folder stays inside the temp folder.
+    /// page sends them, each test over its own data root.
     /// </summary>
-    public sealed class BackendTests : IDisposable
+    public sealed class BackendTests : BridgeTestBase
     {
-        private readonly string root = Path.Combine(Path.GetTempPath(), "obnerix-backend-" + Guid.NewGuid().ToString("N"));
-        private readonly TerminalMessageBridge bridge;
-
-        public BackendTests()
-        {
-            Directory.CreateDirectory(root);
-            bridge = new TerminalMessageBridge(Path.Combine(root, "data"), Path.Combine(root, "release", "kernel", "kernel.cl"), null);
-        }
-
-        public void Dispose()
-        {
-            bridge.Dispose();
-            Directory.Delete(root, true);
-        }
-
-        private Dictionary<string, object> Send(string action, Dictionary<string, object> args)
-        {
-            var request = new Dictionary<string, object> { { "id", 7 }, { "action", action }, { "args", args ?? new Dictionary<string, object>() } };
-            return (Dictionary<string, object>)new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(bridge.DispatchJson(new JavaScriptSerializer().Serialize(request)));
-        }
-
-        private static Dictionary<string, object> State(Dictionary<string, object> reply) { return (Dictionary<string, object>)reply["state"]; }
+        public BackendTests() : base(null) { }
 
         // The backend reports the per-call message as its error; a call without one carries the
         // table's empty text, which the stand-in spells as a token.

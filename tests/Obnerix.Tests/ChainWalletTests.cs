@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Web.Script.Serialization;
@@ -13,30 +12,11 @@ namespace Obnerix.Tests
     /// as the page sends them. No network profile is installed beside the kernel, so every
     /// feature is off, and no node endpoint is configured in the data root.
     /// </summary>
-    public sealed class ChainWalletTests : IDisposable
+    public sealed class ChainWalletTests : BridgeTestBase
     {
-        private readonly string root = Path.Combine(Path.GetTempPath(), "obnerix-chain-" + Guid.NewGuid().ToString("N"));
-        private readonly TerminalMessageBridge bridge;
+        public ChainWalletTests() : base("en") { }
 
-        public ChainWalletTests()
-        {
-            Directory.CreateDirectory(root);
-            bridge = new TerminalMessageBridge(Path.Combine(root, "data"), Path.Combine(root, "release", "kernel", "kernel.cl"), "en");
-        }
-
-        public void Dispose()
-        {
-            bridge.Dispose();
-            Directory.Delete(root, true);
-        }
-
-        private Dictionary<string, object> Send(string action, Dictionary<string, object> args, TerminalMessageBridge target = null)
-        {
-            var request = new Dictionary<string, object> { { "action", action }, { "args", args ?? new Dictionary<string, object>() } };
-            return (Dictionary<string, object>)new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject((target ?? bridge).DispatchJson(new JavaScriptSerializer().Serialize(request)));
-        }
-
-        private static Dictionary<string, object> Part(Dictionary<string, object> reply, string key) { return (Dictionary<string, object>)((Dictionary<string, object>)reply["state"])[key]; }
+        private static Dictionary<string, object> Part(Dictionary<string, object> reply, string key) { return (Dictionary<string, object>)State(reply)[key]; }
 
         [Fact]
         public void GatedActionsWithTheirFeatureOffAnswerTheFeatureOffMessage()
@@ -102,7 +82,7 @@ namespace Obnerix.Tests
             Directory.CreateDirectory(config);
             File.WriteAllText(Path.Combine(config, StringTable.CachedString481()), new JavaScriptSerializer().Serialize(new Dictionary<string, object> {
                 { StringTable.CachedString649(), new Dictionary<string, object> { { StringTable.Jw(), true }, { StringTable.pZ(), "true" } } } }));
-            using (var profiled = new TerminalMessageBridge(Path.Combine(root, "data"), Path.Combine(root, "release", "kernel", "kernel.cl"), null))
+            using (var profiled = NewBridge(null))
             {
                 Assert.NotEqual(StringTable.CommunityFeature(), Send(StringTable.ActionStartCommunity(), null, profiled)["error"]);
                 Assert.Equal(StringTable.WalletFeature(), Send(StringTable.ActionWalletSync(), null, profiled)["error"]);
