@@ -37,11 +37,33 @@ namespace Obnerix.Tests
         // OpenCL here has no GPU, nvidia-smi is absent and Mono's WMI has no video controllers,
         // so the device list is empty and the refresh still answers.
         [Fact]
-        public void DeviceRefreshAnswersWithAnEmptyList()
+        public void DeviceRefreshesAnswerWithAnEmptyList()
         {
-            var reply = Send(StringTable.ActionRefreshDevices(), null);
-            AssertNoError(reply);
-            Assert.Empty((object[])State(reply)[StringTable.Jq()]);
+            foreach (string action in new[] { StringTable.ActionRefreshDevices(), StringTable.ActionRefresh(), StringTable.ActionRefreshGpus(), StringTable.ActionRefreshTelemetry() })
+            {
+                var reply = Send(action, null);
+                AssertNoError(reply);
+                Assert.Empty((object[])State(reply)[StringTable.Jq()]);
+            }
+        }
+
+        // Stopping or cancelling with nothing running is not an error.
+        [Fact]
+        public void StopActionsWithNothingRunningAnswer()
+        {
+            foreach (string action in new[] { StringTable.ActionStopJob(), StringTable.ActionCancelJob(), StringTable.ActionStopCommunity() })
+            {
+                var reply = Send(action, null);
+                AssertNoError(reply);
+                Assert.Null(State(reply)[StringTable.Jr()]);
+            }
+        }
+
+        [Fact]
+        public void ResultActionsWithoutAVerifiedResultAreRefused()
+        {
+            Assert.Equal(StringTable.NoVerifiedResultText(), Send(StringTable.ActionRenameArtwork(), new Dictionary<string, object> { { StringTable.ActionRenameArtwork(), "dawn" } })["error"]);
+            Assert.Equal(StringTable.NoVerifiedResultText(), Send(StringTable.ActionExportImage(), null)["error"]);
         }
 
         [Fact]

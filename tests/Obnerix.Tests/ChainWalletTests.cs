@@ -27,6 +27,17 @@ namespace Obnerix.Tests
             var community = Send(StringTable.ActionStartCommunity(), null);
             Assert.False((bool)community["ok"]);
             Assert.Equal(StringTable.CommunityFeature(), community["error"]);
+            foreach (string action in new[] { StringTable.ActionStartJob(), StringTable.ActionStartLongCompute(), StringTable.ActionCalibrate() })
+                Assert.Equal(StringTable.LocalGpuFeature(), Send(action, null)["error"]);
+            foreach (string action in new[] { StringTable.ActionWalletTransfer(), StringTable.ActionWalletRefresh(), StringTable.ActionWalletClaim(), StringTable.ActionWalletProof() })
+                Assert.Equal(StringTable.WalletFeature(), Send(action, null)["error"]);
+        }
+
+        // The wallet actions that the feature gate lets through still need a ready wallet.
+        [Fact]
+        public void WalletActionsWithoutAReadyWalletAreRefused()
+        {
+            Assert.Equal(StringTable.CachedString686(), Send(StringTable.ActionWalletExit(), null)["error"]);
         }
 
         // Without a profile there is no node URL: nothing is asked and the chain part stays unchecked.
@@ -38,6 +49,15 @@ namespace Obnerix.Tests
             var chain = Part(reply, StringTable.CE());
             Assert.Equal(StringTable.m(), chain[StringTable.bK()]);
             Assert.Null(chain[StringTable.Mr()]);
+        }
+
+        // Without a profile the protocol monitor asks nothing and the wallet is not ready, so the
+        // refreshes answer with the local state.
+        [Fact]
+        public void WalletAndProtocolRefreshesWithoutAConfigAnswer()
+        {
+            foreach (string action in new[] { StringTable.ActionRefreshWallet(), StringTable.ActionProtocolRefresh(), StringTable.ActionProtocolStatus() })
+                Assert.Equal(StringTable.Empty(), Send(action, null)["error"]);
         }
 
         [Fact]

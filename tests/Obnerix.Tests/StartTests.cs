@@ -52,6 +52,15 @@ namespace Obnerix.Tests
         }
 
         [Fact]
+        public void SmokeAnswersOneStatusRequest()
+        {
+            Assert.Equal(0, Start("", out string output, out _, "--smoke", "--data-root", Path.Combine(installRoot, "data")));
+            var reply = (System.Collections.Generic.Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(output);
+            Assert.Equal(1, reply["id"]);
+            Assert.NotNull(reply["state"]);
+        }
+
+        [Fact]
         public void VerifyReleaseRefusesTheUnsignedBuildTree()
         {
             Assert.Equal(1, Start("", out string output, out _, "--verify-release"));
