@@ -96,6 +96,7 @@ namespace Obnerix.Desktop
                     { StringTable.CachedString474(), GetText(profile, StringTable.CachedString474()) },
                     { StringTable.Ch(), ExpectedChainId },
                     { StringTable.CM(), ExpectedGenesisHash },
+                    { StringTable.Ci(), GetText(profile, StringTable.Ci()) },
                     { StringTable.Mr(), rpcUrl },
                     { StringTable.CachedString555(), ClientReadOnly },
                     { StringTable.CachedString649(), new Dictionary<string, object> { { StringTable.py(), LocalGpuComputeEnabled }, { StringTable.Jw(), CommunityComputeEnabled }, { StringTable.pZ(), WalletIntegrationEnabled } } },
