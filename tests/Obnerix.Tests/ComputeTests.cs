@@ -61,7 +61,7 @@ namespace Obnerix.Tests
         public void SuggestNextBatchStaysInsideItsBounds()
         {
             Assert.Equal(128, WorkloadEngine.SuggestNextBatch(64, 1e-9));
-            Assert.Equal(32, WorkloadEngine.SuggestNextBatch(64, 0.2));
+            Assert.Equal(38, WorkloadEngine.SuggestNextBatch(64, 0.2));
             Assert.Equal(65536, WorkloadEngine.SuggestNextBatch(65536, 1e-9));
             Assert.Equal(1, WorkloadEngine.SuggestNextBatch(1, 1000));
             Assert.Equal(64, WorkloadEngine.SuggestNextBatch(64, double.NaN));

@@ -18,7 +18,7 @@ namespace Obnerix.ComputeV1
         // The checkpoint envelope takes 4096 to 16777216 state bytes, so 256 to 1048576 lanes.
         const int MinimumLanes = 256, MaximumLanes = 1048576;
         const int MinimumBatch = 1, MaximumBatch = 65536;
-        const double TargetDispatchSeconds = 0.1, CalibrationSeconds = 10.0;
+        const double TargetDispatchSeconds = 0.12, CalibrationSeconds = 10.0;
 
         /// <summary>
         /// The batch loop counts work in whole lanes, so a total that is not a whole number of
@@ -90,8 +90,8 @@ namespace Obnerix.ComputeV1
         }
 
         /// <summary>
-        /// Steers each dispatch toward about 0.1 s, at most doubling per step, within 1 to 65536
-        /// steps. A zero or unreadable timing keeps the batch.
+        /// Steers each dispatch toward about 120 ms, as CommunityPowSession does, at most doubling
+        /// per step, within 1 to 65536 steps. A zero or unreadable timing keeps the batch.
         /// </summary>
         public static int SuggestNextBatch(int asked, double elapsedSeconds)
         {
