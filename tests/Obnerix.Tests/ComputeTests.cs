@@ -8,6 +8,9 @@ using Xunit;
 
 namespace Obnerix.Tests
 {
+    /// <summary>
+    /// The compute part: OpenCL device discovery, workload checkpoints and policy, artwork uniqueness and the proof-of-work check.
+    /// </summary>
     public class ComputeTests
     {
         const string Kernel = "__kernel void obnerix_workload() {}";

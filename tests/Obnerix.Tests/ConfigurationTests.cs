@@ -7,6 +7,9 @@ using Xunit;
 
 namespace Obnerix.Tests
 {
+    /// <summary>
+    /// The command line, the installed network profile (data root, testnet, mainnet identity) and the lock-file opener.
+    /// </summary>
     public class ConfigurationTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "obnerix-config-" + Guid.NewGuid().ToString("N"));

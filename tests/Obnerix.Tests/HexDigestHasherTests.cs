@@ -5,6 +5,9 @@ using Xunit;
 
 namespace Obnerix.Tests
 {
+    /// <summary>
+    /// The Keccak-256 digest behind the mainnet identity checks.
+    /// </summary>
     public class HexDigestHasherTests
     {
         // The digest's input pattern and output format come from the hidden string table, so the

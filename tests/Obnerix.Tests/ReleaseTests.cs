@@ -5,6 +5,9 @@ using Xunit;
 
 namespace Obnerix.Tests
 {
+    /// <summary>
+    /// The signed-release check and the updater's command line, background update, status and handoff.
+    /// </summary>
     public class ReleaseTests
     {
         [Fact]

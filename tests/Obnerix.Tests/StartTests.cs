@@ -5,6 +5,9 @@ using Xunit;
 
 namespace Obnerix.Tests
 {
+    /// <summary>
+    /// The start's own paths, run in-process with the console redirected.
+    /// </summary>
     public class StartTests : IDisposable
     {
         // An unsigned install root holding only the plainest network profile, as a fresh build.
