@@ -6,7 +6,7 @@ using Xunit;
 namespace Obnerix.Tests
 {
     /// <summary>
-    /// The Keccak-256 digest behind the mainnet identity checks.
+    /// The Keccak-256 digest the backend uses for its wallet and chain hashes.
     /// </summary>
     public class HexDigestHasherTests
     {
