@@ -20,6 +20,7 @@ namespace Microsoft.Web.WebView2.Core
         private readonly string message;
         internal CoreWebView2WebMessageReceivedEventArgs(string message) { this.message = message; }
         public string TryGetWebMessageAsString() { return message; }
+        public string WebMessageAsJson { get { return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(message); } }
     }
 
     public sealed class CoreWebView2

@@ -98,14 +98,13 @@ namespace Obnerix.ComputeV1 {
                 try { Console.WriteLine(serializer.Serialize(ReleaseIntegrity.VerifyDirectory(installRoot))); return 0; }
                 catch (Exception ex) { Console.WriteLine(ex.Message); return 1; }
             }
-            // A pending update is handed to the new release, and this instance stops; otherwise the
-            // mainnet data root is released to this instance and the background updater starts.
-            if (!options.Smoke && !options.BridgeTest)
-            {
-                if (!options.SkipUpdateHandoff && AutomaticUpdates.TryHandoffPending(installRoot, options.Language)) return 0;
-                options.Release();
-                AutomaticUpdates.PrepareAndLaunch(installRoot);
-            }
+            // On the window's path a pending update is handed to the new release, and this instance
+            // stops. Every mode that creates the bridge has the mainnet data root released to this
+            // instance first; the window's path then starts the background updater.
+            bool window = !options.Smoke && !options.BridgeTest;
+            if (window && !options.SkipUpdateHandoff && AutomaticUpdates.TryHandoffPending(installRoot, options.Language)) return 0;
+            options.Release();
+            if (window) AutomaticUpdates.PrepareAndLaunch(installRoot);
             using (var bridge = new TerminalMessageBridge(options.DataRoot, Path.Combine(installRoot, "public", "kernels", StringTable.KernelAssetName()), options.Language))
             {
                 if (options.Smoke)
@@ -127,8 +126,23 @@ namespace Obnerix.ComputeV1 {
                 form.Load += async delegate
                 {
                     await view.EnsureCoreWebView2Async();
-                    view.CoreWebView2.NavigationStarting += (sender, e) => { if (!InstalledDocumentPolicy.Matches(e.Uri, page)) e.Cancel = true; };
-                    view.CoreWebView2.WebMessageReceived += (sender, e) => view.CoreWebView2.PostWebMessageAsString(bridge.DispatchJson(e.TryGetWebMessageAsString()));
+                    view.CoreWebView2.NavigationStarting += (sender, e) =>
+                    {
+                        if (InstalledDocumentPolicy.Matches(e.Uri, page)) return;
+                        e.Cancel = true;
+                        Console.Error.WriteLine("Navigation refused: " + InstalledDocumentPolicy.Describe(e.Uri));
+                    };
+                    view.CoreWebView2.WebMessageReceived += (sender, e) =>
+                    {
+                        // A message the page posted as JSON rather than as a string cannot be read
+                        // as a request; it is answered with an error packet.
+                        string reply;
+                        try { reply = bridge.DispatchJson(e.TryGetWebMessageAsString()); }
+                        catch (ArgumentException ex) { reply = TerminalMessageBridge.ErrorPacket(e.WebMessageAsJson, ex.Message); }
+                        view.CoreWebView2.PostWebMessageAsString(reply);
+                        string imagePath = TerminalMessageBridge.GetOpenImagePath(reply);
+                        if (imagePath != null) System.Diagnostics.Process.Start(imagePath);
+                    };
                     view.CoreWebView2.Navigate(page);
                 };
                 Application.Run(form);

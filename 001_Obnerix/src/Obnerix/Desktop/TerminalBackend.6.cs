@@ -30,6 +30,11 @@ namespace Obnerix.Desktop
         /// The open device-folder lock file; holding it is the compute device lease.
         /// </summary>
         private FileStream cacheStream;
+        /// <summary>
+        /// The long compute run's clock: seconds counted before the running interval, and the interval.
+        /// </summary>
+        private double baseRunSeconds;
+        private Stopwatch runStopwatch;
 
         /// <summary>
         /// Runs one wallet command in three phases: prepare (estimate and hold a pending transfer),
@@ -443,8 +448,8 @@ namespace Obnerix.Desktop
                 energyLedger2 = LoadComputeEnergy(computeDirectory);
                 // Run time continues from the time saved in the ledger, so the energy counts span
                 // resumed sessions.
-                accumulatedSeconds = energyLedger2.ObservedRunSeconds;
-                fileHasher = Stopwatch.StartNew();
+                baseRunSeconds = energyLedger2.ObservedRunSeconds;
+                runStopwatch = Stopwatch.StartNew();
                 artworkTitle = StringTable.m();
                 runDirectory = computeDirectory;
                 activeDevice = CloneGpu(gpu);
@@ -902,9 +907,9 @@ namespace Obnerix.Desktop
 
         private void UpdateEnergyClock()
         {
-            if (fileHasher != null)
+            if (runStopwatch != null)
             {
-                energyLedger2.ObservedRunSeconds = CurrentRunSeconds();
+                energyLedger2.ObservedRunSeconds = baseRunSeconds + runStopwatch.Elapsed.TotalSeconds;
             }
         }
 
@@ -913,13 +918,13 @@ namespace Obnerix.Desktop
         /// </summary>
         private void StopEnergyClock()
         {
-            if (fileHasher == null)
+            if (runStopwatch == null)
             {
                 return;
             }
             UpdateEnergyClock();
-            accumulatedSeconds = energyLedger2.ObservedRunSeconds;
-            fileHasher = null;
+            baseRunSeconds = energyLedger2.ObservedRunSeconds;
+            runStopwatch = null;
         }
 
         /// <summary>

@@ -42,19 +42,18 @@ namespace Obnerix.Desktop
         public static bool Enabled { get { return enabled; } }
 
         /// <summary>
-        /// Returns false, and sends nothing, when the node has no endpoint, is disposed or still
-        /// has a request in flight; otherwise the request goes out in the background.
+        /// Returns false, and sends and changes nothing, when the node has no endpoint, is disposed
+        /// or still has a request in flight; otherwise the request goes out in the background.
         /// </summary>
         public bool Request(string action)
         {
             lock (sync)
             {
-                lastAction = action;
                 if (rpcUrl == null || disposed || request != null && !request.IsCompleted)
                 {
-                    status = StringTable.StatusUnavailable();
                     return false;
                 }
+                lastAction = action;
                 status = StringTable.StatusProgress();
                 error = StringTable.m();
                 CancellationToken token = pending.Token;
