@@ -14,10 +14,10 @@ using Resources;
 namespace Obnerix.Desktop
 {
     /// <summary>
-    /// Reads the installed network profile (the same document NodeIdentity checks at start) and
-    /// asks its JSON-RPC node whether it serves the expected chain. The profile's manifest turns
-    /// the terminal's features on; a missing or unreadable profile leaves every feature off and
-    /// the client read-only.
+    /// Reads the installed chain profile (the config file beside the kernel folder, with the
+    /// fields NodeIdentity checks in the network profile at start) and asks its JSON-RPC node
+    /// whether it serves the expected chain. The profile's manifest turns the terminal's features
+    /// on; a missing or unreadable profile leaves every feature off and the client read-only.
     /// </summary>
     internal sealed class ChainRpcMonitor : IDisposable
     {

@@ -593,19 +593,7 @@ namespace Obnerix.Desktop
                 StartJob2(args);
                 return;
             }
-            if (IsBusy())
-            {
-                throw new InvalidOperationException(PickMessage(StringTable.JobBusyText(), StringTable.JobBusyTextAlt()));
-            }
-            if (devices.Count == 0)
-            {
-                RefreshDevices();
-            }
-            GpuInfo selected = GetSelectedGpu();
-            if (selected == null || string.IsNullOrWhiteSpace(selected.ComputeDeviceKey))
-            {
-                throw new InvalidOperationException(PickMessage(StringTable.NoComputeDeviceText(), StringTable.NoComputeDeviceTextAlt()));
-            }
+            GpuInfo selected = SelectIdleGpu();
             statusSnapshot = LoadCacheDocument();
             Dictionary<string, object> record = FindSavedRecord();
             if (record != null) { if (!GetBool(args, StringTable.RecalibrateKey()) || !IsWalletRecordValid(record)) { SetStatus(StringTable.StatusWarning(), PickMessage(StringTable.ReusingResultText(), StringTable.ReusingResultTextAlt())); return; } }
@@ -884,11 +872,10 @@ namespace Obnerix.Desktop
         }
 
         /// <summary>
-        /// Starts the community proof-of-work run on the selected device. The run clock and the
-        /// energy ledger start fresh; the search runs on a task that the stop action and Dispose
-        /// cancel.
+        /// The selected device for a new run: refused while a job runs or when no compute device
+        /// is selected. The device list is filled on first use.
         /// </summary>
-        private void StartCommunity()
+        private GpuInfo SelectIdleGpu()
         {
             if (IsBusy())
             {
@@ -903,6 +890,17 @@ namespace Obnerix.Desktop
             {
                 throw new InvalidOperationException(PickMessage(StringTable.NoComputeDeviceText(), StringTable.NoComputeDeviceTextAlt()));
             }
+            return selected;
+        }
+
+        /// <summary>
+        /// Starts the community proof-of-work run on the selected device. The run clock and the
+        /// energy ledger start fresh; the search runs on a task that the stop action and Dispose
+        /// cancel.
+        /// </summary>
+        private void StartCommunity()
+        {
+            GpuInfo selected = SelectIdleGpu();
             RequireCondition(hasBaseline, StringTable.CachedString490());
             GpuInfo gpu = CloneGpu(selected);
             energyLedger = new EnergyLedger();

@@ -16,8 +16,8 @@ namespace Obnerix.Desktop
     public sealed partial class TerminalBackend : IDisposable
     {
     /// <summary>
-    /// The run clock: seconds counted before the current stopwatch started, and the stopwatch of
-    /// the running interval (null while paused).
+    /// The community run clock: seconds counted before the current stopwatch started, and the
+    /// stopwatch of the running interval (null while paused).
     /// </summary>
     private System.Diagnostics.Stopwatch fileHasher;
     private double accumulatedSeconds;
