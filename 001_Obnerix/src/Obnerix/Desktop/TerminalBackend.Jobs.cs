@@ -187,12 +187,13 @@ namespace Obnerix.Desktop {
       // Shutdown is signalled under the lock, and only tasks that were started and are still
       // running are collected, so WaitAll never waits on a task that was never started.
       Task[] lifecycleTasks; lock (syncLock) { if (isDisposed) return; isDisposed = true; shutdownSource.Cancel(); if (activeRequest != null) try { activeRequest.Abort(); } catch {} if (linkedStopSource != null) linkedStopSource.Cancel(); lifecycleTasks = new[] { computeTask, monitorTask, workloadTask }.Where(t => t != null && !t.IsCompleted && t.Status != TaskStatus.Created).ToArray(); }
-      // Workers get 30 seconds to stop; the user node is disposed even when that wait times out
-      // and throws.
-      userNode.CancelPendingOperations(); try { if (!Task.WaitAll(lifecycleTasks, 30000)) throw new IOException(StringTable.jZ()); } finally { userNode.Dispose(); }
+      // Workers get 30 seconds to stop; the user node and the resources below are released even
+      // when that wait times out or a worker ended faulted or cancelled, and the wait's exception
+      // is then rethrown.
+      userNode.CancelPendingOperations(); try { if (!Task.WaitAll(lifecycleTasks, 30000)) throw new IOException(StringTable.jZ()); } finally { userNode.Dispose();
       // A running external job is cancelled and given 3 seconds to exit after the other resources
       // are released.
-      lock (syncLock) { shutdownSource.Dispose(); if (refreshTimer != null) refreshTimer.Dispose(); chainMonitor.Dispose(); protocolMonitor.Dispose(); StopTelemetry(); if (activeJob != null && !isJobFinished) { cancelRequested = true; activeJob.Cancel(); activeJob.WaitForExit(3000); } }
+      lock (syncLock) { shutdownSource.Dispose(); if (refreshTimer != null) refreshTimer.Dispose(); chainMonitor.Dispose(); protocolMonitor.Dispose(); StopTelemetry(); if (activeJob != null && !isJobFinished) { cancelRequested = true; activeJob.Cancel(); activeJob.WaitForExit(3000); } } }
     }
     public string GetVerificationJson(bool force) {
       lock (syncLock) { if (isDisposed) throw new ObjectDisposedException(StringTable.bi()); if (force) { if (devices.Count == 0) RefreshDevices(); RefreshVerification(); } return serializer.Serialize(BuildVerificationReport()); }

@@ -167,9 +167,9 @@ namespace Obnerix.Desktop
         target[StringTable.BH()] = GetBool(baselineMeta, StringTable.BI());
         target[StringTable.CachedString438()] = declaredWatts;
         target[StringTable.CachedString439()] = CurrentRunSeconds();
-        // Coverage is the share of counted runtime that has energy samples, capped at 100 and zero
-        // before any time has been counted, which avoids dividing by zero.
-        target[StringTable.CachedString440()] = accumulatedSeconds > 0 ? Math.Min(100d, energyLedger.CoveredSeconds / accumulatedSeconds * 100d) : 0d;
+        // Coverage is the share of counted runtime, the running interval included, that has energy
+        // samples, capped at 100 and zero before any time has been counted, which avoids dividing by zero.
+        target[StringTable.CachedString440()] = CurrentRunSeconds() > 0 ? Math.Min(100d, energyLedger.CoveredSeconds / CurrentRunSeconds() * 100d) : 0d;
         target[StringTable.CachedString441()] = energyLedger.AveragePowerW;
         target[StringTable.Bu()] = GetString2(lastSnapshot, StringTable.BU());
         target[StringTable.Bi()] = GetString2(baselineMeta, StringTable.BJ());
