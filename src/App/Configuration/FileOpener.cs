@@ -11,17 +11,17 @@ namespace App.Configuration
         {
             // A zero timeout still tries once before failing.
             if (timeoutMilliseconds < 0) throw new ArgumentOutOfRangeException(StringTable.VK());
-            FileHelper.zg(directory);
+            FileHelper.EnsureNoReparsePoints(directory);
             Directory.CreateDirectory(directory);
             string path = Path.Combine(directory, fileName);
-            FileHelper.A(directory, path);
+            FileHelper.EnsureWithin(directory, path);
             var sw = System.Diagnostics.Stopwatch.StartNew();
             while (true)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 try
                 {
-                    FileHelper.A(directory, path);
+                    FileHelper.EnsureWithin(directory, path);
                     // FileShare.None makes this handle the exclusive lock on the file.
                     var fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                     // A cancel that lands during the open closes the new handle instead of

@@ -286,14 +286,14 @@ namespace Obnerix.ComputeV1 {
                 disposed=true;
                 // Pending work is finished before buffers are released so the device is not using
                 // freed memory.
-                if(queue!=IntPtr.Zero)FileHelper.Guard(()=>OpenClNative.clFinish(queue));
-                if(prefixBuffer!=IntPtr.Zero)FileHelper.Guard(()=>OpenClNative.clReleaseMemObject(prefixBuffer));
-                if(targetBuffer!=IntPtr.Zero)FileHelper.Guard(()=>OpenClNative.clReleaseMemObject(targetBuffer));
-                if(resultBuffer!=IntPtr.Zero)FileHelper.Guard(()=>OpenClNative.clReleaseMemObject(resultBuffer));
-                if(kernel!=IntPtr.Zero)FileHelper.Guard(()=>OpenClNative.clReleaseKernel(kernel));
-                if(program!=IntPtr.Zero)FileHelper.Guard(()=>OpenClNative.clReleaseProgram(program));
-                if(queue!=IntPtr.Zero)FileHelper.Guard(()=>OpenClNative.clReleaseCommandQueue(queue));
-                if(context!=IntPtr.Zero)FileHelper.Guard(()=>OpenClNative.clReleaseContext(context));
+                if(queue!=IntPtr.Zero)FileHelper.RunQuietly(()=>OpenClNative.clFinish(queue));
+                if(prefixBuffer!=IntPtr.Zero)FileHelper.RunQuietly(()=>OpenClNative.clReleaseMemObject(prefixBuffer));
+                if(targetBuffer!=IntPtr.Zero)FileHelper.RunQuietly(()=>OpenClNative.clReleaseMemObject(targetBuffer));
+                if(resultBuffer!=IntPtr.Zero)FileHelper.RunQuietly(()=>OpenClNative.clReleaseMemObject(resultBuffer));
+                if(kernel!=IntPtr.Zero)FileHelper.RunQuietly(()=>OpenClNative.clReleaseKernel(kernel));
+                if(program!=IntPtr.Zero)FileHelper.RunQuietly(()=>OpenClNative.clReleaseProgram(program));
+                if(queue!=IntPtr.Zero)FileHelper.RunQuietly(()=>OpenClNative.clReleaseCommandQueue(queue));
+                if(context!=IntPtr.Zero)FileHelper.RunQuietly(()=>OpenClNative.clReleaseContext(context));
                 prefixBuffer=IntPtr.Zero;targetBuffer=IntPtr.Zero;resultBuffer=IntPtr.Zero;kernel=IntPtr.Zero;program=IntPtr.Zero;queue=IntPtr.Zero;context=IntPtr.Zero;
             }
         }

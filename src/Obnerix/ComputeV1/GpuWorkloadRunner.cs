@@ -77,12 +77,12 @@ namespace Obnerix.ComputeV1
 
         public void Dispose()
         {
-            if (queue != IntPtr.Zero) FileHelper.Guard(() => OpenClNative.clFinish(queue));
-            if (stateBuffer != IntPtr.Zero) FileHelper.Guard(() => OpenClNative.clReleaseMemObject(stateBuffer));
-            if (kernel != IntPtr.Zero) FileHelper.Guard(() => OpenClNative.clReleaseKernel(kernel));
-            if (program != IntPtr.Zero) FileHelper.Guard(() => OpenClNative.clReleaseProgram(program));
-            if (queue != IntPtr.Zero) FileHelper.Guard(() => OpenClNative.clReleaseCommandQueue(queue));
-            if (context != IntPtr.Zero) FileHelper.Guard(() => OpenClNative.clReleaseContext(context));
+            if (queue != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clFinish(queue));
+            if (stateBuffer != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clReleaseMemObject(stateBuffer));
+            if (kernel != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clReleaseKernel(kernel));
+            if (program != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clReleaseProgram(program));
+            if (queue != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clReleaseCommandQueue(queue));
+            if (context != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clReleaseContext(context));
             stateBuffer = kernel = program = queue = context = IntPtr.Zero;
         }
     }

@@ -189,9 +189,9 @@ namespace Obnerix.ComputeV1 {
                 // the pixel hash. The nonce must have at least 16 characters, or Substring throws.
                 string finalDir = Path.Combine(outputDirectory, "job-" + jobNonce.Substring(0, 16) + "-" + finalHash.Substring(0, 12));
                 Directory.CreateDirectory(outputDirectory);
-                FileHelper.zg(outputDirectory);
+                FileHelper.EnsureNoReparsePoints(outputDirectory);
                 string artworkLockPath = Path.Combine(outputDirectory, "artwork-" + jobNonce + ".lock");
-                FileHelper.A(outputDirectory, artworkLockPath);
+                FileHelper.EnsureWithin(outputDirectory, artworkLockPath);
                 // FileShare.None on the per-nonce lock makes this process the only opener of the
                 // lock file while the existence check and the move below run.
                 artworkLock = new FileStream(artworkLockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
@@ -200,11 +200,11 @@ namespace Obnerix.ComputeV1 {
                 if (Directory.Exists(finalDir)) throw new IOException("A result with the same job identity already exists; existing artwork was preserved.");
                 // A random suffix keeps retries of the same nonce from sharing a staging folder.
                 string staging = Path.Combine(outputDirectory, ".staging-art-" + jobNonce.Substring(0, 16) + "-" + Guid.NewGuid().ToString("N").Substring(0, 16));
-                FileHelper.A(outputDirectory, staging); Directory.CreateDirectory(staging);
+                FileHelper.EnsureWithin(outputDirectory, staging); Directory.CreateDirectory(staging);
                 // These paths point into the final folder even though the files are first written
                 // to staging; they are valid once the move succeeds.
                 string pngPath = Path.Combine(finalDir, "pixels.rgb"), imgPath = Path.Combine(finalDir, "artwork.png"), resultPath = Path.Combine(finalDir, "public.json");
-                FileHelper.A(Path.Combine(staging, "pixels.rgb"), raw);
+                FileHelper.WriteAllBytes(Path.Combine(staging, "pixels.rgb"), raw);
                 using (var bmp = new Bitmap(size, size, PixelFormat.Format32bppArgb)) {
                     var dat = bmp.LockBits(new Rectangle(0, 0, size, size), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
                     // GDI+ Format32bppArgb stores bytes as B, G, R, A, so red and blue are swapped
@@ -234,8 +234,8 @@ namespace Obnerix.ComputeV1 {
                 // default JSON length limit.
                 serializer.MaxJsonLength = 32 * 1024 * 1024;
                 var resultBytes = new UTF8Encoding(false).GetBytes(serializer.Serialize(jobResult));
-                FileHelper.A(Path.Combine(staging, "public.json"), resultBytes);
-                FileHelper.A(outputDirectory, finalDir);
+                FileHelper.WriteAllBytes(Path.Combine(staging, "public.json"), resultBytes);
+                FileHelper.EnsureWithin(outputDirectory, finalDir);
                 // The folder is moved only after all three files are written, so the final folder
                 // never holds a partial result.
                 Directory.Move(staging, finalDir);
@@ -245,20 +245,20 @@ namespace Obnerix.ComputeV1 {
             } catch (OperationCanceledException) { lock (sync) { state = "Cancelled"; error = "GPU computation cancelled; no finalized artwork was issued."; } }
             catch (Exception ex) { lock (sync) { state = "Failed"; error = ex.Message; } }
             finally {
-                if (rgbaBuffer != IntPtr.Zero) FileHelper.A(() => OpenClNative.clReleaseMemObject(rgbaBuffer));
-                if (fieldBufferB != IntPtr.Zero) FileHelper.A(() => OpenClNative.clReleaseMemObject(fieldBufferB));
-                if (fieldBufferA != IntPtr.Zero) FileHelper.A(() => OpenClNative.clReleaseMemObject(fieldBufferA));
-                if (dnaBuffer != IntPtr.Zero) FileHelper.A(() => OpenClNative.clReleaseMemObject(dnaBuffer));
-                if (color != IntPtr.Zero) FileHelper.A(() => OpenClNative.clReleaseKernel(color));
-                if (step != IntPtr.Zero) FileHelper.A(() => OpenClNative.clReleaseKernel(step));
-                if (init != IntPtr.Zero) FileHelper.A(() => OpenClNative.clReleaseKernel(init));
-                if (program != IntPtr.Zero) FileHelper.A(() => OpenClNative.clReleaseProgram(program));
-                if (queue != IntPtr.Zero) FileHelper.A(() => OpenClNative.clReleaseCommandQueue(queue));
-                if (context != IntPtr.Zero) FileHelper.A(() => OpenClNative.clReleaseContext(context));
+                if (rgbaBuffer != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clReleaseMemObject(rgbaBuffer));
+                if (fieldBufferB != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clReleaseMemObject(fieldBufferB));
+                if (fieldBufferA != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clReleaseMemObject(fieldBufferA));
+                if (dnaBuffer != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clReleaseMemObject(dnaBuffer));
+                if (color != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clReleaseKernel(color));
+                if (step != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clReleaseKernel(step));
+                if (init != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clReleaseKernel(init));
+                if (program != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clReleaseProgram(program));
+                if (queue != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clReleaseCommandQueue(queue));
+                if (context != IntPtr.Zero) FileHelper.RunQuietly(() => OpenClNative.clReleaseContext(context));
                 // Releasing the lock file last keeps it held through the move; the lock file
                 // itself stays on disk.
                 if (artworkLock != null) artworkLock.Dispose();
-                FileHelper.A(() => timer.b());
+                FileHelper.RunQuietly(() => timer.b());
             }
         }
     }

@@ -122,7 +122,7 @@ namespace Obnerix.Desktop
         {
             try
             {
-                return new JavaScriptSerializer { MaxJsonLength = 16384, RecursionLimit = 32 }.DeserializeObject(new UTF8Encoding(false, true).GetString(FileHelper.ReadFile(configFile, 16384))) as Dictionary<string, object>;
+                return new JavaScriptSerializer { MaxJsonLength = 16384, RecursionLimit = 32 }.DeserializeObject(new UTF8Encoding(false, true).GetString(FileHelper.ReadAllBytesLimited(configFile, 16384))) as Dictionary<string, object>;
             }
             catch
             {

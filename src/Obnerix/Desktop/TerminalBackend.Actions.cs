@@ -780,7 +780,7 @@ namespace Obnerix.Desktop
         /// </summary>
         private void OnRefreshTick(object state)
         {
-            FileHelper.A(() =>
+            FileHelper.RunQuietly(() =>
             {
                 List<GpuSample> samples = GetSamples();
                 lock (syncLock)

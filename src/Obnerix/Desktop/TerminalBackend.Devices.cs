@@ -401,7 +401,7 @@ namespace Obnerix.Desktop
                 throw new InvalidDataException(Resources.StringTable.iL());
             }
             Dictionary<string, object> document;
-            using (var stream = new MemoryStream(global::App.Configuration.FileHelper.A(path, 1 << 26)))
+            using (var stream = new MemoryStream(global::App.Configuration.FileHelper.ReadAllBytesLimited(path, 1 << 26)))
             using (var reader = new StreamReader(stream, Encoding.UTF8, true))
             {
                 document = serializer.DeserializeObject(reader.ReadToEnd()) as Dictionary<string, object>;

@@ -97,9 +97,9 @@ namespace Obnerix.Desktop {
       image = ResolveSiblingPath(image, ResolveSafePath(result.ResultFile), null); var ext = Path.GetExtension(image).ToLowerInvariant(); if ((ext != StringTable.Jl() && ext != StringTable.iO()) || !File.Exists(image)) throw new InvalidDataException(StringTable.JM());
       // An SVG passes only if its bytes hash the same as a freshly rebuilt document for the same
       // result and id.
-      if (ext == StringTable.iO()) { var rendered = FileHelper.A(image, 16777216); if (!EqualsIgnoreCase(ComputeSha256Hex(rendered), ComputeSha256Hex(BuildSvgDocument(result, GetString2(input, StringTable.bG()))))) throw new InvalidDataException(StringTable.Jm()); }
+      if (ext == StringTable.iO()) { var rendered = FileHelper.ReadAllBytesLimited(image, 16777216); if (!EqualsIgnoreCase(ComputeSha256Hex(rendered), ComputeSha256Hex(BuildSvgDocument(result, GetString2(input, StringTable.bG()))))) throw new InvalidDataException(StringTable.Jm()); }
       if (ext == StringTable.Jl()) {
-        using (var stream = new MemoryStream(FileHelper.A(image, 8388608), false)) using (var bitmap = new System.Drawing.Bitmap(stream)) {
+        using (var stream = new MemoryStream(FileHelper.ReadAllBytesLimited(image, 8388608), false)) using (var bitmap = new System.Drawing.Bitmap(stream)) {
           // The bitmap is re-flattened to RGB bytes in row-major order, three bytes per pixel, so
           // its hash can be compared with FinalHash.
           if (bitmap.Width != result.Width || bitmap.Height != result.Height) throw new InvalidDataException(StringTable.JN()); var pixels = new byte[result.Width * result.Height * 3];
@@ -139,7 +139,7 @@ namespace Obnerix.Desktop {
     /// </summary>
     private static void FillTimingFields(Dictionary<string,object> target, Dictionary<string,object> record, Obnerix.ComputeV1.Result result) { var mode=GetString2(record,StringTable.BF()); var isResumed=mode==StringTable.Bf(); var isContinued=mode==StringTable.jM(); target[StringTable.jm()]=isResumed?StringTable.jO():isContinued?StringTable.jn():StringTable.jN(); target[StringTable.jo()]=isResumed?StringTable.jQ():isContinued?StringTable.jp():StringTable.jP(); var offset=GetDouble(record,StringTable.CachedString445(),0.0); var seconds=result.ElapsedSeconds; if (isContinued) seconds=Math.Max(0,seconds-offset); target[StringTable.jq()]=seconds; target[StringTable.jR()]=isResumed||isContinued?(object)offset:null; }
     private Obnerix.ComputeV1.Result LoadResult(Dictionary<string,object> record) {
-      var path = ResolveSafePath(GetString2(record,StringTable.iZ())); var json=FileHelper.A(path,16777216); var digest=ComputeSha256Hex(json); var finalHash=GetString2(record,StringTable.bf());
+      var path = ResolveSafePath(GetString2(record,StringTable.iZ())); var json=FileHelper.ReadAllBytesLimited(path,16777216); var digest=ComputeSha256Hex(json); var finalHash=GetString2(record,StringTable.bf());
       // The cached result is reused only when the path, the file's SHA-256 digest and the stored
       // final hash all match; every branch is then validated again, so a reused object is still
       // checked against pixels, raw file and record binding.
@@ -152,7 +152,7 @@ namespace Obnerix.Desktop {
       // Each pixel must be exactly three channels in 0..255; the flattened RGB bytes must hash to
       // FinalHash, and the raw pixel file must match both that length and that hash, so the raw
       // file cap of 196608 equals the largest 256x256x3 image.
-      var pixels=new byte[result.Pixels.Length*3]; for(int i=0;i<result.Pixels.Length;i++){ var p=result.Pixels[i]; if(p==null||p.Length!=3) throw new InvalidDataException(StringTable.jS()); for(int c=0;c<3;c++){ if(p[c]<0||p[c]>255) throw new InvalidDataException(StringTable.js()); pixels[i*3+c]=(byte)p[c]; } } if(!EqualsIgnoreCase(ComputeSha256Hex(pixels),result.FinalHash)) throw new InvalidDataException(StringTable.jT()); if(string.IsNullOrWhiteSpace(result.RawPixelsFile)) throw new InvalidDataException(StringTable.jt()); var raw=FileHelper.A(result.RawPixelsFile,196608); if(raw.Length!=pixels.Length||!EqualsIgnoreCase(ComputeSha256Hex(raw),result.FinalHash)) throw new InvalidDataException(StringTable.jU()); return pixels;
+      var pixels=new byte[result.Pixels.Length*3]; for(int i=0;i<result.Pixels.Length;i++){ var p=result.Pixels[i]; if(p==null||p.Length!=3) throw new InvalidDataException(StringTable.jS()); for(int c=0;c<3;c++){ if(p[c]<0||p[c]>255) throw new InvalidDataException(StringTable.js()); pixels[i*3+c]=(byte)p[c]; } } if(!EqualsIgnoreCase(ComputeSha256Hex(pixels),result.FinalHash)) throw new InvalidDataException(StringTable.jT()); if(string.IsNullOrWhiteSpace(result.RawPixelsFile)) throw new InvalidDataException(StringTable.jt()); var raw=FileHelper.ReadAllBytesLimited(result.RawPixelsFile,196608); if(raw.Length!=pixels.Length||!EqualsIgnoreCase(ComputeSha256Hex(raw),result.FinalHash)) throw new InvalidDataException(StringTable.jU()); return pixels;
     }
     private static byte[] BuildSvgDocument(Obnerix.ComputeV1.Result result, string id) {
       ReadVerifiedPixels(result); var sb=new StringBuilder(); sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, StringTable.ju(), result.Width, result.Height); sb.Append(StringTable.jV()).Append(System.Security.SecurityElement.Escape(id)).Append(StringTable.jv()).Append(result.FinalHash).Append(StringTable.jW());
@@ -163,14 +163,14 @@ namespace Obnerix.Desktop {
     private static void WriteSvgDocument(Obnerix.ComputeV1.Result result, string id, string path) {
       // An existing SVG is left alone when its bytes match the rebuilt document; different content
       // raises an IOException instead of overwriting.
-      FileHelper.A(Path.GetDirectoryName(result.ResultFile), path); var bytes=BuildSvgDocument(result,id); if(File.Exists(path)){ if(!EqualsIgnoreCase(HashFile(path),ComputeSha256Hex(bytes))) throw new IOException(StringTable.jx()); return; }
-      Directory.CreateDirectory(Path.GetDirectoryName(path)); FileHelper.A(path,bytes);
+      FileHelper.EnsureWithin(Path.GetDirectoryName(result.ResultFile), path); var bytes=BuildSvgDocument(result,id); if(File.Exists(path)){ if(!EqualsIgnoreCase(HashFile(path),ComputeSha256Hex(bytes))) throw new IOException(StringTable.jx()); return; }
+      Directory.CreateDirectory(Path.GetDirectoryName(path)); FileHelper.WriteAllBytes(path,bytes);
     }
     private void WriteJsonAtomically(string path, object value) {
       // The JSON is written to a uniquely named temporary file in the same directory and then
       // swapped in, so readers never see a half-written file; the finally block removes the
       // temporary file if the swap did not happen.
-      FileHelper.A(cacheDirectory,path); var directory=Path.GetDirectoryName(path); Directory.CreateDirectory(directory); var temp=Path.Combine(directory,StringTable.jY()+Guid.NewGuid().ToString(StringTable.CachedString547())+StringTable.CachedString548()); FileHelper.A(cacheDirectory,temp); try { var bytes=new UTF8Encoding(false).GetBytes(serializer.Serialize(value)); FileHelper.A(temp,bytes); FileHelper.A(cacheDirectory,path); if(File.Exists(path)) File.Replace(temp,path,null); else File.Move(temp,path); } finally { if(File.Exists(temp)) File.Delete(temp); }
+      FileHelper.EnsureWithin(cacheDirectory,path); var directory=Path.GetDirectoryName(path); Directory.CreateDirectory(directory); var temp=Path.Combine(directory,StringTable.jY()+Guid.NewGuid().ToString(StringTable.CachedString547())+StringTable.CachedString548()); FileHelper.EnsureWithin(cacheDirectory,temp); try { var bytes=new UTF8Encoding(false).GetBytes(serializer.Serialize(value)); FileHelper.WriteAllBytes(temp,bytes); FileHelper.EnsureWithin(cacheDirectory,path); if(File.Exists(path)) File.Replace(temp,path,null); else File.Move(temp,path); } finally { if(File.Exists(temp)) File.Delete(temp); }
     }
     private static string ComputeSha256Hex(byte[] data) { using(var sha=System.Security.Cryptography.SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace(StringTable.M(),StringTable.m()).ToLowerInvariant(); }
     private static string HashFile(string path) { using(var stream=File.OpenRead(path)) using(var sha=System.Security.Cryptography.SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(stream)).Replace(StringTable.M(),StringTable.m()).ToLowerInvariant(); }

@@ -886,8 +886,8 @@ namespace Obnerix.Desktop
             {
                 return new EnergyLedger();
             }
-            FileHelper.A(cacheDirectory, path);
-            return serializer.Deserialize<EnergyLedger>(new UTF8Encoding(false, true).GetString(FileHelper.A(path, 1048576))) ?? new EnergyLedger();
+            FileHelper.EnsureWithin(cacheDirectory, path);
+            return serializer.Deserialize<EnergyLedger>(new UTF8Encoding(false, true).GetString(FileHelper.ReadAllBytesLimited(path, 1048576))) ?? new EnergyLedger();
         }
 
         /// <summary>

@@ -38,12 +38,12 @@ namespace Obnerix.Desktop {
           var bytes = stream.ToArray();
           // The file is only rewritten when its content hash differs. The existing file is read
           // with a 1 MiB limit.
-          if (!File.Exists(output) || ComputeSha256Hex(FileHelper.ReadFile(output, 1048576)) != ComputeSha256Hex(bytes)) {
+          if (!File.Exists(output) || ComputeSha256Hex(FileHelper.ReadAllBytesLimited(output, 1048576)) != ComputeSha256Hex(bytes)) {
             var temp = Path.Combine(cacheDirectory, StringTable.CachedString546() + Guid.NewGuid().ToString(StringTable.CachedString547()) + StringTable.CachedString548());
             // Writes to a unique temp file, then replaces or moves it into place. Readers
             // therefore see either the old image or the complete new one. The finally block
             // removes the temp file if the swap did not consume it.
-            try { FileHelper.Write(temp, bytes); if (File.Exists(output)) File.Replace(temp, output, null); else File.Move(temp, output); }
+            try { FileHelper.WriteAllBytes(temp, bytes); if (File.Exists(output)) File.Replace(temp, output, null); else File.Move(temp, output); }
             finally { if (File.Exists(temp)) File.Delete(temp); }
           }
         }

@@ -80,14 +80,14 @@ namespace Obnerix.Desktop
     private ComputeV1.Result FindVerifiedResult(Dictionary<string, object> state, string gpuDeviceId)
     {
         string root = Path.Combine(cacheDirectory, StringTable.bB(), StringTable.CachedString392() + GetString2(state, StringTable.BU()));
-        FileHelper.zg(root);
+        FileHelper.EnsureNoReparsePoints(root);
         if (!Directory.Exists(root)) { return null; }
         var matches = new List<string>();
         // Only the first 16 characters of the job nonce go into the folder pattern, so Substring
         // throws if the nonce is shorter than 16.
         foreach (var owner in Directory.GetDirectories(root, StringTable.CachedString414() + GetString2(state, StringTable.Dh()).Substring(0, 16) + StringTable.CachedString415(), SearchOption.TopDirectoryOnly))
         {
-            FileHelper.A(root, owner);
+            FileHelper.EnsureWithin(root, owner);
             var result = Path.Combine(owner, StringTable.CachedString416());
             if (File.Exists(result)) { matches.Add(result); }
         }
@@ -96,15 +96,15 @@ namespace Obnerix.Desktop
         RequireCondition(matches.Count <= 1, StringTable.CachedString417());
         if (matches.Count == 0) { return null; }
         var file = matches[0];
-        FileHelper.A(root, file);
+        FileHelper.EnsureWithin(root, file);
         // Deserialisation is capped at 32 MiB (33554432 bytes) and a nesting depth of 64, the same
         // limit used for the raw read.
-        var proof = new JavaScriptSerializer { MaxJsonLength = 33554432, RecursionLimit = 64 }.Deserialize<ComputeV1.Result>(Encoding.UTF8.GetString(FileHelper.A(file, 33554432)));
+        var proof = new JavaScriptSerializer { MaxJsonLength = 33554432, RecursionLimit = 64 }.Deserialize<ComputeV1.Result>(Encoding.UTF8.GetString(FileHelper.ReadAllBytesLimited(file, 33554432)));
         // The path recorded inside the result must resolve to the file it was read from, so a
         // result copied to another owner folder fails here.
         RequireCondition(proof != null && string.Equals(Path.GetFullPath(proof.ResultFile), Path.GetFullPath(file), StringComparison.OrdinalIgnoreCase), StringTable.CachedString417());
-        FileHelper.A(root, proof.RawPixelsFile);
-        FileHelper.A(root, proof.ImageFile);
+        FileHelper.EnsureWithin(root, proof.RawPixelsFile);
+        FileHelper.EnsureWithin(root, proof.ImageFile);
         RequireCondition(File.Exists(proof.RawPixelsFile) && File.Exists(proof.ImageFile), StringTable.CachedString417());
         ReadVerifiedPixels(proof);
         string artworkPath = C(age);
@@ -261,7 +261,7 @@ namespace Obnerix.Desktop
         previousRoot = activeRoot;
         string proxy = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(binaryPath)), StringTable.CE(), StringTable.CachedString481());
         if (!File.Exists(proxy)) { return; }
-        Dictionary<string, object> slot = CreateJsonSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(FileHelper.A(proxy, 16384)));
+        Dictionary<string, object> slot = CreateJsonSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(FileHelper.ReadAllBytesLimited(proxy, 16384)));
         string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         string current = Path.Combine(localAppData, StringTable.CachedString482());
         if (IsOwnedRecord(slot, cacheDirectory, localAppData))
@@ -274,7 +274,7 @@ namespace Obnerix.Desktop
         // it; otherwise the roots stay as they were.
         if (GetString2(slot, StringTable.CachedString474()) != StringTable.CachedString483() || GetString2(slot, StringTable.Ch()) != StringTable.CachedString484()) { return; }
         string legacy = Path.Combine(cacheDirectory, StringTable.CachedString485()); if (!File.Exists(legacy)) { return; }
-        var bucket = CreateJsonSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(FileHelper.A(legacy, 1048576)));
+        var bucket = CreateJsonSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(FileHelper.ReadAllBytesLimited(legacy, 1048576)));
         if (GetString2(bucket, StringTable.CF()) != StringTable.CachedString486() || !GetBool(bucket, StringTable.CachedString487())) { return; }
         string separate = Path.Combine(localAppData, StringTable.CachedString475(), StringTable.CachedString488());
         chainLabel = Path.Combine(separate, StringTable.Cd(), StringTable.CP(), identity);
@@ -318,9 +318,9 @@ namespace Obnerix.Desktop
     private FileStream OpenLockFile(string identity)
     {
         RequireCondition(!string.IsNullOrEmpty(chainLabel), StringTable.CachedString490());
-        FileHelper.zg(chainLabel);
+        FileHelper.EnsureNoReparsePoints(chainLabel);
         var full = Path.Combine(chainLabel, ComputeSha256Hex(Encoding.UTF8.GetBytes(identity)) + StringTable.dD());
-        FileHelper.A(chainLabel, full);
+        FileHelper.EnsureWithin(chainLabel, full);
         // FileShare.None makes this an exclusive lock; a second holder gets an IOException with
         // the app's message.
         try { return new FileStream(full, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
@@ -336,12 +336,12 @@ namespace Obnerix.Desktop
         var manifest = GetValue(version, StringTable.Bo()) as Dictionary<string, object>;
         RequireCondition(GetString2(manifest, StringTable.Ch()) == StringTable.CI() && GetString2(manifest, StringTable.Ci()) == StringTable.CachedString492(), StringTable.CachedString490());
         string path = Path.Combine(chainLabel, ComputeSha256Hex(Encoding.UTF8.GetBytes(gpu.DeviceId)) + StringTable.cT());
-        FileHelper.A(chainLabel, path);
+        FileHelper.EnsureWithin(chainLabel, path);
         if (!File.Exists(path)) { return; }
         FileStream lockStream = OpenLockFile(gpu.DeviceId);
         try
         {
-            var envelope = CreateJsonSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(FileHelper.A(path, 2097152)));
+            var envelope = CreateJsonSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(FileHelper.ReadAllBytesLimited(path, 2097152)));
             var protectedState = GetValue(envelope, StringTable.cu()) as Dictionary<string, object>;
             if (protectedState == null || GetString2(protectedState, StringTable.BL()) != StringTable.De()) { return; }
             RequireCondition(GetString2(envelope, StringTable.CF()) == StringTable.ct() && GetString2(envelope, StringTable.BJ()) == GetString2(baselineMeta, StringTable.BJ()) && GetString2(envelope, StringTable.BS()) == gpu.DeviceId && GetString2(protectedState, StringTable.BJ()) == GetString2(baselineMeta, StringTable.BJ()) && GetString2(protectedState, StringTable.BS()) == gpu.DeviceId.ToUpperInvariant() && Regex.IsMatch(GetString2(protectedState, StringTable.BU()), StringTable.cV()), StringTable.CachedString493());
@@ -371,10 +371,10 @@ namespace Obnerix.Desktop
                     // backup.
                     if (File.Exists(current) && !File.Exists(backup))
                     {
-                        FileHelper.A(backupRoot, backup);
+                        FileHelper.EnsureWithin(backupRoot, backup);
                         using (var stream = new FileStream(backup, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                         {
-                            byte[] bytes = FileHelper.A(current, 2097152);
+                            byte[] bytes = FileHelper.ReadAllBytesLimited(current, 2097152);
                             stream.Write(bytes, 0, bytes.Length);
                             stream.Flush(true);
                         }
@@ -418,8 +418,8 @@ namespace Obnerix.Desktop
         if (gpu == null || (!EqualsIgnoreCase(gpu.DeviceId, StringTable.CachedString499()) && !EqualsIgnoreCase(gpu.LegacyDeviceId, StringTable.CachedString499())) || !aB() || y() != StringTable.CachedString484() || !EqualsIgnoreCase(GetString2(sessionInfo, StringTable.Ci()), StringTable.CachedString524())) { return null; }
         string path = Path.Combine(cacheDirectory, StringTable.CachedString530());
         if (!File.Exists(path)) { return null; }
-        FileHelper.A(cacheDirectory, path);
-        byte[] bytes = FileHelper.A(path, 1048576);
+        FileHelper.EnsureWithin(cacheDirectory, path);
+        byte[] bytes = FileHelper.ReadAllBytesLimited(path, 1048576);
         // The file must match a fixed SHA-256 digest before it is parsed, and it is parsed only
         // once; later calls return the cached snapshot.
         RequireCondition(ComputeSha256Hex(bytes) == StringTable.CachedString531(), StringTable.CachedString532());
@@ -500,8 +500,8 @@ namespace Obnerix.Desktop
         if (gpu == null || isActive || string.IsNullOrEmpty(backupRoot)) { return; }
         string path = B(gpu.DeviceId);
         if (!File.Exists(path)) { return; }
-        FileHelper.A(backupRoot, path);
-        c(CreateJsonSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(FileHelper.A(path, 2097152))));
+        FileHelper.EnsureWithin(backupRoot, path);
+        c(CreateJsonSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(FileHelper.ReadAllBytesLimited(path, 2097152))));
         isLoaded = true;
         hasPrevious = true;
     }

@@ -38,7 +38,7 @@ namespace Obnerix.Desktop
             byte[] plain = null;
             try
             {
-                plain = ProtectedData.Unprotect(FileHelper.ReadFile(PathOf(key), 1048576), Encoding.UTF8.GetBytes(key), DataProtectionScope.CurrentUser);
+                plain = ProtectedData.Unprotect(FileHelper.ReadAllBytesLimited(PathOf(key), 1048576), Encoding.UTF8.GetBytes(key), DataProtectionScope.CurrentUser);
                 Dictionary<string, object> record = Serializer().DeserializeObject(new UTF8Encoding(false, true).GetString(plain)) as Dictionary<string, object>;
                 if (record != null) return record;
             }
@@ -64,7 +64,7 @@ namespace Obnerix.Desktop
             finally { Array.Clear(plain, 0, plain.Length); }
             FileHelper.CreateDirectory(Path.GetDirectoryName(path), path);
             string temp = Path.Combine(Path.GetDirectoryName(path), StringTable.jY() + Guid.NewGuid().ToString(StringTable.CachedString547()) + StringTable.CachedString548());
-            try { FileHelper.Write(temp, sealedRecord); if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path); }
+            try { FileHelper.WriteAllBytes(temp, sealedRecord); if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path); }
             finally { if (File.Exists(temp)) File.Delete(temp); }
         }
 
