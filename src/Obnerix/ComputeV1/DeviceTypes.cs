@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 
 namespace Obnerix.ComputeV1
 {
@@ -10,11 +9,10 @@ namespace Obnerix.ComputeV1
     {
         public int PlatformIndex { get; set; }
         public int DeviceIndex { get; set; }
-        /// <summary>OpenCL device handle; Handle is the same value.</summary>
-        internal IntPtr A { get; set; }
+        /// <summary>OpenCL device handle.</summary>
+        internal IntPtr Handle { get; set; }
         /// <summary>OpenCL platform handle of the device.</summary>
-        internal IntPtr a { get; set; }
-        internal IntPtr Handle { get { return A; } }
+        internal IntPtr PlatformHandle { get; set; }
         public string PlatformName { get; set; }
         public string Name { get; set; }
         public string OpenCLDeviceName { get; set; }
@@ -100,15 +98,5 @@ namespace Obnerix.ComputeV1
         public string Scope { get; set; }
         public string RecoveryNote { get; set; }
         public string SnapshotHash { get; set; }
-    }
-
-    /// <summary>
-    /// Stopwatch for compute time: B starts it, b stops it.
-    /// </summary>
-    public sealed class ComputeTimer : Stopwatch
-    {
-        public static new ComputeTimer StartNew() { ComputeTimer timer = new ComputeTimer(); timer.B(); return timer; }
-        public void B() { Start(); }
-        public void b() { Stop(); }
     }
 }

@@ -23,17 +23,17 @@ namespace Obnerix.ComputeV1
             try
             {
                 int error;
-                context = OpenClNative.clCreateContext(IntPtr.Zero, 1, new[] { device.A }, IntPtr.Zero, IntPtr.Zero, out error); OpenClNative.Check(error, "Workload context");
-                queue = OpenClNative.clCreateCommandQueue(context, device.A, 0, out error); OpenClNative.Check(error, "Workload command queue");
+                context = OpenClNative.clCreateContext(IntPtr.Zero, 1, new[] { device.Handle }, IntPtr.Zero, IntPtr.Zero, out error); OpenClNative.Check(error, "Workload context");
+                queue = OpenClNative.clCreateCommandQueue(context, device.Handle, 0, out error); OpenClNative.Check(error, "Workload command queue");
                 byte[] text = Encoding.UTF8.GetBytes(source); IntPtr native = Marshal.AllocHGlobal(text.Length);
                 try { Marshal.Copy(text, 0, native, text.Length); program = OpenClNative.clCreateProgramWithSource(context, 1, new[] { native }, new[] { (UIntPtr)(ulong)text.Length }, out error); }
                 finally { Marshal.FreeHGlobal(native); }
                 OpenClNative.Check(error, "Workload program source");
-                if (OpenClNative.clBuildProgram(program, 1, new[] { device.A }, "-cl-std=CL1.2", IntPtr.Zero, IntPtr.Zero) != 0)
+                if (OpenClNative.clBuildProgram(program, 1, new[] { device.Handle }, "-cl-std=CL1.2", IntPtr.Zero, IntPtr.Zero) != 0)
                 {
-                    UIntPtr size; OpenClNative.clGetProgramBuildInfo(program, device.A, BuildLogInfo, UIntPtr.Zero, null, out size);
+                    UIntPtr size; OpenClNative.clGetProgramBuildInfo(program, device.Handle, BuildLogInfo, UIntPtr.Zero, null, out size);
                     byte[] log = new byte[(int)Math.Min(size.ToUInt64(), 65536)];
-                    OpenClNative.clGetProgramBuildInfo(program, device.A, BuildLogInfo, (UIntPtr)(ulong)log.Length, log, out size);
+                    OpenClNative.clGetProgramBuildInfo(program, device.Handle, BuildLogInfo, (UIntPtr)(ulong)log.Length, log, out size);
                     throw new InvalidOperationException("OpenCL workload kernel compilation failed: " + Encoding.UTF8.GetString(log).TrimEnd('\0'));
                 }
                 kernel = OpenClNative.clCreateKernel(program, KernelName, out error); OpenClNative.Check(error, "Workload kernel");

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
@@ -18,7 +19,7 @@ namespace Obnerix.ComputeV1 {
         private const uint CL_TRUE = 1;
 
         private readonly object sync = new object();
-        private readonly ComputeTimer timer = new ComputeTimer();
+        private readonly Stopwatch timer = new Stopwatch();
         private readonly DateTime startedUtc = DateTime.UtcNow;
         private readonly Device device;
         private readonly string hardwareId;
@@ -90,27 +91,27 @@ namespace Obnerix.ComputeV1 {
             IntPtr fieldBufferA = IntPtr.Zero, fieldBufferB = IntPtr.Zero, rgbaBuffer = IntPtr.Zero, dnaBuffer = IntPtr.Zero;
             FileStream artworkLock = null;
             try {
-                timer.B();
+                timer.Start();
                 ThrowIfCancelled();
                 SetState("Compiling");
                 // The OpenCL objects are created in a fixed order, and the finally block releases
                 // them in the reverse order. Each handle is stored as soon as it exists so a later
                 // failure still frees it.
-                int status; context = OpenClNative.clCreateContext(IntPtr.Zero, 1, new[] { device.A }, IntPtr.Zero, IntPtr.Zero, out status);
+                int status; context = OpenClNative.clCreateContext(IntPtr.Zero, 1, new[] { device.Handle }, IntPtr.Zero, IntPtr.Zero, out status);
                 OpenClNative.Check(status, "GPU context");
-                queue = OpenClNative.clCreateCommandQueue(context, device.A, 0, out status); OpenClNative.Check(status, "GPU command queue");
+                queue = OpenClNative.clCreateCommandQueue(context, device.Handle, 0, out status); OpenClNative.Check(status, "GPU command queue");
                 byte[] source = Encoding.UTF8.GetBytes(kernelSource); IntPtr src = Marshal.AllocHGlobal(source.Length);
                 try { Marshal.Copy(source, 0, src, source.Length);
                     program = OpenClNative.clCreateProgramWithSource(context, 1, new[] { src }, new[] { (UIntPtr)(ulong)source.Length }, out status);
                     OpenClNative.Check(status, "GPU program source"); } finally { Marshal.FreeHGlobal(src); }
-                status = OpenClNative.clBuildProgram(program, 1, new[] { device.A }, "-cl-std=CL1.2", IntPtr.Zero, IntPtr.Zero);
+                status = OpenClNative.clBuildProgram(program, 1, new[] { device.Handle }, "-cl-std=CL1.2", IntPtr.Zero, IntPtr.Zero);
                 if (status != 0) {
                     // The first call only asks for the log size; the second fills a buffer of that
                     // size. The log is null-terminated, which is why the trailing zero bytes are
                     // trimmed.
-                    UIntPtr logSize; OpenClNative.clGetProgramBuildInfo(program, device.A, CL_PROGRAM_BUILD_LOG, UIntPtr.Zero, null, out logSize);
+                    UIntPtr logSize; OpenClNative.clGetProgramBuildInfo(program, device.Handle, CL_PROGRAM_BUILD_LOG, UIntPtr.Zero, null, out logSize);
                     byte[] log_data = new byte[(int)logSize.ToUInt64()];
-                    OpenClNative.clGetProgramBuildInfo(program, device.A, CL_PROGRAM_BUILD_LOG, logSize, log_data, out logSize);
+                    OpenClNative.clGetProgramBuildInfo(program, device.Handle, CL_PROGRAM_BUILD_LOG, logSize, log_data, out logSize);
                     throw new InvalidOperationException("OpenCL GPU kernel compilation failed: " + Encoding.UTF8.GetString(log_data).TrimEnd('\0'));
                 }
                 init = OpenClNative.clCreateKernel(program, "initialize", out status); OpenClNative.Check(status, "Init kernel");
@@ -217,7 +218,7 @@ namespace Obnerix.ComputeV1 {
                         png.Flush(true);
                     }
                 }
-                timer.b();
+                timer.Stop();
                 var jobResult = new Result {
                     Schema = 1, Algorithm = algorithm, ArtDna = inputHash,
                     StyleSignature = (algorithm == "obnerix-genesis-v4" ? "G4-" : "G3-") + inputHash.Substring(0, 8).ToUpperInvariant() + "-" + inputHash.Substring(8, 8).ToUpperInvariant(),
@@ -258,7 +259,7 @@ namespace Obnerix.ComputeV1 {
                 // Releasing the lock file last keeps it held through the move; the lock file
                 // itself stays on disk.
                 if (artworkLock != null) artworkLock.Dispose();
-                FileHelper.RunQuietly(() => timer.b());
+                FileHelper.RunQuietly(() => timer.Stop());
             }
         }
     }

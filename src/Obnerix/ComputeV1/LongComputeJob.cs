@@ -121,7 +121,7 @@ namespace Obnerix.ComputeV1
                             // 1,000,000 units left and 1024 lanes, remaining is 976 steps, capped
                             // at the current batch size.
                             long remaining=(policy.TotalWorkUnits-completed)/policy.LaneCount;int asked=(int)Math.Min(remaining,batch);
-                            ComputeTimer block=ComputeTimer.StartNew();pixels=session.Step((uint)asked,(ulong)(completed/policy.LaneCount));string nextDigest=Engine.Sha256Hex(pixels);block.Stop();
+                            Stopwatch block=Stopwatch.StartNew();pixels=session.Step((uint)asked,(ulong)(completed/policy.LaneCount));string nextDigest=Engine.Sha256Hex(pixels);block.Stop();
                             long workDone=(long)asked*policy.LaneCount;double elapsed=block.Elapsed.TotalSeconds;
                             // The rate is an exponential moving average that gives 75% weight to
                             // the old rate and 25% to the new sample. The first sample is taken

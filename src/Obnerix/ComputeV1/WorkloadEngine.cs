@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -135,7 +136,7 @@ namespace Obnerix.ComputeV1
                 while (active < CalibrationSeconds)
                 {
                     cancellation.ThrowIfCancellationRequested();
-                    ComputeTimer block = ComputeTimer.StartNew(); state = runner.Step((uint)batch, step); block.Stop();
+                    Stopwatch block = Stopwatch.StartNew(); state = runner.Step((uint)batch, step); block.Stop();
                     double elapsed = block.Elapsed.TotalSeconds;
                     measured = checked(measured + (long)batch * policy.LaneCount); step += (ulong)batch; dispatches++; active += elapsed; slowest = Math.Max(slowest, elapsed);
                     batch = SuggestNextBatch(batch, elapsed);
