@@ -27,15 +27,15 @@ namespace Obnerix.Desktop
             BigInteger gross;
             BigInteger userReward;
             // Both amounts must parse as decimal integers before anything else reads them. The &&
-            // chain short-circuits, so a null receipt never reaches GetString2.
+            // chain short-circuits, so a null receipt never reaches GetString.
             RequireCondition(
-                receipt != null && TryParseDecimal(GetString2(receipt, StringTable.CachedString748()), out gross) && TryParseDecimal(GetString2(receipt, StringTable.UserPointsKey()), out userReward),
+                receipt != null && TryParseDecimal(GetString(receipt, StringTable.CachedString748()), out gross) && TryParseDecimal(GetString(receipt, StringTable.UserPointsKey()), out userReward),
                 StringTable.InvalidReceiptMessage());
             // The values are parsed again with BigInteger.Parse because the out values from the
             // TryParse calls inside the condition are not definitely assigned at this point. The
             // strings are the ones just accepted, so these parses can be expected to succeed.
-            gross = BigInteger.Parse(GetString2(receipt, StringTable.CachedString748()), CultureInfo.InvariantCulture);
-            userReward = BigInteger.Parse(GetString2(receipt, StringTable.UserPointsKey()), CultureInfo.InvariantCulture);
+            gross = BigInteger.Parse(GetString(receipt, StringTable.CachedString748()), CultureInfo.InvariantCulture);
+            userReward = BigInteger.Parse(GetString(receipt, StringTable.UserPointsKey()), CultureInfo.InvariantCulture);
             // Gross is capped by a configured upper bound, and the user reward can never exceed
             // gross. A nonzero user reward is accepted only when the archive's payer field holds
             // one specific value. A receipt that credits the user under any other payer is
@@ -43,12 +43,12 @@ namespace Obnerix.Desktop
             RequireCondition(
                 gross <= BigInteger.Parse(StringTable.CachedString519(), CultureInfo.InvariantCulture)
                 && userReward <= gross
-                && (userReward == 0L || GetString2(archive, StringTable.CachedString549()) == StringTable.CachedString550()),
+                && (userReward == 0L || GetString(archive, StringTable.CachedString549()) == StringTable.CachedString550()),
                 StringTable.InvalidReceiptMessage());
             // Burn and remainder are optional fields. An empty or missing value means the field is
             // absent, not zero.
-            string burn = GetString2(receipt, StringTable.BurnPointsKey());
-            string remainder = GetString2(receipt, StringTable.OperatorPointsKey());
+            string burn = GetString(receipt, StringTable.BurnPointsKey());
+            string remainder = GetString(receipt, StringTable.OperatorPointsKey());
             BigInteger burnAmount;
             bool hasBurn = !string.IsNullOrEmpty(burn);
             // When a burn amount is present it must parse and stay within the same upper bound as
@@ -73,7 +73,7 @@ namespace Obnerix.Desktop
             string netPoints = (gross - userReward).ToString(CultureInfo.InvariantCulture);
             // Net is reported as payable only under the specific payer and only when the remainder
             // is not the open one. Every other case reports the zero amount.
-            string payableRemainder = GetString2(archive, StringTable.CachedString549()) == StringTable.CachedString550() && expectedRemainder != StringTable.OpenRemainder()
+            string payableRemainder = GetString(archive, StringTable.CachedString549()) == StringTable.CachedString550() && expectedRemainder != StringTable.OpenRemainder()
                 ? netPoints
                 : StringTable.ZeroAmount();
             // The unpaid reason is checked in a fixed order. The open remainder comes first. Next
@@ -82,9 +82,9 @@ namespace Obnerix.Desktop
             string unpaidReason = expectedRemainder == StringTable.OpenRemainder()
                 ? StringTable.OpenPolicyReason()
                 : gross > userReward
-                    ? GetString2(archive, StringTable.CachedString549()) == StringTable.CachedString550()
+                    ? GetString(archive, StringTable.CachedString549()) == StringTable.CachedString550()
                         ? StringTable.OperatorPaidReason()
-                        : GetString2(archive, StringTable.CachedString549()) == StringTable.CachedString552()
+                        : GetString(archive, StringTable.CachedString549()) == StringTable.CachedString552()
                             ? StringTable.CachedString552()
                             : StringTable.CachedString551()
                     : expectedRemainder == StringTable.CachedString682()
@@ -96,9 +96,9 @@ namespace Obnerix.Desktop
             // values computed here. Missing fields are allowed, but a field that disagrees makes
             // the whole receipt invalid.
             RequireCondition(
-                (GetValue(receipt, StringTable.ReceiptNetPointsKey()) == null || GetString2(receipt, StringTable.ReceiptNetPointsKey()) == netPoints)
-                && (GetValue(receipt, StringTable.ReceiptRemainderKey()) == null || GetString2(receipt, StringTable.ReceiptRemainderKey()) == payableRemainder)
-                && (GetValue(receipt, StringTable.UnpaidReasonKey()) == null || GetString2(receipt, StringTable.UnpaidReasonKey()) == unpaidReason),
+                (GetValue(receipt, StringTable.ReceiptNetPointsKey()) == null || GetString(receipt, StringTable.ReceiptNetPointsKey()) == netPoints)
+                && (GetValue(receipt, StringTable.ReceiptRemainderKey()) == null || GetString(receipt, StringTable.ReceiptRemainderKey()) == payableRemainder)
+                && (GetValue(receipt, StringTable.UnpaidReasonKey()) == null || GetString(receipt, StringTable.UnpaidReasonKey()) == unpaidReason),
                 StringTable.InvalidReceiptMessage());
             // All amounts are written as invariant-culture decimal strings, and the burn field is
             // null when there was none. The status entry follows the same kind of priority order
@@ -136,12 +136,12 @@ namespace Obnerix.Desktop
                 || connectionStatus == StringTable.StatusError()
                 || connectionStatus == StringTable.StatusStale()
                 || string.IsNullOrEmpty(sessionKey)
-                || sessionKey != GetString2(record, StringTable.SessionKeyField())
+                || sessionKey != GetString(record, StringTable.SessionKeyField())
                 || string.IsNullOrEmpty(expectedHash)
                 || expectedHash != ComputeRecordDigest(record)
-                || string.IsNullOrEmpty(GetString2(record, StringTable.WalletAddressField()))
-                || GetString2(record, StringTable.WalletAddressField()) != GetString2(lastSnapshot, StringTable.SnapshotWalletField())
-                || !string.Equals(GetString2(balanceDocument, StringTable.CachedString396()), StringTable.AddressPrefix() + GetString2(record, StringTable.AddressField()), StringComparison.OrdinalIgnoreCase))
+                || string.IsNullOrEmpty(GetString(record, StringTable.WalletAddressField()))
+                || GetString(record, StringTable.WalletAddressField()) != GetString(lastSnapshot, StringTable.SnapshotWalletField())
+                || !string.Equals(GetString(balanceDocument, StringTable.CachedString396()), StringTable.AddressPrefix() + GetString(record, StringTable.AddressField()), StringComparison.OrdinalIgnoreCase))
             {
                 return summary;
             }
@@ -151,26 +151,26 @@ namespace Obnerix.Desktop
             BigInteger available;
             // If the available amount cannot be parsed, there is nothing to compare the receipt
             // against, so it is not applied.
-            if (!TryParseDecimal(GetString2(summary, StringTable.AvailablePointsKey()), out available))
+            if (!TryParseDecimal(GetString(summary, StringTable.AvailablePointsKey()), out available))
             {
                 return summary;
             }
-            BigInteger gross = BigInteger.Parse(GetString2(receipt, StringTable.CachedString748()), CultureInfo.InvariantCulture);
-            BigInteger userReward = BigInteger.Parse(GetString2(receipt, StringTable.UserPointsKey()), CultureInfo.InvariantCulture);
+            BigInteger gross = BigInteger.Parse(GetString(receipt, StringTable.CachedString748()), CultureInfo.InvariantCulture);
+            BigInteger userReward = BigInteger.Parse(GetString(receipt, StringTable.UserPointsKey()), CultureInfo.InvariantCulture);
             // A receipt whose gross is larger than the points shown as available is ignored rather
             // than merged.
             if (gross > available)
             {
                 return summary;
             }
-            summary[StringTable.ReceiptGrossKey()] = GetString2(receipt, StringTable.CachedString748());
-            summary[StringTable.CachedString731()] = GetString2(receipt, StringTable.UserPointsKey());
-            summary[StringTable.NetPointsKey()] = GetString2(receipt, StringTable.NetPointsKey());
+            summary[StringTable.ReceiptGrossKey()] = GetString(receipt, StringTable.CachedString748());
+            summary[StringTable.CachedString731()] = GetString(receipt, StringTable.UserPointsKey());
+            summary[StringTable.NetPointsKey()] = GetString(receipt, StringTable.NetPointsKey());
             summary[StringTable.StatusKey()] = userReward > 0L ? StringTable.CreditedStatus() : StringTable.CachedString732();
             summary[StringTable.CachedString735()] = userReward > 0L ? StringTable.PaidSummary() : gross > 0L ? StringTable.UnpaidSummary() : StringTable.EmptySummary();
             // The payout proof is copied only under the specific payer. In every other case the
             // field is set to null, so a stale proof does not carry over.
-            summary[StringTable.CachedString737()] = GetString2(balanceDocument, StringTable.CachedString549()) == StringTable.CachedString550() ? GetValue(balanceDocument, StringTable.PayoutProofKey()) : null;
+            summary[StringTable.CachedString737()] = GetString(balanceDocument, StringTable.CachedString549()) == StringTable.CachedString550() ? GetValue(balanceDocument, StringTable.PayoutProofKey()) : null;
             return summary;
         }
 
@@ -346,7 +346,7 @@ namespace Obnerix.Desktop
             // levels deep.
             serializer = new JavaScriptSerializer { MaxJsonLength = 67108864, RecursionLimit = 128 };
             calibrationStore = ReadCacheFile(settingsPath, false) ?? new Dictionary<string, object>();
-            string mode = GetString2(calibrationStore, StringTable.BackendModeKey());
+            string mode = GetString(calibrationStore, StringTable.BackendModeKey());
             // Only the two known modes are accepted from the settings file. Any other value keeps
             // the default.
             if (mode == StringTable.ModeAlternate() || mode == StringTable.ModeStandard())
@@ -463,7 +463,7 @@ namespace Obnerix.Desktop
                     return BuildStatus(StringTable.BackendDisposedMessage(), null);
                 }
                 args = args ?? new Dictionary<string, object>();
-                previousStateHash = GetString2(args, StringTable.ActionNonceKey());
+                previousStateHash = GetString(args, StringTable.ActionNonceKey());
                 try
                 {
                     // The feature gate runs inside the try, so a disabled feature is reported as
@@ -546,12 +546,12 @@ namespace Obnerix.Desktop
                     {
                         PollJob();
                         RequireCondition(VerifyResult(FindSavedRecord()) != null, StringTable.NoVerifiedResultText());
-                        RenameArtwork(GetString2(args, StringTable.ActionRenameArtwork()));
+                        RenameArtwork(GetString(args, StringTable.ActionRenameArtwork()));
                     }
-                    else if (actionKey == StringTable.ActionRenderMode()) { SetRenderMode(GetString2(args, StringTable.ActionRenderMode())); }
+                    else if (actionKey == StringTable.ActionRenderMode()) { SetRenderMode(GetString(args, StringTable.ActionRenderMode())); }
                     // The page's language, sent by the bridge, is the render mode (the text
                     // PickMessage chooses), kept in the settings.
-                    else if (actionKey == "language") { SetRenderMode(GetString2(args, "language")); }
+                    else if (actionKey == "language") { SetRenderMode(GetString(args, "language")); }
                     else if (actionKey == StringTable.ActionExportImage())
                     {
                         if (GetChainReport() != null) { responseMessage = RenderPreviewImage(); }
@@ -741,15 +741,15 @@ namespace Obnerix.Desktop
         /// </summary>
         private static bool IsWalletRecordValid(Dictionary<string, object> record)
         {
-            if (GetString2(record, StringTable.RecordStatusKey()) == StringTable.RecordRevoked())
+            if (GetString(record, StringTable.RecordStatusKey()) == StringTable.RecordRevoked())
             {
                 return false;
             }
-            return GetString2(record, StringTable.RecordKindKey()) == StringTable.RecordKindWallet()
-                && (GetString2(record, StringTable.RecordStateKey()) == StringTable.StateActive()
-                    || GetString2(record, StringTable.RecordStateKey()) == StringTable.StatePending()
-                    || ((GetString2(record, StringTable.RecordStateKey()) == StringTable.StateSuspended() || GetString2(record, StringTable.RecordStateKey()) == StringTable.StateExpired())
-                        && string.IsNullOrEmpty(GetString2(record, StringTable.RecordErrorKey()))));
+            return GetString(record, StringTable.RecordKindKey()) == StringTable.RecordKindWallet()
+                && (GetString(record, StringTable.RecordStateKey()) == StringTable.StateActive()
+                    || GetString(record, StringTable.RecordStateKey()) == StringTable.StatePending()
+                    || ((GetString(record, StringTable.RecordStateKey()) == StringTable.StateSuspended() || GetString(record, StringTable.RecordStateKey()) == StringTable.StateExpired())
+                        && string.IsNullOrEmpty(GetString(record, StringTable.RecordErrorKey()))));
         }
 
         /// <summary>
@@ -808,7 +808,7 @@ namespace Obnerix.Desktop
         /// </summary>
         private bool IsWalletReady()
         {
-            return aB() && balanceDocument != null && GetString2(balanceDocument, StringTable.CachedString549()) == StringTable.CachedString550();
+            return aB() && balanceDocument != null && GetString(balanceDocument, StringTable.CachedString549()) == StringTable.CachedString550();
         }
 
         /// <summary>
@@ -849,18 +849,18 @@ namespace Obnerix.Desktop
             backupRoot = activeRoot;
             try
             {
-                age = ReadCacheFile(Path.Combine(Path.GetDirectoryName(binaryPath), StringTable.ci()), false);
-                baselineMeta = AsDictionary(GetValue(age, StringTable.CachedString451()));
+                baselineDocument = ReadCacheFile(Path.Combine(Path.GetDirectoryName(binaryPath), StringTable.ci()), false);
+                baselineMeta = AsDictionary(GetValue(baselineDocument, StringTable.CachedString451()));
                 hasBaseline = baselineMeta != null;
                 if (!hasBaseline)
                 {
                     return;
                 }
-                declaredWatts = A(baselineMeta, StringTable.cx(), 0d);
-                ValidateHeader(AsDictionary(GetValue(age, StringTable.Bo())) ?? new Dictionary<string, object>());
-                ResolveStorageRoots(GetString2(baselineMeta, StringTable.BJ()));
-                ApplyRootMode(age);
-                G();
+                declaredWatts = GetDouble(baselineMeta, StringTable.cx(), 0d);
+                ValidateHeader(AsDictionary(GetValue(baselineDocument, StringTable.Bo())) ?? new Dictionary<string, object>());
+                ResolveStorageRoots(GetString(baselineMeta, StringTable.BJ()));
+                ApplyRootMode(baselineDocument);
+                ReloadSavedChainRecord();
             }
             catch (Exception exception)
             {
@@ -905,7 +905,7 @@ namespace Obnerix.Desktop
             GpuInfo gpu = CloneGpu(selected);
             energyLedger = new EnergyLedger();
             accumulatedSeconds = 0d;
-            fileHasher = System.Diagnostics.Stopwatch.StartNew();
+            communityStopwatch = System.Diagnostics.Stopwatch.StartNew();
             isActive = true;
             isRunning = true;
             isPaused = false;
@@ -937,21 +937,21 @@ namespace Obnerix.Desktop
                         string prefix, target;
                         lock (syncLock)
                         {
-                            prefix = GetString2(hasPrevious ? lastSnapshot : baselineMeta, StringTable.BU());
-                            target = hasPrevious ? ResolveKey(lastSnapshot) : GetString2(baselineMeta, StringTable.ak());
+                            prefix = GetString(hasPrevious ? lastSnapshot : baselineMeta, StringTable.BU());
+                            target = hasPrevious ? ResolveKey(lastSnapshot) : GetString(baselineMeta, StringTable.ak());
                         }
                         Obnerix.ComputeV1.CommunityPowResult found = session.Search(prefix, target, nonce, session.RecommendedCandidateCount, token, null);
                         if (found.Cancelled || found.NonceSpaceExhausted && !found.Found) { break; }
                         nonce = ulong.Parse(found.NextNonceDecimal, CultureInfo.InvariantCulture);
                         if (!found.Found) { continue; }
                         token.ThrowIfCancellationRequested();
-                        var replacement = A(StringTable.ch(), StringTable.Ds() + prefix, new Dictionary<string, object> { { StringTable.CachedString388(), found.NonceDecimal }, { StringTable.CachedString396(), found.Hash }, { StringTable.BS(), gpu.DeviceId } });
+                        var replacement = CallChainMethod(StringTable.ch(), StringTable.Ds() + prefix, new Dictionary<string, object> { { StringTable.CachedString388(), found.NonceDecimal }, { StringTable.CachedString396(), found.Hash }, { StringTable.BS(), gpu.DeviceId } });
                         lock (syncLock)
                         {
-                            A(replacement, gpu.DeviceId, baselineSignature);
-                            var envelope = new Dictionary<string, object> { { StringTable.cu(), replacement }, { StringTable.cz(), rootMode }, { StringTable.CF(), StringTable.ct() }, { StringTable.BJ(), GetString2(baselineMeta, StringTable.BJ()) }, { StringTable.BS(), gpu.DeviceId } };
-                            c(envelope);
-                            WriteJsonAtomically(B(gpu.DeviceId), envelope);
+                            RequireIssuedState(replacement, gpu.DeviceId, baselineSignature);
+                            var envelope = new Dictionary<string, object> { { StringTable.cu(), replacement }, { StringTable.cz(), rootMode }, { StringTable.CF(), StringTable.ct() }, { StringTable.BJ(), GetString(baselineMeta, StringTable.BJ()) }, { StringTable.BS(), gpu.DeviceId } };
+                            AcceptChainEnvelope(envelope);
+                            WriteJsonAtomically(GetChainRecordPath(gpu.DeviceId), envelope);
                             hasPrevious = true;
                         }
                     }

@@ -144,7 +144,7 @@ namespace Obnerix.Desktop
             }
             if (selectedIndex < 0 && devices.Count > 0)
             {
-                var savedId = GetString2(calibrationStore, Resources.StringTable.id());
+                var savedId = GetString(calibrationStore, Resources.StringTable.id());
                 if (!string.IsNullOrEmpty(savedId)) selectedIndex = devices.FindIndex(d => string.Equals(d.DeviceId, savedId, StringComparison.OrdinalIgnoreCase));
                 if (selectedIndex < 0)
                 {
@@ -152,7 +152,7 @@ namespace Obnerix.Desktop
                     // record decides which card is selected.
                     foreach (var record in GetCacheEntries(statusSnapshot).AsEnumerable().Reverse())
                     {
-                        if (GetString2(record, Resources.StringTable.Bd()) != Resources.StringTable.BE() || GetBool(record, Resources.StringTable.Be())) continue;
+                        if (GetString(record, Resources.StringTable.Bd()) != Resources.StringTable.BE() || GetBool(record, Resources.StringTable.Be())) continue;
                         selectedIndex = devices.FindIndex(d => RecordMatchesDevice(record, d));
                         if (selectedIndex >= 0) break;
                     }
@@ -366,7 +366,7 @@ namespace Obnerix.Desktop
                 return new Dictionary<string, object> { { Resources.StringTable.ig(), 2 }, { Resources.StringTable.iH(), Resources.StringTable.ih() }, { Resources.StringTable.iI(), new object[0] } };
             }
             var version = GetInt(loaded, Resources.StringTable.ig(), -1);
-            var schema = GetString2(loaded, Resources.StringTable.iH());
+            var schema = GetString(loaded, Resources.StringTable.iH());
             // Only the two exact version and schema pairs are accepted. Anything else is rejected
             // rather than partly read.
             if (version != 1 || schema != Resources.StringTable.ii())
@@ -458,7 +458,7 @@ namespace Obnerix.Desktop
             {
                 return false;
             }
-            var recordId = GetString2(record, Resources.StringTable.Bs());
+            var recordId = GetString(record, Resources.StringTable.Bs());
             if (string.IsNullOrEmpty(recordId))
             {
                 return false;
@@ -469,7 +469,7 @@ namespace Obnerix.Desktop
             }
             // A record saved under the pre-software id still matches, but only when the stored
             // name agrees too, because the legacy id alone can repeat across hosts.
-            if (!string.IsNullOrEmpty(device.LegacyDeviceId) && EqualsIgnoreCase(recordId, device.LegacyDeviceId) && EqualsIgnoreCase(GetString2(record, Resources.StringTable.im()), device.Name))
+            if (!string.IsNullOrEmpty(device.LegacyDeviceId) && EqualsIgnoreCase(recordId, device.LegacyDeviceId) && EqualsIgnoreCase(GetString(record, Resources.StringTable.im()), device.Name))
             {
                 return true;
             }
@@ -481,7 +481,7 @@ namespace Obnerix.Desktop
             }
             if (!string.IsNullOrEmpty(device.OpenClUuid))
             {
-                var recordUuid = GetString2(record, Resources.StringTable.iN());
+                var recordUuid = GetString(record, Resources.StringTable.iN());
                 if (string.IsNullOrEmpty(recordUuid) && recordId.StartsWith(Resources.StringTable.IX(), StringComparison.OrdinalIgnoreCase))
                 {
                     // This strips a fixed 12 characters, so it only yields the bare UUID while the
@@ -495,7 +495,7 @@ namespace Obnerix.Desktop
                 }
                 // The record has no UUID, so the cached result is loaded and compared. A record
                 // that cannot be loaded counts as no match rather than failing the whole scan.
-                if (!string.IsNullOrEmpty(device.PciBusId) && EqualsIgnoreCase(NormalizeKey(GetString2(record, Resources.StringTable.@in())), NormalizeKey(device.PciBusId)))
+                if (!string.IsNullOrEmpty(device.PciBusId) && EqualsIgnoreCase(NormalizeKey(GetString(record, Resources.StringTable.@in())), NormalizeKey(device.PciBusId)))
                 {
                     try
                     {
@@ -516,7 +516,7 @@ namespace Obnerix.Desktop
             // This is the last-resort match for devices with no UUID. It requires the same
             // normalized PCI bus id, the same name, and that exactly one present device has that
             // bus id, so two cards reporting the same bus id never claim one record.
-            return !string.IsNullOrWhiteSpace(device.PciBusId) && EqualsIgnoreCase(NormalizeKey(GetString2(record, Resources.StringTable.@in())), NormalizeKey(device.PciBusId)) && EqualsIgnoreCase(GetString2(record, Resources.StringTable.im()), device.Name) && devices.Count(d => d.PciBusId != null && string.Equals(NormalizeKey(d.PciBusId), NormalizeKey(device.PciBusId), StringComparison.OrdinalIgnoreCase)) == 1;
+            return !string.IsNullOrWhiteSpace(device.PciBusId) && EqualsIgnoreCase(NormalizeKey(GetString(record, Resources.StringTable.@in())), NormalizeKey(device.PciBusId)) && EqualsIgnoreCase(GetString(record, Resources.StringTable.im()), device.Name) && devices.Count(d => d.PciBusId != null && string.Equals(NormalizeKey(d.PciBusId), NormalizeKey(device.PciBusId), StringComparison.OrdinalIgnoreCase)) == 1;
         }
 
         /// <summary>
@@ -575,7 +575,7 @@ namespace Obnerix.Desktop
         /// </summary>
         private static bool IsDeviceRecord(Dictionary<string, object> record)
         {
-            return record != null && GetString2(record, Resources.StringTable.Bd()) == Resources.StringTable.BE() && !GetBool(record, Resources.StringTable.Be()) && !string.IsNullOrEmpty(GetString2(record, Resources.StringTable.bG()));
+            return record != null && GetString(record, Resources.StringTable.Bd()) == Resources.StringTable.BE() && !GetBool(record, Resources.StringTable.Be()) && !string.IsNullOrEmpty(GetString(record, Resources.StringTable.bG()));
         }
 
         /// <summary>

@@ -13,9 +13,9 @@ namespace Obnerix.Desktop {
   public sealed partial class TerminalBackend : IDisposable {
     private Obnerix.ComputeV1.Result cachedResult;
     private string cachedResultFile;
-    private string contextSeed;
+    private string cachedResultDigest;
     private string cachedFinalHash;
-    private string lastError;
+    private string lastSentStateHash;
     private Task computeTask;
     private Task monitorTask;
     private Task workloadTask;
@@ -28,35 +28,35 @@ namespace Obnerix.Desktop {
       // Every ledger change takes the same lock file with a 10 second retry, so concurrent writers
       // cannot interleave a load and a write.
       using (var storeLock = FileOpener.OpenWithRetry(cacheDirectory, StringTable.JB(), 10000, CancellationToken.None, StringTable.Jb())) {
-        var store = LoadCacheDocument(); var records = GetCacheEntries(store); var existing = System.Linq.Enumerable.FirstOrDefault(records, delegate(Dictionary<string, object> r) { return EqualsIgnoreCase(GetString2(r, StringTable.bG()), id); });
+        var store = LoadCacheDocument(); var records = GetCacheEntries(store); var existing = System.Linq.Enumerable.FirstOrDefault(records, delegate(Dictionary<string, object> r) { return EqualsIgnoreCase(GetString(r, StringTable.bG()), id); });
         // An existing record with this id makes the call idempotent: after the checks the store is
         // published as the status snapshot and nothing is written.
         if (existing != null) {
-          if (!EqualsIgnoreCase(GetString2(existing, StringTable.bf()), result.FinalHash)) throw new InvalidDataException(StringTable.JC());
+          if (!EqualsIgnoreCase(GetString(existing, StringTable.bf()), result.FinalHash)) throw new InvalidDataException(StringTable.JC());
           // Same id and same final hash but a different device or ArtDna means the artwork is
           // already claimed elsewhere, so it is refused as a duplicate rather than treated as a
           // repeat.
-          if (!EqualsIgnoreCase(GetString2(existing, StringTable.Bs()), activeDevice.DeviceId) || !EqualsIgnoreCase(GetString2(existing, StringTable.iv()), result.ArtDna)) throw new Obnerix.ComputeV1.DuplicateArtworkException();
+          if (!EqualsIgnoreCase(GetString(existing, StringTable.Bs()), activeDevice.DeviceId) || !EqualsIgnoreCase(GetString(existing, StringTable.iv()), result.ArtDna)) throw new Obnerix.ComputeV1.DuplicateArtworkException();
           // When a baseline is active, a re-recorded result must match the stored resume mode,
           // snapshot value, baseline meta value and baseline signature, otherwise RequireCondition
           // rejects it.
-          if (hasBaseline) RequireCondition(GetString2(existing, StringTable.BF()) == StringTable.Bf() && GetString2(existing, StringTable.Bu()) == GetString2(lastSnapshot, StringTable.BU()) && GetString2(existing, StringTable.Bi()) == GetString2(baselineMeta, StringTable.BJ()) && GetString2(existing, StringTable.Bt()) == baselineSignature, StringTable.Bk());
+          if (hasBaseline) RequireCondition(GetString(existing, StringTable.BF()) == StringTable.Bf() && GetString(existing, StringTable.Bu()) == GetString(lastSnapshot, StringTable.BU()) && GetString(existing, StringTable.Bi()) == GetString(baselineMeta, StringTable.BJ()) && GetString(existing, StringTable.Bt()) == baselineSignature, StringTable.Bk());
           statusSnapshot = store; return;
         }
         // Uniqueness is checked only against records whose mode differs from the resumed mode, so
         // resumed entries do not block a new hash.
-        Obnerix.ComputeV1.ArtworkUniqueness.RequireNew(result.FinalHash, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(records, delegate(Dictionary<string, object> r) { return GetString2(r, StringTable.BF()) != StringTable.Bf(); }), delegate(Dictionary<string, object> r) { return GetString2(r, StringTable.bf()); })));
+        Obnerix.ComputeV1.ArtworkUniqueness.RequireNew(result.FinalHash, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(records, delegate(Dictionary<string, object> r) { return GetString(r, StringTable.BF()) != StringTable.Bf(); }), delegate(Dictionary<string, object> r) { return GetString(r, StringTable.bf()); })));
         // The chain is per device: the newest record for the active device becomes the predecessor
         // of the new one.
-        var prev = System.Linq.Enumerable.LastOrDefault(records, delegate(Dictionary<string, object> r) { return EqualsIgnoreCase(GetString2(r, StringTable.Bs()), activeDevice.DeviceId); });
+        var prev = System.Linq.Enumerable.LastOrDefault(records, delegate(Dictionary<string, object> r) { return EqualsIgnoreCase(GetString(r, StringTable.Bs()), activeDevice.DeviceId); });
         if (prev != null) {
           // A predecessor that fails wallet validation stops the chain unless a baseline is active
           // and the predecessor carries the expected status value and is not a resumed entry.
-          if (!IsWalletRecordValid(prev) && !(hasBaseline && GetString2(prev, StringTable.db()) == StringTable.dC() && GetString2(prev, StringTable.BF()) != StringTable.Bf())) throw new InvalidOperationException(PickMessage(StringTable.Jc(), StringTable.JD()));
+          if (!IsWalletRecordValid(prev) && !(hasBaseline && GetString(prev, StringTable.db()) == StringTable.dC() && GetString(prev, StringTable.BF()) != StringTable.Bf())) throw new InvalidOperationException(PickMessage(StringTable.Jc(), StringTable.JD()));
           // The new record links back to the predecessor's id and takes its height plus one (a
           // predecessor without a height counts as 1, so the new one gets 2); the predecessor also
           // gets a forward link to the new id, and its non-blank name carries over.
-          record[StringTable.Jd()] = GetString2(prev, StringTable.bG()); record[StringTable.JE()] = GetInt(prev, StringTable.JE(), 1) + 1; var prevCode = GetString2(prev, StringTable.iB()); if (!string.IsNullOrWhiteSpace(prevCode)) record[StringTable.iB()] = prevCode; prev[StringTable.Je()] = id;
+          record[StringTable.Jd()] = GetString(prev, StringTable.bG()); record[StringTable.JE()] = GetInt(prev, StringTable.JE(), 1) + 1; var prevCode = GetString(prev, StringTable.iB()); if (!string.IsNullOrWhiteSpace(prevCode)) record[StringTable.iB()] = prevCode; prev[StringTable.Je()] = id;
         }
         // The whole store, including the mutated predecessor, is written while the lock is still
         // held so the back and forward links land together.
@@ -64,7 +64,7 @@ namespace Obnerix.Desktop {
       }
       // The cached result and its digest are cleared so the next load re-reads and re-verifies the
       // files from disk.
-      cachedResult=null; contextSeed=null;
+      cachedResult=null; cachedResultDigest=null;
     }
     private void RenameArtwork(string name) {
       // The name is stripped by the pattern and trimmed before the length check, so it must keep 1
@@ -74,7 +74,7 @@ namespace Obnerix.Desktop {
       using (var storeLock = FileOpener.OpenWithRetry(cacheDirectory, StringTable.JB(), 10000, CancellationToken.None, StringTable.Jb())) {
         // The record is looked up again inside the lock because the store may have changed since
         // FindSavedRecord ran.
-        var store = LoadCacheDocument(); var records = GetCacheEntries(store); var id = GetString2(input, StringTable.bG()); var record = System.Linq.Enumerable.LastOrDefault(records, delegate(Dictionary<string, object> r) { return GetString2(r, StringTable.bG()) == id; }); if (record == null) throw new InvalidOperationException(StringTable.Jh()); record[StringTable.iB()] = name; WriteJsonAtomically(configPath, store); statusSnapshot = store;
+        var store = LoadCacheDocument(); var records = GetCacheEntries(store); var id = GetString(input, StringTable.bG()); var record = System.Linq.Enumerable.LastOrDefault(records, delegate(Dictionary<string, object> r) { return GetString(r, StringTable.bG()) == id; }); if (record == null) throw new InvalidOperationException(StringTable.Jh()); record[StringTable.iB()] = name; WriteJsonAtomically(configPath, store); statusSnapshot = store;
       }
     }
     private void SetRenderMode(string value) {
@@ -93,11 +93,11 @@ namespace Obnerix.Desktop {
       var input = FindSavedRecord(); if (input == null) throw new InvalidOperationException(PickMessage(StringTable.Jg(), StringTable.JH()));
       // When the result names no image or it is missing, the SVG path stored in the record is used
       // instead.
-      var result = LoadResult(input); var image = result.ImageFile; if (string.IsNullOrWhiteSpace(image) || !File.Exists(image)) image = GetString2(input, StringTable.JA());
+      var result = LoadResult(input); var image = result.ImageFile; if (string.IsNullOrWhiteSpace(image) || !File.Exists(image)) image = GetString(input, StringTable.JA());
       image = ResolveSiblingPath(image, ResolveSafePath(result.ResultFile), null); var ext = Path.GetExtension(image).ToLowerInvariant(); if ((ext != StringTable.Jl() && ext != StringTable.iO()) || !File.Exists(image)) throw new InvalidDataException(StringTable.JM());
       // An SVG passes only if its bytes hash the same as a freshly rebuilt document for the same
       // result and id.
-      if (ext == StringTable.iO()) { var rendered = FileHelper.ReadAllBytesLimited(image, 16777216); if (!EqualsIgnoreCase(ComputeSha256Hex(rendered), ComputeSha256Hex(BuildSvgDocument(result, GetString2(input, StringTable.bG()))))) throw new InvalidDataException(StringTable.Jm()); }
+      if (ext == StringTable.iO()) { if (!EqualsIgnoreCase(ComputeSha256Hex(FileHelper.ReadAllBytesLimited(image, 16777216)), ComputeSha256Hex(BuildSvgDocument(result, GetString(input, StringTable.bG()))))) throw new InvalidDataException(StringTable.Jm()); }
       if (ext == StringTable.Jl()) {
         using (var stream = new MemoryStream(FileHelper.ReadAllBytesLimited(image, 8388608), false)) using (var bitmap = new System.Drawing.Bitmap(stream)) {
           // The bitmap is re-flattened to RGB bytes in row-major order, three bytes per pixel, so
@@ -112,11 +112,11 @@ namespace Obnerix.Desktop {
     private Dictionary<string, object> BuildStatus(string error, string notice) {
       UpdateTelemetryStatus(); object verification = null; string stateHash = null; bool unchanged = false, hasResult = false, hasChainReport = false;
       // A state is reported as unchanged only when the new hash equals both previousStateHash and
-      // lastError; otherwise the verification record is rebuilt and the hash remembered.
-      try { RefreshState(); var input = FindSavedRecord(); var complete = VerifyResult(input); if (complete != null) { hasResult = true; var hash = ComputeSha256Hex(Encoding.UTF8.GetBytes(serializer.Serialize(input) + StringTable.S() + contextSeed)); if (!string.IsNullOrEmpty(previousStateHash) && EqualsIgnoreCase(previousStateHash, hash) && EqualsIgnoreCase(lastError, hash)) { unchanged=true; stateHash=hash; } else { verification=BuildVerificationRecord(input, complete); lastError=hash; stateHash=hash; } }
+      // lastSentStateHash; otherwise the verification record is rebuilt and the hash remembered.
+      try { RefreshState(); var input = FindSavedRecord(); var verifiedResult = VerifyResult(input); if (verifiedResult != null) { hasResult = true; var hash = ComputeSha256Hex(Encoding.UTF8.GetBytes(serializer.Serialize(input) + StringTable.S() + cachedResultDigest)); if (!string.IsNullOrEmpty(previousStateHash) && EqualsIgnoreCase(previousStateHash, hash) && EqualsIgnoreCase(lastSentStateHash, hash)) { unchanged=true; stateHash=hash; } else { verification=BuildVerificationRecord(input, verifiedResult); lastSentStateHash=hash; stateHash=hash; } }
         // Without a verified result, a chain report is shown under a fixed hash, sent again only
         // when that hash was not already seen.
-        if (complete==null) { var completeJob=GetChainReport(); if(completeJob!=null){ hasChainReport=true; var completedHash=StringTable.JO(); unchanged=EqualsIgnoreCase(previousStateHash,completedHash)&&EqualsIgnoreCase(lastError,completedHash); verification=unchanged?null:completeJob; stateHash=completedHash; lastError=completedHash; } }
+        if (verifiedResult==null) { var chainReport=GetChainReport(); if(chainReport!=null){ hasChainReport=true; var chainReportHash=StringTable.JO(); unchanged=EqualsIgnoreCase(previousStateHash,chainReportHash)&&EqualsIgnoreCase(lastSentStateHash,chainReportHash); verification=unchanged?null:chainReport; stateHash=chainReportHash; lastSentStateHash=chainReportHash; } }
       } catch (Exception fail) { verification=null; stateHash=null; unchanged=false; hasResult=false; hasChainReport=false; hasError=false; chainVersion=StringTable.m(); if (string.IsNullOrEmpty(error)) error=fail.Message; }
       // Progress percent is clamped to 0..100 and is 0 when the total iteration count is zero; for
       // example 30 of 120 iterations gives 25.
@@ -130,20 +130,20 @@ namespace Obnerix.Desktop {
       if (!string.IsNullOrEmpty(notice)) snapshot[StringTable.jb()]=notice; return snapshot;
     }
     private Dictionary<string, object> BuildVerificationRecord(Dictionary<string,object> record, Obnerix.ComputeV1.Result result) {
-      var verification = new Dictionary<string, object> { { StringTable.ig(), StringTable.jC() }, { StringTable.bG(), GetString2(record, StringTable.bG()) }, { StringTable.iB(), GetString2(record, StringTable.iB()) }, { StringTable.db(), StringTable.dC() }, { StringTable.ir(), GetString2(record, StringTable.ir()) }, { StringTable.jc(), true }, { StringTable.jD(), StringTable.jd() }, { StringTable.jE(), new Dictionary<string,object>{ { StringTable.je(), GetString2(record, StringTable.Bs()) }, { StringTable.iB(), GetString2(record, StringTable.im()) }, { StringTable.ic(), GetString2(record, StringTable.ic()) }, { StringTable.iq(), GetValue(record, StringTable.iq()) }, { StringTable.@in(), GetString2(record, StringTable.@in()) }, { StringTable.jF(), StringTable.CachedString736() } } }, { StringTable.jf(), new Dictionary<string,object>{ { StringTable.jG(), string.IsNullOrEmpty(GetString2(record,StringTable.BF())) ? StringTable.@is() : GetString2(record,StringTable.BF()) }, { StringTable.bh(), result.Algorithm }, { StringTable.iT(), result.Iterations }, { StringTable.it(), GetValue(record, StringTable.it()) }, { StringTable.iS(), GetValue(record, StringTable.iS()) }, { StringTable.jg(), result.Parameters == null ? null : result.Parameters.Regime }, { StringTable.jH(), result.Parameters == null || string.IsNullOrEmpty(result.Parameters.IdentityHash) ? null : result.Parameters.IdentityHash.Substring(0,16) }, { StringTable.iv(), result.ArtDna }, { StringTable.iW(), result.StyleSignature }, { StringTable.iw(), StringTable.iX() }, { StringTable.ix(), GetValue(record, StringTable.ix()) }, { StringTable.iY(), GetValue(record, StringTable.iY()) }, { StringTable.iy(), GetValue(record, StringTable.iy()) }, { StringTable.CachedString446(), GetValue(record, StringTable.CachedString446()) }, { StringTable.CachedString447(), GetValue(record, StringTable.CachedString447()) }, { StringTable.CachedString448(), GetValue(record, StringTable.CachedString448()) }, { StringTable.CachedString449(), StringTable.jh() }, { StringTable.iu(), result.InputHash }, { StringTable.iV(), result.KernelHash }, { StringTable.bf(), result.FinalHash }, { StringTable.iU(), result.ComputeDeviceName }, { StringTable.jI(), result.DeviceDriver }, { StringTable.ji(), result.Parameters }, { StringTable.jJ(), result.DispatchCount }, { StringTable.CachedString471(), StringTable.jj() } } }, { StringTable.CachedString544(), new Dictionary<string,object>{ { StringTable.jK(), result.Width }, { StringTable.jk(), result.Height }, { StringTable.jL(), result.Pixels }, { StringTable.jl(), result.FinalHash } } } };
+      var verification = new Dictionary<string, object> { { StringTable.ig(), StringTable.jC() }, { StringTable.bG(), GetString(record, StringTable.bG()) }, { StringTable.iB(), GetString(record, StringTable.iB()) }, { StringTable.db(), StringTable.dC() }, { StringTable.ir(), GetString(record, StringTable.ir()) }, { StringTable.jc(), true }, { StringTable.jD(), StringTable.jd() }, { StringTable.jE(), new Dictionary<string,object>{ { StringTable.je(), GetString(record, StringTable.Bs()) }, { StringTable.iB(), GetString(record, StringTable.im()) }, { StringTable.ic(), GetString(record, StringTable.ic()) }, { StringTable.iq(), GetValue(record, StringTable.iq()) }, { StringTable.@in(), GetString(record, StringTable.@in()) }, { StringTable.jF(), StringTable.CachedString736() } } }, { StringTable.jf(), new Dictionary<string,object>{ { StringTable.jG(), string.IsNullOrEmpty(GetString(record,StringTable.BF())) ? StringTable.@is() : GetString(record,StringTable.BF()) }, { StringTable.bh(), result.Algorithm }, { StringTable.iT(), result.Iterations }, { StringTable.it(), GetValue(record, StringTable.it()) }, { StringTable.iS(), GetValue(record, StringTable.iS()) }, { StringTable.jg(), result.Parameters == null ? null : result.Parameters.Regime }, { StringTable.jH(), result.Parameters == null || string.IsNullOrEmpty(result.Parameters.IdentityHash) ? null : result.Parameters.IdentityHash.Substring(0,16) }, { StringTable.iv(), result.ArtDna }, { StringTable.iW(), result.StyleSignature }, { StringTable.iw(), StringTable.iX() }, { StringTable.ix(), GetValue(record, StringTable.ix()) }, { StringTable.iY(), GetValue(record, StringTable.iY()) }, { StringTable.iy(), GetValue(record, StringTable.iy()) }, { StringTable.CachedString446(), GetValue(record, StringTable.CachedString446()) }, { StringTable.CachedString447(), GetValue(record, StringTable.CachedString447()) }, { StringTable.CachedString448(), GetValue(record, StringTable.CachedString448()) }, { StringTable.CachedString449(), StringTable.jh() }, { StringTable.iu(), result.InputHash }, { StringTable.iV(), result.KernelHash }, { StringTable.bf(), result.FinalHash }, { StringTable.iU(), result.ComputeDeviceName }, { StringTable.jI(), result.DeviceDriver }, { StringTable.ji(), result.Parameters }, { StringTable.jJ(), result.DispatchCount }, { StringTable.CachedString471(), StringTable.jj() } } }, { StringTable.CachedString544(), new Dictionary<string,object>{ { StringTable.jK(), result.Width }, { StringTable.jk(), result.Height }, { StringTable.jL(), result.Pixels }, { StringTable.jl(), result.FinalHash } } } };
       CopyChainFields((Dictionary<string,object>)verification[StringTable.jf()], record); CopyCommunityFields((Dictionary<string,object>)verification[StringTable.jf()], record); FillTimingFields((Dictionary<string,object>)verification[StringTable.jf()], record, result); return verification;
     }
     /// <summary>
     /// For continued runs the stored offset is subtracted from elapsed time, never below zero; for
     /// example 90 seconds with an offset of 60 reports 30.
     /// </summary>
-    private static void FillTimingFields(Dictionary<string,object> target, Dictionary<string,object> record, Obnerix.ComputeV1.Result result) { var mode=GetString2(record,StringTable.BF()); var isResumed=mode==StringTable.Bf(); var isContinued=mode==StringTable.jM(); target[StringTable.jm()]=isResumed?StringTable.jO():isContinued?StringTable.jn():StringTable.jN(); target[StringTable.jo()]=isResumed?StringTable.jQ():isContinued?StringTable.jp():StringTable.jP(); var offset=GetDouble(record,StringTable.CachedString445(),0.0); var seconds=result.ElapsedSeconds; if (isContinued) seconds=Math.Max(0,seconds-offset); target[StringTable.jq()]=seconds; target[StringTable.jR()]=isResumed||isContinued?(object)offset:null; }
+    private static void FillTimingFields(Dictionary<string,object> target, Dictionary<string,object> record, Obnerix.ComputeV1.Result result) { var mode=GetString(record,StringTable.BF()); var isResumed=mode==StringTable.Bf(); var isContinued=mode==StringTable.jM(); target[StringTable.jm()]=isResumed?StringTable.jO():isContinued?StringTable.jn():StringTable.jN(); target[StringTable.jo()]=isResumed?StringTable.jQ():isContinued?StringTable.jp():StringTable.jP(); var offset=GetDouble(record,StringTable.CachedString445(),0.0); var seconds=result.ElapsedSeconds; if (isContinued) seconds=Math.Max(0,seconds-offset); target[StringTable.jq()]=seconds; target[StringTable.jR()]=isResumed||isContinued?(object)offset:null; }
     private Obnerix.ComputeV1.Result LoadResult(Dictionary<string,object> record) {
-      var path = ResolveSafePath(GetString2(record,StringTable.iZ())); var json=FileHelper.ReadAllBytesLimited(path,16777216); var digest=ComputeSha256Hex(json); var finalHash=GetString2(record,StringTable.bf());
+      var path = ResolveSafePath(GetString(record,StringTable.iZ())); var json=FileHelper.ReadAllBytesLimited(path,16777216); var digest=ComputeSha256Hex(json); var finalHash=GetString(record,StringTable.bf());
       // The cached result is reused only when the path, the file's SHA-256 digest and the stored
       // final hash all match; every branch is then validated again, so a reused object is still
       // checked against pixels, raw file and record binding.
-      Obnerix.ComputeV1.Result result = cachedResult != null && path == cachedResultFile && EqualsIgnoreCase(contextSeed,digest) && EqualsIgnoreCase(cachedFinalHash,finalHash) ? cachedResult : serializer.Deserialize<Obnerix.ComputeV1.Result>(new UTF8Encoding(false,true).GetString(json)); ValidateResultFiles(result,path); ReadVerifiedPixels(result); ValidateResultBinding(record,result); cachedResult=result; cachedResultFile=path; contextSeed=digest; cachedFinalHash=result.FinalHash; return result;
+      Obnerix.ComputeV1.Result result = cachedResult != null && path == cachedResultFile && EqualsIgnoreCase(cachedResultDigest,digest) && EqualsIgnoreCase(cachedFinalHash,finalHash) ? cachedResult : serializer.Deserialize<Obnerix.ComputeV1.Result>(new UTF8Encoding(false,true).GetString(json)); ValidateResultFiles(result,path); ReadVerifiedPixels(result); ValidateResultBinding(record,result); cachedResult=result; cachedResultFile=path; cachedResultDigest=digest; cachedFinalHash=result.FinalHash; return result;
     }
     private static byte[] ReadVerifiedPixels(Obnerix.ComputeV1.Result result) {
       // Only square 128 or 256 images pass, and Pixels must hold exactly Width*Height entries; for
@@ -170,12 +170,12 @@ namespace Obnerix.Desktop {
       // The JSON is written to a uniquely named temporary file in the same directory and then
       // swapped in, so readers never see a half-written file; the finally block removes the
       // temporary file if the swap did not happen.
-      FileHelper.EnsureWithin(cacheDirectory,path); var directory=Path.GetDirectoryName(path); Directory.CreateDirectory(directory); var temp=Path.Combine(directory,StringTable.jY()+Guid.NewGuid().ToString(StringTable.CachedString547())+StringTable.CachedString548()); FileHelper.EnsureWithin(cacheDirectory,temp); try { var bytes=new UTF8Encoding(false).GetBytes(serializer.Serialize(value)); FileHelper.WriteAllBytes(temp,bytes); FileHelper.EnsureWithin(cacheDirectory,path); if(File.Exists(path)) File.Replace(temp,path,null); else File.Move(temp,path); } finally { if(File.Exists(temp)) File.Delete(temp); }
+      FileHelper.EnsureWithin(cacheDirectory,path); var directory=Path.GetDirectoryName(path); Directory.CreateDirectory(directory); var temp=Path.Combine(directory,StringTable.jY()+Guid.NewGuid().ToString(StringTable.CachedString547())+StringTable.CachedString548()); FileHelper.EnsureWithin(cacheDirectory,temp); try { FileHelper.WriteAllBytes(temp,new UTF8Encoding(false).GetBytes(serializer.Serialize(value))); FileHelper.EnsureWithin(cacheDirectory,path); if(File.Exists(path)) File.Replace(temp,path,null); else File.Move(temp,path); } finally { if(File.Exists(temp)) File.Delete(temp); }
     }
     private static string ComputeSha256Hex(byte[] data) { using(var sha=System.Security.Cryptography.SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace(StringTable.M(),StringTable.m()).ToLowerInvariant(); }
     private static string HashFile(string path) { using(var stream=File.OpenRead(path)) using(var sha=System.Security.Cryptography.SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(stream)).Replace(StringTable.M(),StringTable.m()).ToLowerInvariant(); }
     private static object GetValue(Dictionary<string,object> record, string key) { object value; return record != null && record.TryGetValue(key,out value)?value:null; }
-    private static string GetString2(Dictionary<string,object> record, string key) { return Convert.ToString(GetValue(record,key), System.Globalization.CultureInfo.InvariantCulture)??StringTable.m(); }
+    private static string GetString(Dictionary<string,object> record, string key) { return Convert.ToString(GetValue(record,key), System.Globalization.CultureInfo.InvariantCulture)??StringTable.m(); }
     private static bool GetBool(Dictionary<string,object> record, string key) { var value=GetValue(record,key); return value is bool && (bool)value; }
     /// <summary>
     /// A missing key yields the fallback, but a present value that is not an integer throws, naming
@@ -208,13 +208,11 @@ namespace Obnerix.Desktop {
     /// A value that is not a JSON object gives null, so the caller's own check reports it.
     /// </summary>
     private static Dictionary<string,object> AsDictionary(object value) { return value as Dictionary<string,object>; }
-    private static Dictionary<string,object> B(object value) { return AsDictionary(value); }
     /// <summary>
     /// A missing key yields the fallback; a present value that is not a finite number throws
     /// InvalidDataException naming the key.
     /// </summary>
     private static double GetDouble(Dictionary<string,object> record, string key, double fallback) { var value=GetValue(record,key); if(value==null) return fallback; double parsed; if(!double.TryParse(Convert.ToString(value,System.Globalization.CultureInfo.InvariantCulture),System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out parsed)||double.IsNaN(parsed)||double.IsInfinity(parsed)) throw new InvalidDataException(StringTable.jy()+key); return parsed; }
-    private static double A(Dictionary<string,object> record, string key, double fallback) { return GetDouble(record, key, fallback); }
     /// <summary>
     /// Returns the checked result of a device record, or null when there is no device record. A
     /// record whose files or binding fail the checks throws.
@@ -232,7 +230,7 @@ namespace Obnerix.Desktop {
     /// The record must describe exactly this result: id, hashes, device and result file.
     /// </summary>
     private void ValidateResultBinding(Dictionary<string,object> record, Obnerix.ComputeV1.Result result) {
-      RequireCondition(GetString2(record, StringTable.bG()) == StringTable.bE() + result.FinalHash.ToUpperInvariant() && EqualsIgnoreCase(GetString2(record, StringTable.bf()), result.FinalHash) && GetString2(record, StringTable.iv()) == result.ArtDna && GetString2(record, StringTable.iV()) == result.KernelHash && GetString2(record, StringTable.iu()) == result.InputHash && EqualsIgnoreCase(GetString2(record, StringTable.Bs()), result.HardwareId) && string.Equals(ResolveSafePath(GetString2(record, StringTable.iZ())), ResolveSafePath(result.ResultFile), StringComparison.OrdinalIgnoreCase), StringTable.CachedString417());
+      RequireCondition(GetString(record, StringTable.bG()) == StringTable.bE() + result.FinalHash.ToUpperInvariant() && EqualsIgnoreCase(GetString(record, StringTable.bf()), result.FinalHash) && GetString(record, StringTable.iv()) == result.ArtDna && GetString(record, StringTable.iV()) == result.KernelHash && GetString(record, StringTable.iu()) == result.InputHash && EqualsIgnoreCase(GetString(record, StringTable.Bs()), result.HardwareId) && string.Equals(ResolveSafePath(GetString(record, StringTable.iZ())), ResolveSafePath(result.ResultFile), StringComparison.OrdinalIgnoreCase), StringTable.CachedString417());
     }
     /// <summary>
     /// Full path of a file that must lie inside the data root.
@@ -249,17 +247,17 @@ namespace Obnerix.Desktop {
     private object BuildVerificationReport() {
       var record = FindSavedRecord(); Obnerix.ComputeV1.Result result = null; string error = StringTable.m();
       try { result = VerifyResult(record); } catch (Exception ex) { error = ex.Message; }
-      return new Dictionary<string, object> { { StringTable.Jo(), result != null ? StringTable.jd() : record == null ? StringTable.Oq() : StringTable.IU() }, { StringTable.je(), GetDeviceId() }, { StringTable.bG(), record == null ? null : GetString2(record, StringTable.bG()) }, { StringTable.bf(), result == null ? null : result.FinalHash }, { StringTable.bU(), error } };
+      return new Dictionary<string, object> { { StringTable.Jo(), result != null ? StringTable.jd() : record == null ? StringTable.Oq() : StringTable.IU() }, { StringTable.je(), GetDeviceId() }, { StringTable.bG(), record == null ? null : GetString(record, StringTable.bG()) }, { StringTable.bf(), result == null ? null : result.FinalHash }, { StringTable.bU(), error } };
     }
     /// <summary>
     /// Drops the cached result and re-reads the ledger, so the next report checks the files on disk.
     /// </summary>
-    private void RefreshVerification() { cachedResult = null; contextSeed = null; statusSnapshot = LoadCacheDocument(); }
+    private void RefreshVerification() { cachedResult = null; cachedResultDigest = null; statusSnapshot = LoadCacheDocument(); }
     private void StopTelemetry() { if (pollTimer != null) { pollTimer.Dispose(); pollTimer = null; } StopEnergyClock(); }
     /// <summary>
     /// A result made under a community baseline records which baseline and mode it belongs to.
     /// </summary>
-    private void AddBaselineFields(Dictionary<string,object> record) { if (!hasBaseline) return; record[StringTable.BJ()] = GetString2(baselineMeta, StringTable.BJ()); record[StringTable.BI()] = GetBool(baselineMeta, StringTable.BI()); record[StringTable.Dh()] = GetString2(lastSnapshot, StringTable.Dh()); }
+    private void AddBaselineFields(Dictionary<string,object> record) { if (!hasBaseline) return; record[StringTable.BJ()] = GetString(baselineMeta, StringTable.BJ()); record[StringTable.BI()] = GetBool(baselineMeta, StringTable.BI()); record[StringTable.Dh()] = GetString(lastSnapshot, StringTable.Dh()); }
     /// <summary>
     /// Copies the baseline fields AddBaselineFields put on a record into its verification block.
     /// </summary>

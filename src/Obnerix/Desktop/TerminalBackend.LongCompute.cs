@@ -44,14 +44,14 @@ namespace Obnerix.Desktop
         /// </summary>
         private void HandleRequest(string command, Dictionary<string, object> payload, Dictionary<string, object> request)
         {
-            string selectedAddress = GetString2(payload, StringTable.bt());
-            string selectedPublicKey = GetString2(payload, StringTable.Hx());
+            string selectedAddress = GetString(payload, StringTable.bt());
+            string selectedPublicKey = GetString(payload, StringTable.Hx());
             // The address in the request must match the selected payload address, so a command
             // cannot act on a wallet other than the one the interface shows.
-            RequireCondition(GetString2(request, StringTable.lM()) == selectedAddress, StringTable.lN());
+            RequireCondition(GetString(request, StringTable.lM()) == selectedAddress, StringTable.lN());
             // The wallet file must exist on disk. When RequiresWalletGrant says so, the backend
             // must also be synced before any command goes on.
-            RequireCondition(GetString2(payload, StringTable.CachedString549()) == StringTable.CachedString550() && walletCrypto.Exists(ResolveDataPath(StringTable.MN(), selectedAddress)) && (!RequiresWalletGrant(payload) || isSynced), StringTable.md());
+            RequireCondition(GetString(payload, StringTable.CachedString549()) == StringTable.CachedString550() && walletCrypto.Exists(ResolveDataPath(StringTable.MN(), selectedAddress)) && (!RequiresWalletGrant(payload) || isSynced), StringTable.md());
             RequireCondition(Regex.IsMatch(selectedPublicKey, StringTable.Lx()) && !EqualsIgnoreCase(selectedPublicKey, StringTable.CachedString492()), StringTable.nh());
             // The selected key and address are recorded under syncLock together with the operation
             // status. This keeps BuildResponse from ever pairing one wallet's key with another
@@ -89,14 +89,14 @@ namespace Obnerix.Desktop
             }
             if (command == StringTable.IA())
             {
-                string reference = GetString2(request, StringTable.nI());
+                string reference = GetString(request, StringTable.nI());
                 // Retry is allowed only when the record belongs to this address and the supplied
                 // reference, after the format check, matches the stored hash with case ignored.
-                RequireCondition(stored != null && GetString2(stored, StringTable.bt()) == selectedAddress && Regex.IsMatch(reference, StringTable.CachedString528()) && EqualsIgnoreCase(reference, GetString2(stored, StringTable.Ny())), StringTable.ni());
+                RequireCondition(stored != null && GetString(stored, StringTable.bt()) == selectedAddress && Regex.IsMatch(reference, StringTable.CachedString528()) && EqualsIgnoreCase(reference, GetString(stored, StringTable.Ny())), StringTable.ni());
                 CompleteTransaction(rpcUrl, stored, selectedAddress);
                 // Rebroadcast happens only when the refreshed status still equals the value
                 // CompleteRequest writes on a failed send. Any other status ends the retry.
-                if (GetString2(stored, StringTable.bK()) != StringTable.Hm())
+                if (GetString(stored, StringTable.bK()) != StringTable.Hm())
                 {
                     return;
                 }
@@ -108,23 +108,23 @@ namespace Obnerix.Desktop
             }
             // A new prepare or submit is blocked while an earlier stored transfer is not final.
             // The record is refreshed once and must then read final, or the command fails.
-            if (stored != null && !IsFinalStatus(GetString2(stored, StringTable.bK())))
+            if (stored != null && !IsFinalStatus(GetString(stored, StringTable.bK())))
             {
                 CompleteTransaction(rpcUrl, stored, selectedAddress);
-                RequireCondition(IsFinalStatus(GetString2(stored, StringTable.bK())), StringTable.nJ());
+                RequireCondition(IsFinalStatus(GetString(stored, StringTable.bK())), StringTable.nJ());
             }
             if (command == StringTable.hy())
             {
                 // The amount is converted to its wei string before estimation, so the estimate and
                 // the held pending record use the same integer form.
-                string amount = ToWeiString(GetString2(request, StringTable.nj()));
+                string amount = ToWeiString(GetString(request, StringTable.nj()));
                 // The recipient is normalized by the signer first. The normalized value, not the
                 // raw input, is estimated, stored and later signed.
                 Dictionary<string, object> normalized = InvokeSigner(StringTable.nK(), new Dictionary<string, object>
                 {
-                    { StringTable.NQ(), GetString2(request, StringTable.NQ()).Trim() }
+                    { StringTable.NQ(), GetString(request, StringTable.NQ()).Trim() }
                 });
-                string recipient = GetString2(normalized, StringTable.NQ());
+                string recipient = GetString(normalized, StringTable.NQ());
                 Dictionary<string, object> prepared = EstimateTransaction(rpcUrl, selectedPublicKey, recipient, amount);
                 // A fresh id ties the later submit to this exact prepared record. Submit rejects
                 // any id that does not match.
@@ -152,10 +152,10 @@ namespace Obnerix.Desktop
                 return;
             }
             RequireCondition(command == StringTable.hZ(), StringTable.mF());
-            string requestId = GetString2(request, StringTable.NY());
+            string requestId = GetString(request, StringTable.NY());
             // A submit repeated with the id of a transfer already stored only refreshes that
             // record, so the same transfer is never signed or broadcast twice.
-            if (stored != null && GetString2(stored, StringTable.NY()) == requestId)
+            if (stored != null && GetString(stored, StringTable.NY()) == requestId)
             {
                 CompleteTransaction(rpcUrl, stored, selectedAddress);
                 return;
@@ -167,18 +167,18 @@ namespace Obnerix.Desktop
                 // snapshot even if chainStatus is replaced meanwhile.
                 pending = chainStatus == null ? null : new Dictionary<string, object>(chainStatus);
             }
-            RequireCondition(pending != null && Regex.IsMatch(requestId, StringTable.cV()) && GetString2(pending, StringTable.NY()) == requestId, StringTable.nL());
+            RequireCondition(pending != null && Regex.IsMatch(requestId, StringTable.cV()) && GetString(pending, StringTable.NY()) == requestId, StringTable.nL());
             // The held transfer must still match the current address, device, chain id and public
             // key. A change to any of them since prepare rejects the submit.
-            RequireCondition(GetString2(pending, StringTable.bt()) == selectedAddress && EqualsIgnoreCase(GetString2(pending, StringTable.BS()), authorizedDeviceId) && GetString2(pending, StringTable.Ch()) == GetChainId() && EqualsIgnoreCase(GetString2(pending, StringTable.Np()), selectedPublicKey), StringTable.nl());
-            RequireCondition(ParseUint256(GetString2(pending, StringTable.lS()), StringTable.nM()) > GetUnixTimeSeconds(), StringTable.nm());
+            RequireCondition(GetString(pending, StringTable.bt()) == selectedAddress && EqualsIgnoreCase(GetString(pending, StringTable.BS()), authorizedDeviceId) && GetString(pending, StringTable.Ch()) == GetChainId() && EqualsIgnoreCase(GetString(pending, StringTable.Np()), selectedPublicKey), StringTable.nl());
+            RequireCondition(ParseUint256(GetString(pending, StringTable.lS()), StringTable.nM()) > GetUnixTimeSeconds(), StringTable.nm());
             // The transfer is estimated again. Every compared field must equal the prepared value,
             // so the user signs only what was shown.
-            Dictionary<string, object> current = EstimateTransaction(rpcUrl, selectedPublicKey, GetString2(pending, StringTable.NQ()), GetString2(pending, StringTable.na()));
+            Dictionary<string, object> current = EstimateTransaction(rpcUrl, selectedPublicKey, GetString(pending, StringTable.NQ()), GetString(pending, StringTable.na()));
             string[] comparedKeys = new string[] { StringTable.Nu(), StringTable.NV(), StringTable.CachedString388(), StringTable.NW(), StringTable.Nw() };
             foreach (string key in comparedKeys)
             {
-                RequireCondition(GetString2(current, key) == GetString2(pending, key), StringTable.nk());
+                RequireCondition(GetString(current, key) == GetString(pending, key), StringTable.nk());
             }
             // This is the last permission check before key material is loaded.
             AssertCanSubmit();
@@ -198,11 +198,11 @@ namespace Obnerix.Desktop
                     { StringTable.nO(), new Dictionary<string, object>
                         {
                             { StringTable.Ch(), GetChainId() },
-                            { StringTable.NQ(), GetString2(pending, StringTable.NQ()) },
-                            { StringTable.Nq(), GetString2(pending, StringTable.na()) },
-                            { StringTable.CachedString388(), (long)ParseUint256(GetString2(pending, StringTable.CachedString388()), StringTable.Nt()) },
-                            { StringTable.Nu(), GetString2(pending, StringTable.Nu()) },
-                            { StringTable.NV(), GetString2(pending, StringTable.NV()) },
+                            { StringTable.NQ(), GetString(pending, StringTable.NQ()) },
+                            { StringTable.Nq(), GetString(pending, StringTable.na()) },
+                            { StringTable.CachedString388(), (long)ParseUint256(GetString(pending, StringTable.CachedString388()), StringTable.Nt()) },
+                            { StringTable.Nu(), GetString(pending, StringTable.Nu()) },
+                            { StringTable.NV(), GetString(pending, StringTable.NV()) },
                             { StringTable.Cx(), StringTable.aJ() }
                         } }
                 });
@@ -214,16 +214,16 @@ namespace Obnerix.Desktop
                     keyMaterial.Clear();
                 }
             }
-            string signedPayload = GetString2(signed, StringTable.NZ());
-            string payloadHash = GetString2(signed, StringTable.Ny());
+            string signedPayload = GetString(signed, StringTable.NZ());
+            string payloadHash = GetString(signed, StringTable.Ny());
             // The signer's answer is accepted only if it reports the same public key, the payload
             // passes the format check, and the recomputed digest of the payload equals the
             // returned hash.
-            RequireCondition(EqualsIgnoreCase(GetString2(signed, StringTable.Np()), selectedPublicKey) && Regex.IsMatch(signedPayload, StringTable.Nz()) && EqualsIgnoreCase(HexDigestHasher.ComputeHexDigest(signedPayload), payloadHash), StringTable.no());
+            RequireCondition(EqualsIgnoreCase(GetString(signed, StringTable.Np()), selectedPublicKey) && Regex.IsMatch(signedPayload, StringTable.Nz()) && EqualsIgnoreCase(HexDigestHasher.ComputeHexDigest(signedPayload), payloadHash), StringTable.no());
             stored = new Dictionary<string, object>(pending);
             stored[StringTable.CF()] = StringTable.NX();
-            stored[StringTable.CM()] = GetString2(sessionInfo, StringTable.CM());
-            stored[StringTable.Ci()] = GetString2(sessionInfo, StringTable.Ci());
+            stored[StringTable.CM()] = GetString(sessionInfo, StringTable.CM());
+            stored[StringTable.Ci()] = GetString(sessionInfo, StringTable.Ci());
             stored[StringTable.NZ()] = signedPayload;
             stored[StringTable.Ny()] = payloadHash;
             stored[StringTable.bK()] = StringTable.nB();
@@ -251,8 +251,8 @@ namespace Obnerix.Desktop
         {
             try
             {
-                object response = SendRpcRequest(rpcUrl, StringTable.np(), new object[] { GetString2(record, StringTable.NZ()) }, true);
-                RequireCondition(EqualsIgnoreCase(response as string, GetString2(record, StringTable.Ny())), StringTable.nQ());
+                object response = SendRpcRequest(rpcUrl, StringTable.np(), new object[] { GetString(record, StringTable.NZ()) }, true);
+                RequireCondition(EqualsIgnoreCase(response as string, GetString(record, StringTable.Ny())), StringTable.nQ());
                 record[StringTable.bK()] = StringTable.CachedString682();
             }
             catch
@@ -263,7 +263,7 @@ namespace Obnerix.Desktop
             SetPendingOperation(record, address);
             lock (syncLock)
             {
-                if (CanSubmit() && GetString2(record, StringTable.bK()) == StringTable.Hm())
+                if (CanSubmit() && GetString(record, StringTable.bK()) == StringTable.Hm())
                 {
                     jobOwner = StringTable.nQ();
                 }
@@ -277,8 +277,8 @@ namespace Obnerix.Desktop
         /// </summary>
         private object BuildResponse(Dictionary<string, object> lease)
         {
-            bool authorized = lease != null && GetString2(lease, StringTable.CachedString549()) == StringTable.CachedString550() && GetString2(lease, StringTable.bt()) == expectedId && EqualsIgnoreCase(GetString2(lease, StringTable.Hx()), inputToken);
-            bool leaseCurrent = authorized && chainStatus != null && ParseUint256(GetString2(chainStatus, StringTable.lS()), StringTable.nM()) > GetUnixTimeSeconds();
+            bool authorized = lease != null && GetString(lease, StringTable.CachedString549()) == StringTable.CachedString550() && GetString(lease, StringTable.bt()) == expectedId && EqualsIgnoreCase(GetString(lease, StringTable.Hx()), inputToken);
+            bool leaseCurrent = authorized && chainStatus != null && ParseUint256(GetString(chainStatus, StringTable.lS()), StringTable.nM()) > GetUnixTimeSeconds();
             string state = authorized ? jobTitle : StringTable.hC();
             // An expired prepared transfer drops the visible state back to idle, even if jobTitle
             // still shows it as held.
@@ -756,8 +756,8 @@ namespace Obnerix.Desktop
             Dictionary<string, object> profile = FindCalibration(gpu);
             // A calibration counts only for the current kernel hash and driver version. A driver
             // update or a new kernel needs recalibration.
-            if (profile == null || !EqualsIgnoreCase(GetString2(profile, StringTable.iV()), workloadPolicy.KernelHash) ||
-                !EqualsIgnoreCase(GetString2(profile, StringTable.Oe()), gpu.DriverVersion))
+            if (profile == null || !EqualsIgnoreCase(GetString(profile, StringTable.iV()), workloadPolicy.KernelHash) ||
+                !EqualsIgnoreCase(GetString(profile, StringTable.Oe()), gpu.DriverVersion))
             {
                 return null;
             }
@@ -786,8 +786,8 @@ namespace Obnerix.Desktop
                 // The reason is the first mismatch found: no policy, then kernel hash, then driver
                 // version, then anything else.
                 reason = workloadPolicy == null ? StringTable.Ok() :
-                    !EqualsIgnoreCase(GetString2(profile, StringTable.iV()), workloadPolicy.KernelHash) ? StringTable.OK() :
-                    !EqualsIgnoreCase(GetString2(profile, StringTable.Oe()), gpu.DriverVersion) ? StringTable.Oj() : StringTable.OJ();
+                    !EqualsIgnoreCase(GetString(profile, StringTable.iV()), workloadPolicy.KernelHash) ? StringTable.OK() :
+                    !EqualsIgnoreCase(GetString(profile, StringTable.Oe()), gpu.DriverVersion) ? StringTable.Oj() : StringTable.OJ();
             }
             string state = calibrationTask != null ? StringTable.Oc() :
                 artworkTitle == StringTable.IU() || artworkTitle == StringTable.It() ? artworkTitle :
@@ -949,7 +949,7 @@ namespace Obnerix.Desktop
         /// </summary>
         private void ClearCalibration(Dictionary<string, object> record)
         {
-            string deviceId = GetString2(record, StringTable.Bs());
+            string deviceId = GetString(record, StringTable.Bs());
             using (FileOpener.OpenWithRetry(cacheDirectory, StringTable.Jk(), 10000, CancellationToken.None, StringTable.JL()))
             {
                 Dictionary<string, object> file = ReadCacheFile(settingsPath, false) ?? new Dictionary<string, object>();

@@ -41,19 +41,19 @@ namespace Obnerix.Desktop {
             bool connected = aB();
             bool isCurrent = this.IsCurrentSession(record);
             Dictionary<string, object> balance = isCurrent ? balanceDocument : null;
-            string operationId = GetString2(balance, StringTable.bt());
+            string operationId = GetString(balance, StringTable.bt());
             string status = connectionStatus;
             bool statusUsable = status != StringTable.bm() && status != StringTable.Hu();
             // The wallet counts as ready only if the balance has the ready status, a stored record
             // exists for its operation, and, where required, syncing is done.
-            bool walletReady = balance != null && GetString2(balance, StringTable.CachedString549()) == StringTable.CachedString550() && walletCrypto.Exists(this.E(StringTable.MN(), operationId)) && (!K(balance) || isSynced);
+            bool walletReady = balance != null && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString550() && walletCrypto.Exists(this.E(StringTable.MN(), operationId)) && (!K(balance) || isSynced);
             bool originMatches = false;
             if (connected && balance != null) {
-                originMatches = !string.IsNullOrEmpty(expectedOrigin) && expectedOrigin == GetString2(balance, StringTable.lf());
+                originMatches = !string.IsNullOrEmpty(expectedOrigin) && expectedOrigin == GetString(balance, StringTable.lf());
             }
             // Retry needs the retry flag plus either the retry status or a ready balance whose
             // wallet is not ready.
-            bool canRetry = balance != null && isRetryAllowed && (GetString2(balance, StringTable.CachedString549()) == StringTable.CachedString552() || K(balance) && GetString2(balance, StringTable.CachedString549()) == StringTable.CachedString550() && !walletReady);
+            bool canRetry = balance != null && isRetryAllowed && (GetString(balance, StringTable.CachedString549()) == StringTable.CachedString552() || K(balance) && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString550() && !walletReady);
             Dictionary<string, object> walletRecord = balance == null ? null : BuildWalletRecord(balance);
             Dictionary<string, object> result = new Dictionary<string, object> {
                 { StringTable.my(), connected },
@@ -70,17 +70,17 @@ namespace Obnerix.Desktop {
                 { StringTable.CachedString454(), canResume && CanSubmit() },
                 { StringTable.Na(), j(StringTable.hZ()) && !canResume && statusUsable && walletReady },
                 { StringTable.LT(), BuildResponse(balance) },
-                { StringTable.Lz(), balance == null ? GetString2(sessionInfo, StringTable.Lz()) : GetString2(balance, StringTable.Lz()) },
+                { StringTable.Lz(), balance == null ? GetString(sessionInfo, StringTable.Lz()) : GetString(balance, StringTable.Lz()) },
                 { StringTable.CachedString451(), balance == null ? null : GetValue(balance, StringTable.CachedString451()) },
                 { StringTable.bt(), balance == null ? null : operationId },
                 { StringTable.CachedString560(), sessionKey },
-                { StringTable.CachedString396(), balance == null ? null : GetString2(balance, StringTable.CachedString396()) },
-                { StringTable.CachedString549(), balance == null ? null : GetString2(balance, StringTable.CachedString549()) },
-                { StringTable.Ml(), balance != null && GetString2(balance, StringTable.CachedString549()) == StringTable.CachedString550() ? GetValue(balance, StringTable.Hx()) : null },
+                { StringTable.CachedString396(), balance == null ? null : GetString(balance, StringTable.CachedString396()) },
+                { StringTable.CachedString549(), balance == null ? null : GetString(balance, StringTable.CachedString549()) },
+                { StringTable.Ml(), balance != null && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString550() ? GetValue(balance, StringTable.Hx()) : null },
                 { StringTable.NB(), balance == null ? null : lastResponse },
-                { StringTable.CachedString673(), j(StringTable.hj()) && !canResume && balance == null && !string.IsNullOrEmpty(recordKey) && hasPrevious && hasError && !GetBool(record, StringTable.BH()) && GetString2(record, StringTable.BG()) == StringTable.Bg() },
-                { StringTable.Nb(), j(StringTable.hk()) && !canResume && statusUsable && (K(balance) ? ab() : GetBool(accountState, StringTable.CachedString570())) && (originMatches && GetString2(balance, StringTable.CachedString549()) == StringTable.CachedString551() || canRetry) },
-                { StringTable.NC(), j(StringTable.hL()) && !canResume && statusUsable && walletReady && GetString2(walletRecord, StringTable.HM()) != StringTable.HN() && GetString2(walletRecord, StringTable.HS()) != StringTable.CI() },
+                { StringTable.CachedString673(), j(StringTable.hj()) && !canResume && balance == null && !string.IsNullOrEmpty(recordKey) && hasPrevious && hasError && !GetBool(record, StringTable.BH()) && GetString(record, StringTable.BG()) == StringTable.Bg() },
+                { StringTable.Nb(), j(StringTable.hk()) && !canResume && statusUsable && (K(balance) ? ab() : GetBool(accountState, StringTable.CachedString570())) && (originMatches && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString551() || canRetry) },
+                { StringTable.NC(), j(StringTable.hL()) && !canResume && statusUsable && walletReady && GetString(walletRecord, StringTable.HM()) != StringTable.HN() && GetString(walletRecord, StringTable.HS()) != StringTable.CI() },
                 { StringTable.Nc(), j(StringTable.LT()) && !canResume && statusUsable && originMatches },
                 { StringTable.ND(), j(StringTable.LU()) && !canResume && statusUsable && walletReady },
                 { StringTable.Nd(), j(StringTable.Lt()) && !canResume },
@@ -165,7 +165,7 @@ namespace Obnerix.Desktop {
         private bool IsCurrentSession(Dictionary<string, object> record) {
             string recordKey = k(record);
             if (balanceDocument != null && IsDeviceUnchanged()) {
-                if (string.IsNullOrEmpty(sessionKey) || sessionKey == GetString2(record, StringTable.bG())) {
+                if (string.IsNullOrEmpty(sessionKey) || sessionKey == GetString(record, StringTable.bG())) {
                     // With no session key, a loaded balance for an unchanged device counts as
                     // current; with a key, the record's key must match and its hash must equal the
                     // expected one.
@@ -232,10 +232,10 @@ namespace Obnerix.Desktop {
                 // status other than empty or ready sets the failure status.
                 if (offlineRecord != null && operationId == StringTable.aN() && !this.HasValidChainSnapshot()) {
                     Dictionary<string, object> snapshot = protocolMonitor == null ? null : protocolMonitor.Snapshot();
-                    string monitorStatus = GetString2(snapshot, StringTable.bK());
+                    string monitorStatus = GetString(snapshot, StringTable.bK());
                     if (monitorStatus != StringTable.m() && monitorStatus != StringTable.Cp()) {
                         connectionStatus = StringTable.bm();
-                        agreementState = string.IsNullOrEmpty(GetString2(snapshot, StringTable.bn())) ? StringTable.lK() : GetString2(snapshot, StringTable.bn());
+                        agreementState = string.IsNullOrEmpty(GetString(snapshot, StringTable.bn())) ? StringTable.lK() : GetString(snapshot, StringTable.bn());
                     }
                     return;
                 }
@@ -322,7 +322,7 @@ namespace Obnerix.Desktop {
             // A version bump restores the node status title only when the current title is one of
             // the two transient ones.
             if (jobTitle == StringTable.NJ() || jobTitle == StringTable.Nj()) {
-                jobTitle = nodeStatus == null ? StringTable.hC() : GetString2(nodeStatus, StringTable.bK());
+                jobTitle = nodeStatus == null ? StringTable.hC() : GetString(nodeStatus, StringTable.bK());
             }
         }
 
@@ -337,11 +337,11 @@ namespace Obnerix.Desktop {
 
         private void SetOperationStatus(string operation) {
             if (balanceDocument != null) {
-                inputToken = GetString2(balanceDocument, StringTable.Hx());
-                expectedId = GetString2(balanceDocument, StringTable.bt());
+                inputToken = GetString(balanceDocument, StringTable.Hx());
+                expectedId = GetString(balanceDocument, StringTable.bt());
             }
             jobOwner = StringTable.m();
-            jobTitle = operation == StringTable.hy() ? StringTable.Nj() : operation == StringTable.hZ() || operation == StringTable.IA() ? StringTable.NK() : nodeStatus == null ? StringTable.hC() : GetString2(nodeStatus, StringTable.bK());
+            jobTitle = operation == StringTable.hy() ? StringTable.Nj() : operation == StringTable.hZ() || operation == StringTable.IA() ? StringTable.NK() : nodeStatus == null ? StringTable.hC() : GetString(nodeStatus, StringTable.bK());
             if (operation == StringTable.hy()) chainStatus = null;
         }
 
@@ -349,19 +349,19 @@ namespace Obnerix.Desktop {
             jobOwner = a(error);
             // A failure keeps a non-final pending status so tracking can go on; otherwise it ends
             // in the failure status.
-            jobTitle = nodeStatus != null && !IsFinalStatus(GetString2(nodeStatus, StringTable.bK())) ? GetString2(nodeStatus, StringTable.bK()) : StringTable.bm();
+            jobTitle = nodeStatus != null && !IsFinalStatus(GetString(nodeStatus, StringTable.bK())) ? GetString(nodeStatus, StringTable.bK()) : StringTable.bm();
             if (jobTitle == StringTable.bm()) chainStatus = null;
             agreementState = StringTable.m();
             // Without a balance the failure status is shown; otherwise the balance's own status is
             // restored.
-            connectionStatus = balanceDocument == null ? StringTable.bm() : GetString2(balanceDocument, StringTable.CachedString549());
+            connectionStatus = balanceDocument == null ? StringTable.bm() : GetString(balanceDocument, StringTable.CachedString549());
         }
 
         private string BuildStorageKey(string address) {
             // The storage key hashes chain id, lowercased genesis hash and lowercased address, so
             // one address gets a separate record on each chain and letter case makes no
             // difference.
-            return StringTable.Nk() + ComputeSha256Hex(Encoding.UTF8.GetBytes(y() + StringTable.Z() + GetString2(sessionInfo, StringTable.CM()).ToLowerInvariant() + StringTable.Z() + address.ToLowerInvariant()));
+            return StringTable.Nk() + ComputeSha256Hex(Encoding.UTF8.GetBytes(y() + StringTable.Z() + GetString(sessionInfo, StringTable.CM()).ToLowerInvariant() + StringTable.Z() + address.ToLowerInvariant()));
         }
 
         private string GetValidatedRpcUrl() {
@@ -373,8 +373,8 @@ namespace Obnerix.Desktop {
             }
             // The chain monitor must allow writes, have wallet integration on, and match this
             // session's chain id and genesis hash.
-            RequireCondition(!chainMonitor.ClientReadOnly && chainMonitor.WalletIntegrationEnabled && chainMonitor.ExpectedChainId == y() && EqualsIgnoreCase(chainMonitor.ExpectedGenesisHash, GetString2(sessionInfo, StringTable.CM())), StringTable.NL());
-            url = GetString2(snapshot, StringTable.Mr());
+            RequireCondition(!chainMonitor.ClientReadOnly && chainMonitor.WalletIntegrationEnabled && chainMonitor.ExpectedChainId == y() && EqualsIgnoreCase(chainMonitor.ExpectedGenesisHash, GetString(sessionInfo, StringTable.CM())), StringTable.NL());
+            url = GetString(snapshot, StringTable.Mr());
             // Only the secure scheme is allowed, or the plain scheme on loopback; user info, query
             // and fragment must be empty.
             RequireCondition(Uri.TryCreate(url, UriKind.Absolute, out uri) && (uri.Scheme == StringTable.bZ() || (uri.IsLoopback && uri.Scheme == StringTable.bz())) && string.IsNullOrEmpty(uri.UserInfo) && string.IsNullOrEmpty(uri.Query) && string.IsNullOrEmpty(uri.Fragment), StringTable.NH());
@@ -425,10 +425,10 @@ namespace Obnerix.Desktop {
                                 }
                                 // Decoding uses a strict UTF-8 decoder, so invalid bytes throw
                                 // instead of being replaced.
-                                Dictionary<string, object> reply = B(CreateJsonSerializer().DeserializeObject(new UTF8Encoding(false, true).GetString(buffer.ToArray())));
+                                Dictionary<string, object> reply = AsDictionary(CreateJsonSerializer().DeserializeObject(new UTF8Encoding(false, true).GetString(buffer.ToArray())));
                                 // The reply's protocol tag and id must echo the request, which
                                 // always uses id 1.
-                                RequireCondition(GetString2(reply, StringTable.Mo()) == StringTable.MP() && GetString2(reply, StringTable.Mp()) == StringTable.aN(), StringTable.NH());
+                                RequireCondition(GetString(reply, StringTable.Mo()) == StringTable.MP() && GetString(reply, StringTable.Mp()) == StringTable.aN(), StringTable.NH());
                                 // Gas estimation errors get their own message so that a failing
                                 // transfer can be told apart from other node errors.
                                 RequireCondition(!reply.ContainsKey(StringTable.bU()), method == StringTable.Nl() ? StringTable.Nm() : StringTable.NM());
@@ -460,8 +460,8 @@ namespace Obnerix.Desktop {
             // URL alone is not relied on.
             BigInteger chainId = ParseHexBigInteger(SendRpcRequest(url, StringTable.Nn(), new object[0]));
             RequireCondition(chainId.ToString(CultureInfo.InvariantCulture) == y(), StringTable.NL());
-            Dictionary<string, object> genesisBlock = B(SendRpcRequest(url, StringTable.NO(), new object[] { StringTable.No(), false }));
-            RequireCondition(EqualsIgnoreCase(GetString2(genesisBlock, StringTable.NP()), GetString2(sessionInfo, StringTable.CM())), StringTable.NL());
+            Dictionary<string, object> genesisBlock = AsDictionary(SendRpcRequest(url, StringTable.NO(), new object[] { StringTable.No(), false }));
+            RequireCondition(EqualsIgnoreCase(GetString(genesisBlock, StringTable.NP()), GetString(sessionInfo, StringTable.CM())), StringTable.NL());
             return url;
         }
 
@@ -494,32 +494,32 @@ namespace Obnerix.Desktop {
             Dictionary<string, object> stored = walletCrypto.Load(storageKey);
             // The decrypted record must match the record type, the chain id, the session's genesis
             // hash, the second session field and the requested sender address.
-            RequireCondition(GetString2(stored, StringTable.CF()) == StringTable.NX() && GetString2(stored, StringTable.Ch()) == y() && EqualsIgnoreCase(GetString2(stored, StringTable.CM()), GetString2(sessionInfo, StringTable.CM())) && EqualsIgnoreCase(GetString2(stored, StringTable.Ci()), GetString2(sessionInfo, StringTable.Ci())) && EqualsIgnoreCase(GetString2(stored, StringTable.Np()), address), StringTable.Nx());
-            RequireCondition(Regex.IsMatch(GetString2(stored, StringTable.NY()), StringTable.cV()) && Regex.IsMatch(GetString2(stored, StringTable.Ny()), StringTable.CachedString528()) && Regex.IsMatch(GetString2(stored, StringTable.NZ()), StringTable.Nz()), StringTable.Nx());
-            Dictionary<string, object> verified = this.A(StringTable.nA(), new Dictionary<string, object> { { StringTable.NZ(), GetString2(stored, StringTable.NZ()) }, { StringTable.CachedString553(), aA() } });
+            RequireCondition(GetString(stored, StringTable.CF()) == StringTable.NX() && GetString(stored, StringTable.Ch()) == y() && EqualsIgnoreCase(GetString(stored, StringTable.CM()), GetString(sessionInfo, StringTable.CM())) && EqualsIgnoreCase(GetString(stored, StringTable.Ci()), GetString(sessionInfo, StringTable.Ci())) && EqualsIgnoreCase(GetString(stored, StringTable.Np()), address), StringTable.Nx());
+            RequireCondition(Regex.IsMatch(GetString(stored, StringTable.NY()), StringTable.cV()) && Regex.IsMatch(GetString(stored, StringTable.Ny()), StringTable.CachedString528()) && Regex.IsMatch(GetString(stored, StringTable.NZ()), StringTable.Nz()), StringTable.Nx());
+            Dictionary<string, object> verified = this.A(StringTable.nA(), new Dictionary<string, object> { { StringTable.NZ(), GetString(stored, StringTable.NZ()) }, { StringTable.CachedString553(), aA() } });
             // Each of these fields must match the copy returned by the verification call for the
             // record's third matched field; any difference rejects the record.
             foreach (string field in new string[] { StringTable.Ny(), StringTable.Np(), StringTable.NQ(), StringTable.na(), StringTable.CachedString388(), StringTable.Nu(), StringTable.NV(), StringTable.Ch() }) {
-                RequireCondition(EqualsIgnoreCase(GetString2(stored, field), GetString2(verified, field)), StringTable.Nx());
+                RequireCondition(EqualsIgnoreCase(GetString(stored, field), GetString(verified, field)), StringTable.Nx());
             }
             // Only the listed statuses are accepted.
-            RequireCondition(new List<string> { StringTable.nB(), StringTable.Hm(), StringTable.CachedString682(), StringTable.Ni(), StringTable.bm() }.Contains(GetString2(stored, StringTable.bK())), StringTable.Nx());
+            RequireCondition(new List<string> { StringTable.nB(), StringTable.Hm(), StringTable.CachedString682(), StringTable.Ni(), StringTable.bm() }.Contains(GetString(stored, StringTable.bK())), StringTable.Nx());
             return stored;
         }
 
         private void SaveWallet(Dictionary<string, object> wallet) {
-            walletCrypto.Save(BuildStorageKey(GetString2(wallet, StringTable.Np())), wallet);
+            walletCrypto.Save(BuildStorageKey(GetString(wallet, StringTable.Np())), wallet);
         }
 
         private Dictionary<string, object> MapWalletSummary(Dictionary<string, object> wallet) {
             return new Dictionary<string, object> {
-                { StringTable.NP(), GetString2(wallet, StringTable.Ny()) },
-                { StringTable.Ny(), GetString2(wallet, StringTable.Ny()) },
-                { StringTable.Np(), GetString2(wallet, StringTable.Np()) },
-                { StringTable.NQ(), GetString2(wallet, StringTable.NQ()) },
-                { StringTable.na(), GetString2(wallet, StringTable.na()) },
-                { StringTable.NW(), string.IsNullOrEmpty(GetString2(wallet, StringTable.nb())) ? GetString2(wallet, StringTable.NW()) : GetString2(wallet, StringTable.nb()) },
-                { StringTable.bK(), GetString2(wallet, StringTable.bK()) == StringTable.nB() ? StringTable.Hm() : GetString2(wallet, StringTable.bK()) },
+                { StringTable.NP(), GetString(wallet, StringTable.Ny()) },
+                { StringTable.Ny(), GetString(wallet, StringTable.Ny()) },
+                { StringTable.Np(), GetString(wallet, StringTable.Np()) },
+                { StringTable.NQ(), GetString(wallet, StringTable.NQ()) },
+                { StringTable.na(), GetString(wallet, StringTable.na()) },
+                { StringTable.NW(), string.IsNullOrEmpty(GetString(wallet, StringTable.nb())) ? GetString(wallet, StringTable.NW()) : GetString(wallet, StringTable.nb()) },
+                { StringTable.bK(), GetString(wallet, StringTable.bK()) == StringTable.nB() ? StringTable.Hm() : GetString(wallet, StringTable.bK()) },
                 { StringTable.nC(), GetValue(wallet, StringTable.nC()) },
                 { StringTable.nc(), GetValue(wallet, StringTable.nc()) ?? StringTable.CI() } };
         }
@@ -530,18 +530,18 @@ namespace Obnerix.Desktop {
                     return;
                 }
                 nodeStatus = MapWalletSummary(wallet);
-                jobTitle = GetString2(nodeStatus, StringTable.bK());
-                inputToken = GetString2(wallet, StringTable.Np());
+                jobTitle = GetString(nodeStatus, StringTable.bK());
+                inputToken = GetString(wallet, StringTable.Np());
                 expectedId = operationId;
             }
         }
 
         private void ApplyStoredWallet(Dictionary<string, object> balance) {
-            if (GetString2(balance, StringTable.CachedString549()) != StringTable.CachedString550()) {
+            if (GetString(balance, StringTable.CachedString549()) != StringTable.CachedString550()) {
                 return;
             }
-            string address = GetString2(balance, StringTable.Hx());
-            string operationId = GetString2(balance, StringTable.bt());
+            string address = GetString(balance, StringTable.Hx());
+            string operationId = GetString(balance, StringTable.bt());
             try {
                 Dictionary<string, object> stored = LoadStoredWallet(address);
                 if (stored != null) {
@@ -562,21 +562,21 @@ namespace Obnerix.Desktop {
         }
 
         private void CompleteTransaction(string rpcUrl, Dictionary<string, object> wallet, string operationId) {
-            string txHash = GetString2(wallet, StringTable.Ny());
+            string txHash = GetString(wallet, StringTable.Ny());
             object receipt = this.SendRpcRequest(rpcUrl, StringTable.nD(), new object[] { txHash });
             if (receipt != null) {
-                Dictionary<string, object> receiptData = B(receipt);
+                Dictionary<string, object> receiptData = AsDictionary(receipt);
                 BigInteger blockNumber = ParseHexBigInteger(GetValue(receiptData, StringTable.nC()));
                 BigInteger gasUsed = ParseHexBigInteger(GetValue(receiptData, StringTable.nd()));
                 BigInteger effectiveGasPrice = ParseHexBigInteger(GetValue(receiptData, StringTable.nE()));
                 // The receipt must match the stored transfer on hash, sender and recipient, must
                 // not use more gas than the stored limit, and must charge exactly the stored gas
                 // price; any mismatch stops processing before the record is changed.
-                RequireCondition(EqualsIgnoreCase(GetString2(receiptData, StringTable.Ny()), txHash) && EqualsIgnoreCase(GetString2(receiptData, StringTable.Np()), GetString2(wallet, StringTable.Np())) && EqualsIgnoreCase(GetString2(receiptData, StringTable.NQ()), GetString2(wallet, StringTable.NQ())) && gasUsed <= ParseUint256(GetString2(wallet, StringTable.Nu()), StringTable.Nx()) && effectiveGasPrice == ParseUint256(GetString2(wallet, StringTable.NV()), StringTable.Nx()), StringTable.ne());
-                Dictionary<string, object> block = B(this.SendRpcRequest(rpcUrl, StringTable.NO(), new object[] { ToHexString(blockNumber), false }));
+                RequireCondition(EqualsIgnoreCase(GetString(receiptData, StringTable.Ny()), txHash) && EqualsIgnoreCase(GetString(receiptData, StringTable.Np()), GetString(wallet, StringTable.Np())) && EqualsIgnoreCase(GetString(receiptData, StringTable.NQ()), GetString(wallet, StringTable.NQ())) && gasUsed <= ParseUint256(GetString(wallet, StringTable.Nu()), StringTable.Nx()) && effectiveGasPrice == ParseUint256(GetString(wallet, StringTable.NV()), StringTable.Nx()), StringTable.ne());
+                Dictionary<string, object> block = AsDictionary(this.SendRpcRequest(rpcUrl, StringTable.NO(), new object[] { ToHexString(blockNumber), false }));
                 // The block fetched by the receipt's block number must carry the same hash as the
                 // receipt, so a receipt from a block that has since been replaced is rejected.
-                RequireCondition(EqualsIgnoreCase(GetString2(block, StringTable.NP()), GetString2(receiptData, StringTable.nF())), StringTable.nf());
+                RequireCondition(EqualsIgnoreCase(GetString(block, StringTable.NP()), GetString(receiptData, StringTable.nF())), StringTable.nf());
                 BigInteger latestBlock = ParseHexBigInteger(this.SendRpcRequest(rpcUrl, StringTable.nG(), new object[0]));
                 // The latest block may not be below the receipt's block; otherwise the
                 // confirmation count below would be zero or negative.
@@ -602,7 +602,7 @@ namespace Obnerix.Desktop {
                 if (pending != null) {
                     // A pending transaction must match the stored value and nonce exactly, not
                     // just the addresses, before the record is marked in flight.
-                    RequireCondition(EqualsIgnoreCase(GetString2(pending, StringTable.NP()), txHash) && EqualsIgnoreCase(GetString2(pending, StringTable.Np()), GetString2(wallet, StringTable.Np())) && EqualsIgnoreCase(GetString2(pending, StringTable.NQ()), GetString2(wallet, StringTable.NQ())) && ParseHexBigInteger(GetValue(pending, StringTable.Nq())) == ParseUint256(GetString2(wallet, StringTable.na()), StringTable.Nx()) && ParseHexBigInteger(GetValue(pending, StringTable.CachedString388())) == ParseUint256(GetString2(wallet, StringTable.CachedString388()), StringTable.Nx()), StringTable.ne());
+                    RequireCondition(EqualsIgnoreCase(GetString(pending, StringTable.NP()), txHash) && EqualsIgnoreCase(GetString(pending, StringTable.Np()), GetString(wallet, StringTable.Np())) && EqualsIgnoreCase(GetString(pending, StringTable.NQ()), GetString(wallet, StringTable.NQ())) && ParseHexBigInteger(GetValue(pending, StringTable.Nq())) == ParseUint256(GetString(wallet, StringTable.na()), StringTable.Nx()) && ParseHexBigInteger(GetValue(pending, StringTable.CachedString388())) == ParseUint256(GetString(wallet, StringTable.CachedString388()), StringTable.Nx()), StringTable.ne());
                     wallet[StringTable.bK()] = StringTable.CachedString682();
                 } else {
                     wallet[StringTable.bK()] = StringTable.Hm();
@@ -616,9 +616,9 @@ namespace Obnerix.Desktop {
             this.SetPendingOperation(wallet, operationId);
             // Only final statuses trigger the follow-up request; its failure is ignored so that
             // the saved result still stands.
-            if (IsFinalStatus(GetString2(wallet, StringTable.bK()))) {
+            if (IsFinalStatus(GetString(wallet, StringTable.bK()))) {
                 try {
-                    object response = this.PostRequest(GetString2(wallet, StringTable.Np()));
+                    object response = this.PostRequest(GetString(wallet, StringTable.Np()));
                     lock (syncLock) {
                         // The device may have changed while the request ran; results are dropped
                         // unless submissions are still allowed for the same device version.
@@ -628,7 +628,7 @@ namespace Obnerix.Desktop {
                     }
                 } catch {
                 }
-                if (GetString2(wallet, StringTable.bK()) == StringTable.bm()) {
+                if (GetString(wallet, StringTable.bK()) == StringTable.bm()) {
                     lock (syncLock) {
                         if (CanSubmit()) {
                             jobOwner = StringTable.nH();
@@ -667,10 +667,10 @@ namespace Obnerix.Desktop {
             balanceDocument = reply;
             chainDocument = reply;
             lastResponse = null;
-            sessionKey = GetString2(record, StringTable.bG());
+            sessionKey = GetString(record, StringTable.bG());
             expectedHash = k(record);
-            endpointUrl = GetString2(reply, StringTable.bt());
-            connectionStatus = GetString2(reply, StringTable.CachedString549());
+            endpointUrl = GetString(reply, StringTable.bt());
+            connectionStatus = GetString(reply, StringTable.CachedString549());
             agreementState = StringTable.m();
             isAwaitingData = true;
             ApplyStoredWallet(reply);
@@ -722,7 +722,7 @@ namespace Obnerix.Desktop {
         }
 
         private string GetChainId() {
-            return GetString2(sessionInfo, StringTable.Ch());
+            return GetString(sessionInfo, StringTable.Ch());
         }
 
         private string y() {
@@ -742,7 +742,7 @@ namespace Obnerix.Desktop {
         /// object.
         /// </summary>
         private Dictionary<string, object> InvokeSigner(string method, Dictionary<string, object> request) {
-            Dictionary<string, object> reply = B(SendRpcRequest(GetValidatedRpcUrl(), method, new object[] { request }));
+            Dictionary<string, object> reply = AsDictionary(SendRpcRequest(GetValidatedRpcUrl(), method, new object[] { request }));
             RequireCondition(reply != null, StringTable.NH());
             return reply;
         }
