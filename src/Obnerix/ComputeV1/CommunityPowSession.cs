@@ -9,7 +9,7 @@ using System.Threading;
 using System.Web.Script.Serialization;
 using App.Configuration;
 namespace Obnerix.ComputeV1 {
-    // Device-retained C# OpenCL Keccak engine with full-load adaptive dispatch size.
+    // Device-retained C# OpenCL SHA-256 engine with full-load adaptive dispatch size.
     public sealed class CommunityPowSession:IDisposable {
         const int MaximumGlobalWorkSize = 32768;
         const uint MaximumLoadsPerInvocation=2048;
@@ -76,8 +76,7 @@ namespace Obnerix.ComputeV1 {
                 IntPtr native=Marshal.AllocHGlobal(sourceBytes.Length);
                 try {
                     Marshal.Copy(sourceBytes,0,native,sourceBytes.Length);
-                    IntPtr[] texts=new IntPtr[]{native};
-                    program=OpenClNative.clCreateProgramWithSource(context,1,texts,new UIntPtr[]{new UIntPtr((UInt64)sourceBytes.Length)},out error);
+                    program=OpenClNative.clCreateProgramWithSource(context,1,new IntPtr[]{native},new UIntPtr[]{new UIntPtr((UInt64)sourceBytes.Length)},out error);
                     OpenClNative.Check(error,"clCreateProgramWithSource");
                 } finally {Marshal.FreeHGlobal(native);}
                 // The kernel is built with LOAD_SAMPLES fixed at 32.
@@ -175,7 +174,7 @@ namespace Obnerix.ComputeV1 {
             lock(gate) {
                 ThrowIfDisposed();
                 UInt64 totalAttempts=0,scheduled=0,cursor=firstNonce;
-                double total=0;
+                double activeSeconds=0;
                 Int64 dispatches=0;
                 Boolean found=false;
                 Boolean exhausted=false;
@@ -188,15 +187,15 @@ namespace Obnerix.ComputeV1 {
                     // A batch never exceeds 32768 lanes times the current load factor, and the
                     // last batch shrinks to the attempts still owed, which keeps count within
                     // uint.
-                    uint count=(uint)Math.Min(maximumAttempts-scheduled,(ulong)(MaximumGlobalWorkSize*(ulong)loadsPerInvocation));
+                    uint count=(uint)Math.Min(maximumAttempts-scheduled,MaximumGlobalWorkSize*(ulong)loadsPerInvocation);
                     // The load factor is captured before dispatch so that the timing feedback
                     // scales the load that was actually run.
                     uint loads=loadsPerInvocation;
                     double elapsed=Dispatch(cursor,count,loads);
-                    total+=elapsed;
+                    activeSeconds+=elapsed;
                     dispatches++;
-                    ulong applicable=UInt64.MaxValue;
-                    int winningLane=-1;
+                    ulong winningOrdinal=UInt64.MaxValue;
+                    int winningOffset=-1;
                     ulong dispatchAttempts=0;
                     for(int lane=0;lane<MaximumGlobalWorkSize;lane++) {
                         int offset=lane*48;
@@ -212,26 +211,26 @@ namespace Obnerix.ComputeV1 {
                         if(attempts>expectedAttempts||laneFound>1||(laneFound==0&&attempts!=expectedAttempts)||(laneFound==1&&attempts==0))throw new InvalidDataException("GPU result length or status is invalid.");
                         dispatchAttempts+=attempts;
                         if(laneFound!=0) {
-                            ulong sample=Read64(resultBytes,offset+8);
+                            ulong laneNonce=Read64(resultBytes,offset+8);
                             // The winner is the lane's last attempt, so its ordinal is lane plus
                             // (attempts-1) strides; lane 5 after 3 attempts gives 5+2*32768=65541.
                             ulong ordinal=(ulong)lane+(attempts-1UL)*MaximumGlobalWorkSize;
-                            if(ordinal>=count||sample!=cursor+ordinal)throw new InvalidDataException("GPU winning nonce range is invalid.");
+                            if(ordinal>=count||laneNonce!=cursor+ordinal)throw new InvalidDataException("GPU winning nonce range is invalid.");
                             // Several lanes can win in one dispatch; the lowest ordinal is kept,
                             // so the reported nonce is the first winner in nonce order, not the
                             // first lane scanned.
-                            if(winningLane<0||ordinal<applicable) {applicable=ordinal;winningLane=offset;foundNonce=sample;}
+                            if(winningOffset<0||ordinal<winningOrdinal) {winningOrdinal=ordinal;winningOffset=offset;foundNonce=laneNonce;}
                         }
                     }
                     totalAttempts=checked(totalAttempts+dispatchAttempts);
                     scheduled=checked(scheduled+(UInt64)count);
                     // Exhausted is true only when this batch ends exactly at UInt64.MaxValue; the
                     // cursor then wraps to 0 and the loop stops instead of overflowing.
-                    exhausted=cursor==UInt64.MaxValue-(UInt64)(count-1UL);
+                    exhausted=cursor==UInt64.MaxValue-(count-1UL);
                     cursor=exhausted?0:cursor+(UInt64)count;
-                    if(winningLane>=0) {
+                    if(winningOffset>=0) {
                         Byte[] resultHash=new Byte[32];
-                        Buffer.BlockCopy(resultBytes,winningLane+16,resultHash,0,32);
+                        Buffer.BlockCopy(resultBytes,winningOffset+16,resultHash,0,32);
                         hash=Engine.BytesToHex(resultHash);
                         // A GPU winner is accepted only after the CPU recomputes it, so
                         // CpuVerified equals Found.
@@ -241,12 +240,12 @@ namespace Obnerix.ComputeV1 {
                     // The factor is only retuned while searching; once a winner is found the loop
                     // exits and the tuned value carries over to the next Search.
                     if(!found) UpdateLoadFactor(elapsed,loads);
-                    if(progress!=null)progress(new CommunityPowProgress { AttemptedHashes=totalAttempts.ToString(CultureInfo.InvariantCulture),ScheduledCandidates=scheduled.ToString(CultureInfo.InvariantCulture),NextNonceDecimal=cursor.ToString(CultureInfo.InvariantCulture),NonceSpaceExhausted=exhausted,ActiveSeconds=total,HashesPerSecond=total>0?totalAttempts/total:0,DispatchCount=dispatches});
+                    if(progress!=null)progress(new CommunityPowProgress { AttemptedHashes=totalAttempts.ToString(CultureInfo.InvariantCulture),ScheduledCandidates=scheduled.ToString(CultureInfo.InvariantCulture),NextNonceDecimal=cursor.ToString(CultureInfo.InvariantCulture),NonceSpaceExhausted=exhausted,ActiveSeconds=activeSeconds,HashesPerSecond=activeSeconds>0?totalAttempts/activeSeconds:0,DispatchCount=dispatches});
                     if(found||exhausted)break;
                 }
                 // Cancelled is reported only when no winner was found, even if cancellation
                 // arrived during the final batch.
-                return new CommunityPowResult {Found=found,Cancelled=!found&&cancellation.IsCancellationRequested,NonceDecimal=found?foundNonce.ToString(CultureInfo.InvariantCulture):"",Hash=hash,CpuVerified=found,AttemptedHashes=totalAttempts.ToString(CultureInfo.InvariantCulture),ScheduledCandidates=scheduled.ToString(CultureInfo.InvariantCulture),NextNonceDecimal=cursor.ToString(CultureInfo.InvariantCulture),NonceSpaceExhausted=exhausted,DispatchCount=dispatches,ActiveSeconds=total,HashesPerSecond=total>0?totalAttempts/total:0};
+                return new CommunityPowResult {Found=found,Cancelled=!found&&cancellation.IsCancellationRequested,NonceDecimal=found?foundNonce.ToString(CultureInfo.InvariantCulture):"",Hash=hash,CpuVerified=found,AttemptedHashes=totalAttempts.ToString(CultureInfo.InvariantCulture),ScheduledCandidates=scheduled.ToString(CultureInfo.InvariantCulture),NextNonceDecimal=cursor.ToString(CultureInfo.InvariantCulture),NonceSpaceExhausted=exhausted,DispatchCount=dispatches,ActiveSeconds=activeSeconds,HashesPerSecond=activeSeconds>0?totalAttempts/activeSeconds:0};
             }
         }
         // Single-load probes cross-check the GPU hash path against the CPU.

@@ -57,7 +57,7 @@ namespace Obnerix.ComputeV1 {
                 double percent = state == "Completed" ? 100.0 : (iterations * 100.0 / totalIterations);
                 return new Progress {State = state, ProgressPercent = percent, ProgressValue = percent,
                     Iterations = iterations, TotalIterations = totalIterations, CompletedSteps = iterations, TotalSteps = totalIterations,
-                    DispatchCount = dispatchCount, WorkItems = dispatchCount * size * (long)size, ElapsedSeconds = timer.Elapsed.TotalSeconds,
+                    DispatchCount = dispatchCount, WorkItems = dispatchCount * size * size, ElapsedSeconds = timer.Elapsed.TotalSeconds,
                     ComputeDeviceName = device.Name, DeviceDriver = device.Driver, Error = error, IsFinished = finished };
             }
         }
@@ -110,9 +110,9 @@ namespace Obnerix.ComputeV1 {
                     // size. The log is null-terminated, which is why the trailing zero bytes are
                     // trimmed.
                     UIntPtr logSize; OpenClNative.clGetProgramBuildInfo(program, device.Handle, CL_PROGRAM_BUILD_LOG, UIntPtr.Zero, null, out logSize);
-                    byte[] log_data = new byte[(int)logSize.ToUInt64()];
-                    OpenClNative.clGetProgramBuildInfo(program, device.Handle, CL_PROGRAM_BUILD_LOG, logSize, log_data, out logSize);
-                    throw new InvalidOperationException("OpenCL GPU kernel compilation failed: " + Encoding.UTF8.GetString(log_data).TrimEnd('\0'));
+                    byte[] logData = new byte[(int)logSize.ToUInt64()];
+                    OpenClNative.clGetProgramBuildInfo(program, device.Handle, CL_PROGRAM_BUILD_LOG, logSize, logData, out logSize);
+                    throw new InvalidOperationException("OpenCL GPU kernel compilation failed: " + Encoding.UTF8.GetString(logData).TrimEnd('\0'));
                 }
                 init = OpenClNative.clCreateKernel(program, "initialize", out status); OpenClNative.Check(status, "Init kernel");
                 step = OpenClNative.clCreateKernel(program, "evolve", out status); OpenClNative.Check(status, "Evolution kernel");
@@ -124,8 +124,8 @@ namespace Obnerix.ComputeV1 {
                 rgbaBuffer = OpenClNative.clCreateBuffer(context, CL_MEM_READ_WRITE, (UIntPtr)(ulong)(size * size * 4), IntPtr.Zero, out status); OpenClNative.Check(status, "GPU pixels");
                 // The hardware form hash trims and uppercases the id, so differences in case or
                 // surrounding whitespace give the same form and the same DNA.
-                byte[] devH; using (SHA256 sh = SHA256.Create()) devH = sh.ComputeHash(Encoding.UTF8.GetBytes("obnerix-hardware-form-v2|" + hardwareId.Trim().ToUpperInvariant()));
-                uint hardwareForm = BitConverter.ToUInt32(devH, 0);
+                byte[] hardwareFormHash; using (SHA256 sha = SHA256.Create()) hardwareFormHash = sha.ComputeHash(Encoding.UTF8.GetBytes("obnerix-hardware-form-v2|" + hardwareId.Trim().ToUpperInvariant()));
+                uint hardwareForm = BitConverter.ToUInt32(hardwareFormHash, 0);
                 string kernelHash = Engine.Sha256Hex(source);
                 string algorithm = Engine.ArtworkAlgorithm(kernelSource);
                 byte[] dnaBytes;
@@ -144,19 +144,19 @@ namespace Obnerix.ComputeV1 {
                 int reaction = dnaBytes[4] % 5;
                 double[] feeds = {0.0367, 0.0545, 0.0340, 0.0290, 0.0420};
                 double[] kills = {0.0649, 0.0620, 0.0600, 0.0570, 0.0610};
-                var p = new Parameters {
+                var parameters = new Parameters {
                     Feed = feeds[reaction], Kill = kills[reaction], Du = 1.0, Dv = 0.5,
                     Dt = 1.0, PaletteHue = BitConverter.ToUInt16(dnaBytes, 21) / 65535.0,
                     Seed = seed, HardwareSeed = hardwareForm,
-                    IdentityHash = Engine.BytesToHex(devH), Regime = "generative"
+                    IdentityHash = Engine.BytesToHex(hardwareFormHash), Regime = "generative"
                 };
-                p.ReactionRegime = new[] {"spots", "coral", "ribbons", "labyrinth", "cells"}[reaction];
+                parameters.ReactionRegime = new[] {"spots", "coral", "ribbons", "labyrinth", "cells"}[reaction];
                 OpenClNative.Mem(init, 0, fieldBufferA); OpenClNative.UInt(init, 1, seed); OpenClNative.Int(init, 2, size); Dispatch(queue, init);
                 // Initialization must finish before evolve first reads field A.
                 OpenClNative.Check(OpenClNative.clFinish(queue), "GPU initialization completion");
                 SetState("Computing");
-                OpenClNative.Int(step, 2, size); OpenClNative.Float(step, 3, (float)p.Feed); OpenClNative.Float(step, 4, (float)p.Kill);
-                OpenClNative.Float(step, 5, (float)p.Du); OpenClNative.Float(step, 6, (float)p.Dv); OpenClNative.Float(step, 7, (float)p.Dt); OpenClNative.UInt(step, 8, seed);
+                OpenClNative.Int(step, 2, size); OpenClNative.Float(step, 3, (float)parameters.Feed); OpenClNative.Float(step, 4, (float)parameters.Kill);
+                OpenClNative.Float(step, 5, (float)parameters.Du); OpenClNative.Float(step, 6, (float)parameters.Dv); OpenClNative.Float(step, 7, (float)parameters.Dt); OpenClNative.UInt(step, 8, seed);
                 for (int i = 0; i < totalIterations; i++) {
                     // Cancellation is checked every 32 steps, so a cancel can take up to 32 more
                     // dispatches to be noticed.
@@ -173,7 +173,7 @@ namespace Obnerix.ComputeV1 {
                 ThrowIfCancelled();
                 SetState("Finalizing");
                 OpenClNative.Mem(color, 0, fieldBufferA); OpenClNative.Mem(color, 1, rgbaBuffer); OpenClNative.Int(color, 2, size);
-                OpenClNative.UInt(color, 3, seed); OpenClNative.Float(color, 4, (float)p.PaletteHue);
+                OpenClNative.UInt(color, 3, seed); OpenClNative.Float(color, 4, (float)parameters.PaletteHue);
                 OpenClNative.UInt(color, 5, hardwareForm);
                 OpenClNative.Mem(color, 6, dnaBuffer);
                 Dispatch(queue, color);
@@ -204,14 +204,14 @@ namespace Obnerix.ComputeV1 {
                 FileHelper.EnsureWithin(outputDirectory, staging); Directory.CreateDirectory(staging);
                 // These paths point into the final folder even though the files are first written
                 // to staging; they are valid once the move succeeds.
-                string pngPath = Path.Combine(finalDir, "pixels.rgb"), imgPath = Path.Combine(finalDir, "artwork.png"), resultPath = Path.Combine(finalDir, "public.json");
+                string rawPixelsPath = Path.Combine(finalDir, "pixels.rgb"), imgPath = Path.Combine(finalDir, "artwork.png"), resultPath = Path.Combine(finalDir, "public.json");
                 FileHelper.WriteAllBytes(Path.Combine(staging, "pixels.rgb"), raw);
                 using (var bmp = new Bitmap(size, size, PixelFormat.Format32bppArgb)) {
-                    var dat = bmp.LockBits(new Rectangle(0, 0, size, size), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+                    var bitmapData = bmp.LockBits(new Rectangle(0, 0, size, size), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
                     // GDI+ Format32bppArgb stores bytes as B, G, R, A, so red and blue are swapped
                     // here and alpha is forced to opaque.
                     try { var buf = new byte[rgba.Length]; for (int i = 0; i < pixels.Length; i++) { buf[i*4]=rgba[i*4+2]; buf[i*4+1]=rgba[i*4+1]; buf[i*4+2]=rgba[i*4]; buf[i*4+3]=255; }
-                        Marshal.Copy(buf, 0, dat.Scan0, buf.Length); } finally { bmp.UnlockBits(dat); }
+                        Marshal.Copy(buf, 0, bitmapData.Scan0, buf.Length); } finally { bmp.UnlockBits(bitmapData); }
                     using (FileStream png = new FileStream(Path.Combine(staging, "artwork.png"),
                         FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, FileOptions.WriteThrough)) {
                         bmp.Save(png, ImageFormat.Png);
@@ -225,10 +225,10 @@ namespace Obnerix.ComputeV1 {
                     ComputeBackend = "OpenCL GPU", ProofStatus = "LOCAL_COMPUTE_RECORD_ONLY",
                     HardwareId = hardwareId, JobNonce = jobNonce, ComputeDeviceName = device.Name, GPUComputeName = device.Name, DeviceDriver = device.Driver,
                     DeviceKey = device.DeviceKey, PlatformName = device.PlatformName, DeviceUuid = device.DeviceUuid, PciBusId = device.PciBusId,
-                    Width = size, Height = size, Pixels = pixels, Parameters = p, InputHash = inputHash, KernelHash = kernelHash,
-                    Iterations = iterations, TotalIterations = totalIterations, DispatchCount = dispatchCount, WorkItems = dispatchCount * size * (long)size, WorkItemCount = dispatchCount * size * (long)size,
+                    Width = size, Height = size, Pixels = pixels, Parameters = parameters, InputHash = inputHash, KernelHash = kernelHash,
+                    Iterations = iterations, TotalIterations = totalIterations, DispatchCount = dispatchCount, WorkItems = dispatchCount * size * size, WorkItemCount = dispatchCount * size * size,
                     ElapsedSeconds = timer.Elapsed.TotalSeconds, StartedUtc = startedUtc.ToString("o"), CreatedUtc = DateTime.UtcNow.ToString("o"),
-                    FinalHash = finalHash, ImageFile = imgPath, RawPixelsFile = pngPath, ResultFile = resultPath
+                    FinalHash = finalHash, ImageFile = imgPath, RawPixelsFile = rawPixelsPath, ResultFile = resultPath
                 };
                 var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                 // The full pixel array is serialized as nested arrays, which can go well past the

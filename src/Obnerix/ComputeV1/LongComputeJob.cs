@@ -73,22 +73,22 @@ namespace Obnerix.ComputeV1
         private readonly Device device;
         private readonly string hardwareId, workload, artwork, output, deviceIdentity, checkpointFile, kernelHash, artworkHash, nonce, startedUtc;
         private readonly WorkloadPolicy policy; private readonly string checkpointDirectory; private readonly Thread thread;
-        private readonly byte[] loadedFinal; private readonly WorkloadCheckpoint loadedCheckpoint; private volatile bool cancel;
+        private readonly byte[] loadedPixels; private readonly WorkloadCheckpoint loadedCheckpoint; private volatile bool cancel;
         private string state = "Starting", error = "", digest = "", recovery = "";
         private long completed, dispatches; private double activeSeconds, rate; private bool hasCheckpoint; private Result result; private Job artJob;
-        private LongComputeJob(Device d, string hid, string ws, string art, string outDir, WorkloadPolicy p, string cp, string nonce2, WorkloadCheckpoint loaded, byte[] final) { device=d; hardwareId=hid.Trim().ToUpperInvariant(); workload=ws; artwork=art; output=FileHelper.NormalizePath(outDir); policy=p; checkpointDirectory=cp; checkpointFile=Path.Combine(cp,"checkpoint.bin"); kernelHash=policy.KernelHash; artworkHash=Engine.Sha256Hex(Encoding.UTF8.GetBytes(artwork)); deviceIdentity=WorkloadEngine.DeviceIdentity(device,hardwareId); nonce=nonce2; loadedCheckpoint=loaded; loadedFinal=final; startedUtc=loaded==null?DateTime.UtcNow.ToString("o"):loaded.StartedUtc; if(loaded!=null){completed=loaded.CompletedWorkUnits;dispatches=loaded.DispatchCount;activeSeconds=loaded.ActiveSeconds;rate=loaded.RateUnitsPerSecond;digest=loaded.StateHash;hasCheckpoint=true;recovery=loaded.RecoveryNote??"";} thread=new Thread(Run){IsBackground=true,Name="OBNERIX resumable GPU workload"};thread.Start(); }
+        private LongComputeJob(Device selectedDevice, string rawHardwareId, string workloadSource, string artworkSource, string outDir, WorkloadPolicy workloadPolicy, string checkpointDir, string jobNonce, WorkloadCheckpoint loaded, byte[] checkpointPixels) { device=selectedDevice; hardwareId=rawHardwareId.Trim().ToUpperInvariant(); workload=workloadSource; artwork=artworkSource; output=FileHelper.NormalizePath(outDir); policy=workloadPolicy; checkpointDirectory=checkpointDir; checkpointFile=Path.Combine(checkpointDir,"checkpoint.bin"); kernelHash=policy.KernelHash; artworkHash=Engine.Sha256Hex(Encoding.UTF8.GetBytes(artwork)); deviceIdentity=WorkloadEngine.DeviceIdentity(device,hardwareId); nonce=jobNonce; loadedCheckpoint=loaded; loadedPixels=checkpointPixels; startedUtc=loaded==null?DateTime.UtcNow.ToString("o"):loaded.StartedUtc; if(loaded!=null){completed=loaded.CompletedWorkUnits;dispatches=loaded.DispatchCount;activeSeconds=loaded.ActiveSeconds;rate=loaded.RateUnitsPerSecond;digest=loaded.StateHash;hasCheckpoint=true;recovery=loaded.RecoveryNote??"";} thread=new Thread(Run){IsBackground=true,Name="OBNERIX resumable GPU workload"};thread.Start(); }
         public string GetCheckpointPath(){return checkpointFile;} public void Cancel(){cancel=true;Job j;lock(sync)j=artJob;if(j!=null)j.Cancel();} public bool WaitForExit(int milliseconds){return thread.Join(milliseconds);}
         /// <summary>
         /// Progress is capped at 99.9% until the state is Completed, because the final render still
         /// follows the workload. Remaining time is 0 until a rate exists.
         /// </summary>
-        public WorkloadProgress Poll(){lock(sync){bool finished=state=="Completed"||state=="Paused"||state=="Failed";double r=rate>0?(policy.TotalWorkUnits-completed)/rate:0;double pct=state=="Completed"?100:Math.Min(99.9,completed*100.0/policy.TotalWorkUnits);return new WorkloadProgress{State=state,ProgressPercent=pct,ProgressValue=pct,IsFinished=finished,Error=error,CompletedWorkUnits=completed,TotalWorkUnits=policy.TotalWorkUnits,DispatchCount=dispatches,ActiveSeconds=activeSeconds,ElapsedSeconds=activeSeconds,RateUnitsPerSecond=rate,RemainingSeconds=r,EstimatedTotalSeconds=rate>0?activeSeconds+r:0,WorkDigest=digest,HasCheckpoint=hasCheckpoint,ComputeDeviceName=device.Name,DeviceDriver=device.Driver,PolicyId=policy.Id,KernelHash=kernelHash,Nonce=nonce,StartedUtc=startedUtc,RecoveryNote=recovery};}}
+        public WorkloadProgress Poll(){lock(sync){bool finished=state=="Completed"||state=="Paused"||state=="Failed";double remainingSeconds=rate>0?(policy.TotalWorkUnits-completed)/rate:0;double pct=state=="Completed"?100:Math.Min(99.9,completed*100.0/policy.TotalWorkUnits);return new WorkloadProgress{State=state,ProgressPercent=pct,ProgressValue=pct,IsFinished=finished,Error=error,CompletedWorkUnits=completed,TotalWorkUnits=policy.TotalWorkUnits,DispatchCount=dispatches,ActiveSeconds=activeSeconds,ElapsedSeconds=activeSeconds,RateUnitsPerSecond=rate,RemainingSeconds=remainingSeconds,EstimatedTotalSeconds=rate>0?activeSeconds+remainingSeconds:0,WorkDigest=digest,HasCheckpoint=hasCheckpoint,ComputeDeviceName=device.Name,DeviceDriver=device.Driver,PolicyId=policy.Id,KernelHash=kernelHash,Nonce=nonce,StartedUtc=startedUtc,RecoveryNote=recovery};}}
         public Result GetResult(){lock(sync){if(state=="Failed")throw new InvalidOperationException(error);if(state!="Completed")throw new InvalidOperationException("The workload and final artwork have not completed.");return result;}}
-        private void Set(string s){lock(sync)state=s;}
+        private void SetState(string s){lock(sync)state=s;}
         private string Bind(){return Engine.Sha256Hex(Encoding.UTF8.GetBytes("OBNERIX-WORKLOAD-ART-NONCE-1\n"+hardwareId+"\n"+nonce+"\n"+policy.Id+"\n"+kernelHash+"\n"+policy.TotalWorkUnits.ToString(CultureInfo.InvariantCulture)+"\n"+digest));}
         private void Run()
         {
-            byte[] pixels=loadedFinal; FileStream lockHandle=null;
+            byte[] pixels=loadedPixels; FileStream lockHandle=null;
             try
             {
                 // FileShare.None makes the lock file exclusive for the whole run. A second job on
@@ -102,20 +102,20 @@ namespace Obnerix.ComputeV1
                 if(loadedCheckpoint!=null){WorkloadCheckpoint cp;byte[] unusedPixels;ReadCheckpoint(checkpointFile,out cp,out unusedPixels);if(cp.SnapshotHash!=loadedCheckpoint.SnapshotHash){throw new IOException("Checkpoint changed before the workload lock was acquired.");}}
                 if(completed<policy.TotalWorkUnits)
                 {
-                    Set("Compiling");
+                    SetState("Compiling");
                     using(GpuWorkloadRunner session=new GpuWorkloadRunner(device,workload,policy.LaneCount))
                     {
                         // A fresh job runs one step on the seeded initial state and saves at once.
                         // That way a checkpoint exists before any long batch starts.
                         if(pixels==null){pixels=session.Step(WorkloadEngine.InitialPixels(hardwareId,nonce,kernelHash,policy.LaneCount));lock(sync)digest=Engine.Sha256Hex(pixels);Save(pixels,null);}
                         else session.Restore(pixels);
-                        Set("Computing");
+                        SetState("Computing");
                         int batch=64; Stopwatch saveTimer=Stopwatch.StartNew();
                         while(completed<policy.TotalWorkUnits)
                         {
                             // A pause saves the current state first, so Resume continues from the
                             // last completed step.
-                            if(cancel){Save(pixels,null);Set("Paused");return;}
+                            if(cancel){Save(pixels,null);SetState("Paused");return;}
                             // Work is counted in units of LaneCount, so the step offset and the
                             // remaining step count are both divided by it. For example, with
                             // 1,000,000 units left and 1024 lanes, remaining is 976 steps, capped
@@ -136,10 +136,10 @@ namespace Obnerix.ComputeV1
                         Save(pixels,null);
                     }
                 }
-                if(cancel){Set("Paused");return;}
+                if(cancel){SetState("Paused");return;}
                 // Bind ties the final render to the hardware, nonce, policy, kernel, total units
                 // and final digest. A render made for any other completed state never matches.
-                Set("Finalizing");string bind=Bind();Result artistResult=ExistingComplete(bind);
+                SetState("Finalizing");string bind=Bind();Result artistResult=ExistingComplete(bind);
                 // Once a checkpoint has recorded the final result file and that result still
                 // validates, nothing is re-rendered or rewritten.
                 if(artistResult!=null&&loadedCheckpoint!=null&&!string.IsNullOrEmpty(loadedCheckpoint.ResultFile)){lock(sync){result=artistResult;state="Completed";artJob=null;}return;}
@@ -155,15 +155,15 @@ namespace Obnerix.ComputeV1
                     // reach it. Cancel is then checked again in case it arrived before the job was
                     // published.
                     lock(sync)artJob=artist;if(cancel)artist.Cancel();while(!artist.WaitForExit(250))if(cancel)artist.Cancel();
-                    Progress p=artist.Poll();if(p.State=="Cancelled"){Save(pixels,null);Set("Paused");return;}artistResult=artist.GetResult();
+                    if(artist.Poll().State=="Cancelled"){Save(pixels,null);SetState("Paused");return;}artistResult=artist.GetResult();
                 }
                 // These are the render-only figures, taken before they are overwritten with totals
                 // that include the workload.
-                double gemStateSeconds=artistResult.ElapsedSeconds; long gemStateDispatches=artistResult.DispatchCount; long gemStateWorkItems=artistResult.WorkItems;
+                double renderSeconds=artistResult.ElapsedSeconds; long renderDispatches=artistResult.DispatchCount; long renderWorkItems=artistResult.WorkItems;
                 // The merged result is written before the checkpoint records its path. If the
                 // process stops between the two, the next run validates the result and keeps it
                 // instead of rendering again.
-                artistResult.ElapsedSeconds=activeSeconds+gemStateSeconds; artistResult.StartedUtc=startedUtc; artistResult.DispatchCount=checked(dispatches+gemStateDispatches); artistResult.WorkItems=checked(completed+gemStateWorkItems); artistResult.WorkItemCount=artistResult.WorkItems; WriteMergedResult(artistResult); Save(pixels,artistResult.ResultFile); lock(sync){result=artistResult;state="Completed";artJob=null;}
+                artistResult.ElapsedSeconds=activeSeconds+renderSeconds; artistResult.StartedUtc=startedUtc; artistResult.DispatchCount=checked(dispatches+renderDispatches); artistResult.WorkItems=checked(completed+renderWorkItems); artistResult.WorkItemCount=artistResult.WorkItems; WriteMergedResult(artistResult); Save(pixels,artistResult.ResultFile); lock(sync){result=artistResult;state="Completed";artJob=null;}
             }catch(Exception ex){lock(sync){error=ex.Message;state="Failed";artJob=null;}}
             finally{if(lockHandle!=null)lockHandle.Dispose();}
         }
@@ -219,16 +219,16 @@ namespace Obnerix.ComputeV1
             ValidatePng(png,px);
             Dictionary<string,object> root=s.DeserializeObject(json) as Dictionary<string,object>;
             if(root!=null&&root.ContainsKey("Workload")){
-                Dictionary<string,object> wp=root["Workload"] as Dictionary<string,object>;
-                if(wp==null||Convert.ToString(wp["Nonce"],CultureInfo.InvariantCulture)!=nonce||Convert.ToString(wp["WorkDigest"],CultureInfo.InvariantCulture)!=digest||Convert.ToInt64(wp["CompletedWorkUnits"],CultureInfo.InvariantCulture)!=completed||Convert.ToInt64(wp["TotalWorkUnits"],CultureInfo.InvariantCulture)!=policy.TotalWorkUnits||Convert.ToString(wp["PolicyId"],CultureInfo.InvariantCulture)!=policy.Id||Convert.ToString(wp["KernelHash"],CultureInfo.InvariantCulture)!=kernelHash)throw new InvalidDataException("Existing artwork workload metadata mismatch.");
-                double gemSeconds=Convert.ToDouble(wp["ArtworkSeconds"],CultureInfo.InvariantCulture),priorSeconds=Convert.ToDouble(wp["ActiveSeconds"],CultureInfo.InvariantCulture);long gemDispatches=Convert.ToInt64(wp["ArtworkDispatches"],CultureInfo.InvariantCulture),gemWorkItems=Convert.ToInt64(wp["ArtworkWorkItems"],CultureInfo.InvariantCulture);
-                const long expectedGemDispatches=4098L,expectedGemWorkItems=268566528L;
+                Dictionary<string,object> workloadRecord=root["Workload"] as Dictionary<string,object>;
+                if(workloadRecord==null||Convert.ToString(workloadRecord["Nonce"],CultureInfo.InvariantCulture)!=nonce||Convert.ToString(workloadRecord["WorkDigest"],CultureInfo.InvariantCulture)!=digest||Convert.ToInt64(workloadRecord["CompletedWorkUnits"],CultureInfo.InvariantCulture)!=completed||Convert.ToInt64(workloadRecord["TotalWorkUnits"],CultureInfo.InvariantCulture)!=policy.TotalWorkUnits||Convert.ToString(workloadRecord["PolicyId"],CultureInfo.InvariantCulture)!=policy.Id||Convert.ToString(workloadRecord["KernelHash"],CultureInfo.InvariantCulture)!=kernelHash)throw new InvalidDataException("Existing artwork workload metadata mismatch.");
+                double renderSeconds=Convert.ToDouble(workloadRecord["ArtworkSeconds"],CultureInfo.InvariantCulture),priorSeconds=Convert.ToDouble(workloadRecord["ActiveSeconds"],CultureInfo.InvariantCulture);long renderDispatches=Convert.ToInt64(workloadRecord["ArtworkDispatches"],CultureInfo.InvariantCulture),renderWorkItems=Convert.ToInt64(workloadRecord["ArtworkWorkItems"],CultureInfo.InvariantCulture);
+                const long expectedRenderDispatches=4098L,expectedRenderWorkItems=268566528L;
                 // Stored totals must equal this run's workload figures plus the render figures,
                 // within 1e-6 seconds. This ties the record to the current checkpoint.
-                if(gemSeconds<0||double.IsNaN(gemSeconds)||double.IsInfinity(gemSeconds)||Math.Abs(priorSeconds-activeSeconds)>1e-6||gemDispatches!=expectedGemDispatches||gemWorkItems!=expectedGemWorkItems||r.DispatchCount!=dispatches+gemDispatches||r.WorkItems!=completed+gemWorkItems||Math.Abs(r.ElapsedSeconds-activeSeconds-gemSeconds)>1e-6)throw new InvalidDataException("Existing artwork workload statistics failed validation.");
+                if(renderSeconds<0||double.IsNaN(renderSeconds)||double.IsInfinity(renderSeconds)||Math.Abs(priorSeconds-activeSeconds)>1e-6||renderDispatches!=expectedRenderDispatches||renderWorkItems!=expectedRenderWorkItems||r.DispatchCount!=dispatches+renderDispatches||r.WorkItems!=completed+renderWorkItems||Math.Abs(r.ElapsedSeconds-activeSeconds-renderSeconds)>1e-6)throw new InvalidDataException("Existing artwork workload statistics failed validation.");
                 // Without a committed checkpoint, only the render figures are kept, because Run
                 // adds the workload figures again.
-                if(loadedCheckpoint==null||string.IsNullOrEmpty(loadedCheckpoint.ResultFile)){r.ElapsedSeconds=gemSeconds;r.DispatchCount=gemDispatches;r.WorkItems=gemWorkItems;r.WorkItemCount=r.WorkItems;}
+                if(loadedCheckpoint==null||string.IsNullOrEmpty(loadedCheckpoint.ResultFile)){r.ElapsedSeconds=renderSeconds;r.DispatchCount=renderDispatches;r.WorkItems=renderWorkItems;r.WorkItemCount=r.WorkItems;}
             }else{
                 // A record without a Workload section is only accepted for an uncommitted render,
                 // and must then hold render-only baseline figures.
@@ -255,7 +255,7 @@ namespace Obnerix.ComputeV1
             root["Workload"]=new {
                 PolicyId=policy.Id,CompletedWorkUnits=completed,TotalWorkUnits=policy.TotalWorkUnits,ActiveSeconds=activeSeconds,RateUnitsPerSecond=rate,WorkDigest=digest,Nonce=nonce,KernelHash=kernelHash,LaneCount=policy.LaneCount,ArtworkSeconds=r.ElapsedSeconds-activeSeconds,ArtworkDispatches=r.DispatchCount-dispatches,ArtworkWorkItems=r.WorkItems-completed,ArtworkObjective="16 sequential uint4 integer rounds on one actual OpenCL GPU lane",ProofScope="LOCAL_COMPUTE_RECORD_ONLY_NOT_TRUSTED_GLOBAL_POW",RecoveryNote=recovery
             };
-            byte[] final=new UTF8Encoding(false).GetBytes(s.Serialize(root));WriteAtomic(r.ResultFile,final);
+            WriteAtomic(r.ResultFile,new UTF8Encoding(false).GetBytes(s.Serialize(root)));
         }
         private static void WriteAtomic(string file,byte[] bytes)
         {
@@ -302,7 +302,7 @@ namespace Obnerix.ComputeV1
             // The payload must be 1 to 1048576 bytes and the pixel block 4096 to 16777216 bytes,
             // and together they must fill exactly what is left of the body. Trailing or missing
             // bytes are rejected before anything is deserialized.
-            using(MemoryStream ms=new MemoryStream(body))using(BinaryReader r=new BinaryReader(ms)){string tag=Encoding.ASCII.GetString(r.ReadBytes(18));if(tag!="OBNERIX-WORKLOAD-1")throw new InvalidDataException("Unknown workload checkpoint format.");int payload=r.ReadInt32(),pbc=r.ReadInt32();if(payload<=0||payload>1048576||pbc<4096||pbc>16777216||ms.Length-ms.Position!=payload+pbc)throw new InvalidDataException("Invalid workload checkpoint payload lengths.");cp=BigSerializer().Deserialize<WorkloadCheckpoint>(Encoding.UTF8.GetString(r.ReadBytes(payload)));pixels=r.ReadBytes(pbc);if(cp==null)throw new InvalidDataException("Missing workload checkpoint metadata.");cp.SnapshotHash=Engine.BytesToHex(digest);}
+            using(MemoryStream ms=new MemoryStream(body))using(BinaryReader r=new BinaryReader(ms)){string tag=Encoding.ASCII.GetString(r.ReadBytes(18));if(tag!="OBNERIX-WORKLOAD-1")throw new InvalidDataException("Unknown workload checkpoint format.");int payloadLength=r.ReadInt32(),pixelLength=r.ReadInt32();if(payloadLength<=0||payloadLength>1048576||pixelLength<4096||pixelLength>16777216||ms.Length-ms.Position!=payloadLength+pixelLength)throw new InvalidDataException("Invalid workload checkpoint payload lengths.");cp=BigSerializer().Deserialize<WorkloadCheckpoint>(Encoding.UTF8.GetString(r.ReadBytes(payloadLength)));pixels=r.ReadBytes(pixelLength);if(cp==null)throw new InvalidDataException("Missing workload checkpoint metadata.");cp.SnapshotHash=Engine.BytesToHex(digest);}
         }
     }
 }
