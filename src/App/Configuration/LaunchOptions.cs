@@ -22,7 +22,7 @@ namespace App.Configuration
         public bool DataRootSpecified;
         public bool Testnet;
         public bool Mainnet;
-        private NodeIdentity mainnetConfirmation;
+        private NodeIdentity mainnetIdentity;
 
         // Testnet and mainnet are release profiles selected from installed
         // public metadata. Testnet keeps its self-contained data store.
@@ -33,26 +33,26 @@ namespace App.Configuration
             var profile = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(profilePath, Encoding.UTF8));
             // The mainnet check comes first, and it returns before any of the testnet path rules
             // below apply.
-            if (profile != null && profile.TryGetValue("network", out var rawNetwork) && (rawNetwork as string) == Resources.StringTable.CachedString483())
+            if (profile != null && profile.TryGetValue("network", out var rawValue) && (rawValue as string) == Resources.StringTable.CachedString483())
             {
-                mainnetConfirmation = NodeIdentity.Load(profile, baseRoot);
-                DataRoot = mainnetConfirmation.ResolveStorageRoot(DataRoot, DataRootSpecified);
+                mainnetIdentity = NodeIdentity.Load(profile, baseRoot);
+                DataRoot = mainnetIdentity.ResolveStorageRoot(DataRoot, DataRootSpecified);
                 Mainnet = true;
                 return;
             }
             // Any other network value, or a missing one, leaves the options unchanged.
-            if (profile == null || !profile.TryGetValue("network", out rawNetwork) || ((rawNetwork as string) != "testnet" && (rawNetwork as string) != "was-testnet-public"))
+            if (profile == null || !profile.TryGetValue("network", out rawValue) || ((rawValue as string) != "testnet" && (rawValue as string) != "was-testnet-public"))
             {
                 return;
             }
             Testnet = true;
             // The id must be a non-zero unsigned 64-bit value, whether the JSON held it as a
             // number or as a string.
-            if (!profile.TryGetValue("network_id", out rawNetwork) || !ulong.TryParse(Convert.ToString(rawNetwork, CultureInfo.InvariantCulture), out ulong networkId) || networkId == 0)
+            if (!profile.TryGetValue("network_id", out rawValue) || !ulong.TryParse(Convert.ToString(rawValue, CultureInfo.InvariantCulture), out ulong networkId) || networkId == 0)
             {
                 throw new InvalidDataException("Installed testnet profile has an invalid network id");
             }
-            string profileWitness = profile.TryGetValue("witness_sha256", out rawNetwork) ? rawNetwork as string : null;
+            string profileWitness = profile.TryGetValue("witness_sha256", out rawValue) ? rawValue as string : null;
             if (profileWitness == null || !Regex.IsMatch(profileWitness, Resources.StringTable.CachedString528())) throw new InvalidDataException("Installed testnet profile has an invalid witness identity");
             string protectedRoot = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WAS Autonomo")).TrimEnd(Path.DirectorySeparatorChar);
             // The default folder name uses the id and 16 witness characters after the first two,
@@ -74,13 +74,13 @@ namespace App.Configuration
         /// </summary>
         public void Release()
         {
-            if (mainnetConfirmation != null)
+            if (mainnetIdentity != null)
             {
-                mainnetConfirmation.Activate(DataRoot);
+                mainnetIdentity.Activate(DataRoot);
             }
         }
 
-        private static bool Same(string arg, string longName, string shortName) { return string.Equals(arg, longName, StringComparison.OrdinalIgnoreCase) || string.Equals(arg, shortName, StringComparison.OrdinalIgnoreCase); }
+        private static bool Same(string arg, string name, string alias) { return string.Equals(arg, name, StringComparison.OrdinalIgnoreCase) || string.Equals(arg, alias, StringComparison.OrdinalIgnoreCase); }
         /// <summary>
         /// This field is declared with the default data root, the same folder that the testnet rule
         /// in ApplyManifest protects.

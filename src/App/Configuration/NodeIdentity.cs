@@ -242,9 +242,9 @@ namespace App.Configuration
             return manifest;
         }
 
-        private NodeIdentity(string root)
+        private NodeIdentity(string rootDigest)
         {
-            networkRoot = root.ToLowerInvariant();
+            networkRoot = rootDigest.ToLowerInvariant();
             identityDigest = HashText(
                 StringTable.qd() + networkRoot);
         }
@@ -255,7 +255,7 @@ namespace App.Configuration
         /// </summary>
         internal static NodeIdentity Load(
             Dictionary<string, object> document,
-            string dataRoot)
+            string installRoot)
         {
             Require(
                 GetString(document, StringTable.CF()) ==
@@ -275,10 +275,10 @@ namespace App.Configuration
                 ReadFlag(manifest, StringTable.pZ()) &&
                 !ReadFlag(manifest, StringTable.pz()),
                 StringTable.qb());
-            string root = GetString(document, StringTable.CM());
+            string rootDigest = GetString(document, StringTable.CM());
             string rpcUrl = GetString(document, StringTable.Mr());
             Require(
-                IsDigest(root),
+                IsDigest(rootDigest),
                 StringTable.qf());
             Uri rpcUri;
             Require(
@@ -295,7 +295,7 @@ namespace App.Configuration
                 rpcUri.AbsolutePath == StringTable.qg(),
                 StringTable.qH());
             string configPath = Path.Combine(
-                dataRoot,
+                installRoot,
                 StringTable.Pb(),
                 StringTable.CE(),
                 StringTable.Ck());
@@ -309,7 +309,7 @@ namespace App.Configuration
                 GetString(config, StringTable.Ch()) == StringTable.CachedString484() &&
                 string.Equals(
                     GetString(config, StringTable.CM()),
-                    root,
+                    rootDigest,
                     StringComparison.OrdinalIgnoreCase) &&
                 GetString(config, StringTable.Mr()) == rpcUrl &&
                 IsAddress(GetString(config, StringTable.Ci())) &&
@@ -341,7 +341,7 @@ namespace App.Configuration
                 testingMode || committedMode,
                 StringTable.ql());
             string releaseLockPath = Path.Combine(
-                dataRoot,
+                installRoot,
                 StringTable.Pb(),
                 StringTable.CE(),
                 StringTable.Lu());
@@ -360,7 +360,7 @@ namespace App.Configuration
                 GetString(releaseLock, StringTable.Ch()) == StringTable.CachedString484() &&
                 string.Equals(
                     GetString(releaseLock, StringTable.CM()),
-                    root,
+                    rootDigest,
                     StringComparison.OrdinalIgnoreCase) &&
                 GetString(releaseLock, StringTable.Ls()) == StringTable.Lw() &&
                 HasFlag(releaseLock, StringTable.CachedString542(), false) &&
@@ -392,7 +392,7 @@ namespace App.Configuration
                 HasFlag(source, StringTable.LU(), testingMode);
             Require(sourceLockValid, StringTable.qp());
             string genesisPath = Path.Combine(
-                dataRoot,
+                installRoot,
                 StringTable.Pb(),
                 StringTable.CE(),
                 StringTable.Ce());
@@ -429,7 +429,7 @@ namespace App.Configuration
                     GetString(config, StringTable.BY()),
                     StringComparison.OrdinalIgnoreCase),
                 StringTable.qq());
-            return new NodeIdentity(root);
+            return new NodeIdentity(rootDigest);
         }
 
         /// <summary>
@@ -777,7 +777,7 @@ namespace App.Configuration
         /// Text files under the folder have the old root replaced by the new one in both separator
         /// forms; files are rewritten only when something changed.
         /// </summary>
-        private static void RebindSessionPaths(
+        private static void RebindRootPaths(
             string directory,
             string oldRoot,
             string newRoot)
@@ -1560,13 +1560,13 @@ namespace App.Configuration
                 // source is rewritten from its own old root to the final root.
                 if (hasChainData)
                 {
-                    RebindSessionPaths(Path.Combine(stagingRoot, StringTable.bB()), legacyChainRoot, finalRoot);
-                    RebindSessionPaths(Path.Combine(stagingRoot, StringTable.Le()), legacyChainRoot, finalRoot);
+                    RebindRootPaths(Path.Combine(stagingRoot, StringTable.bB()), legacyChainRoot, finalRoot);
+                    RebindRootPaths(Path.Combine(stagingRoot, StringTable.Le()), legacyChainRoot, finalRoot);
                 }
                 if (hasSessionData)
                 {
-                    RebindSessionPaths(Path.Combine(stagingRoot, StringTable.bB()), this.legacySessionRoot, finalRoot);
-                    RebindSessionPaths(Path.Combine(stagingRoot, StringTable.Le()), this.legacySessionRoot, finalRoot);
+                    RebindRootPaths(Path.Combine(stagingRoot, StringTable.bB()), this.legacySessionRoot, finalRoot);
+                    RebindRootPaths(Path.Combine(stagingRoot, StringTable.Le()), this.legacySessionRoot, finalRoot);
                 }
                 if (runtimeEvidence.Count > 0)
                 {

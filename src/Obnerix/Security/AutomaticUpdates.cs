@@ -223,7 +223,7 @@ namespace Obnerix.Security
                 // Status files whose marker differs from the value Publish writes are ignored.
                 if (NestedString(values, StringTable.GetString15()) != StringTable.GetString16()) return defaults;
                 string stage = NestedString(values, StringTable.GetString14());
-                string status = NestedString(values, StringTable.GetString17());
+                string version = NestedString(values, StringTable.GetString17());
                 string updated = NestedString(values, StringTable.GetString18());
                 DateTime updatedAt;
                 // The stage must be one of StatusValues. A timestamp more than 5 minutes in the
@@ -232,7 +232,7 @@ namespace Obnerix.Security
                     !DateTime.TryParse(updated, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out updatedAt)
                     || updatedAt.ToUniversalTime() > DateTime.UtcNow.AddMinutes(5))
                     return defaults;
-                if (!string.IsNullOrEmpty(status) && !VersionPattern.IsMatch(status)) return defaults;
+                if (!string.IsNullOrEmpty(version) && !VersionPattern.IsMatch(version)) return defaults;
                 long received = NestedNonNegativeInteger(values, StringTable.GetString20());
                 long total = NestedNonNegativeInteger(values, StringTable.GetString21());
                 // Progress must satisfy 0 <= received <= total <= 64 MiB.
@@ -240,12 +240,12 @@ namespace Obnerix.Security
                 // A finished or staged status whose version equals the comparison constant is
                 // reported as a different stage. Otherwise, any status older than 91 days falls
                 // back to the default stage.
-                if ((stage == StringTable.GetString24() || stage == StringTable.GetString25()) && !string.IsNullOrEmpty(status) && CompareVersions(status, StringTable.GetString16()) == 0)
+                if ((stage == StringTable.GetString24() || stage == StringTable.GetString25()) && !string.IsNullOrEmpty(version) && CompareVersions(version, StringTable.GetString16()) == 0)
                     stage = StringTable.GetString26();
                 else if (updatedAt.ToUniversalTime() < DateTime.UtcNow.AddDays(-91))
                     stage = StringTable.GetString23();
                 defaults[StringTable.GetString14()] = stage;
-                defaults[StringTable.GetString17()] = status ?? StringTable.GetString6();
+                defaults[StringTable.GetString17()] = version ?? StringTable.GetString6();
                 defaults[StringTable.GetString18()] = updated;
                 defaults[StringTable.GetString20()] = received;
                 defaults[StringTable.GetString21()] = total;
@@ -325,10 +325,9 @@ namespace Obnerix.Security
                 throw Fail(StringTable.GetString50());
             if (requireAuthenticode)
             {
-                JavaScriptSerializer userSerializer = StrictSerializer();
                 // A leading byte-order mark is stripped because the serializer does not skip it.
                 string userReleaseText = new UTF8Encoding(false, true).GetString(ReadStableFile(Path.Combine(root, StringTable.GetString69()), 262144)).TrimStart('\uFEFF');
-                Dictionary<string, object> userRelease = userSerializer.DeserializeObject(userReleaseText) as Dictionary<string, object>;
+                Dictionary<string, object> userRelease = StrictSerializer().DeserializeObject(userReleaseText) as Dictionary<string, object>;
                 string packageSha256 = NestedString(userRelease, StringTable.GetString70());
                 if (NestedString(userRelease, StringTable.GetString37()) != StringTable.GetString38() || packageSha256 == null || !Regex.IsMatch(packageSha256, StringTable.GetString71())) throw Fail(StringTable.GetString72());
             }
@@ -340,7 +339,7 @@ namespace Obnerix.Security
         /// </summary>
         private static Process StartLaunched(string root, string argumentsSuffix)
         {
-            string launchCopy = LocalCacheRoot(root);
+            string cacheRoot = LocalCacheRoot(root);
             // Refuses a root inside the launch cache area itself, so the cache can never be the
             // source of its own copy.
             if (IsWithin(root, NormalizeRoot(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringTable.GetString10()))))
@@ -348,10 +347,10 @@ namespace Obnerix.Security
             using (ReleaseLease source = ReleaseIntegrity.AcquireDirectory(root))
             {
                 VerifyInstalledIdentity(root, source.Verification, true);
-                SecureCreateDirectory(launchCopy);
+                SecureCreateDirectory(cacheRoot);
                 string guiExe = Path.Combine(root, StringTable.GetString64(), StringTable.GetString74());
                 string guiHash = FileSha256(guiExe);
-                string launchDirectory = Path.Combine(launchCopy, StringTable.GetString75(), guiHash);
+                string launchDirectory = Path.Combine(cacheRoot, StringTable.GetString75(), guiHash);
                 SecureCreateDirectory(launchDirectory);
                 string launchedExe = Path.Combine(launchDirectory, StringTable.GetString74());
                 EnsureNoReparsePoints(launchedExe);
@@ -897,7 +896,7 @@ namespace Obnerix.Security
             catch { return null; }
         }
 
-        private static FileStream TryOpenStatusGate(string cacheRoot)
+        private static FileStream TryOpenUpdaterFlag(string cacheRoot)
         {
             string gateLock = Path.Combine(cacheRoot, StringTable.GetString147());
             EnsureNoReparsePoints(gateLock);
@@ -977,7 +976,7 @@ namespace Obnerix.Security
             InstallerLanguage(language);
             // Waiting is limited to at most 120 seconds.
             if (maximumSeconds < 0 || maximumSeconds > 120) throw Fail(StringTable.GetString150());
-            string result = null;
+            string latestVersion = null;
             try
             {
                 byte[] manifest, signature;
@@ -986,45 +985,45 @@ namespace Obnerix.Security
                 if (!ReadVerifiedFeedBytes(cacheRoot, out manifest, out signature)) return LaunchWhenUnlocked(normalized, null, language);
                 UpdateFeed latest = VerifyFeed(manifest, signature, DateTime.UtcNow);
                 if (CompareVersions(latest.Version, StringTable.GetString16()) <= 0) return LaunchWhenUnlocked(normalized, null, language);
-                result = latest.Version;
+                latestVersion = latest.Version;
                 DateTime deadline = DateTime.UtcNow.AddSeconds(maximumSeconds);
-                if (TryStartIfUnlocked(normalized, result, language)) return 0;
+                if (TryStartIfUnlocked(normalized, latestVersion, language)) return 0;
                 string stagedPath = ConfirmStagedFeed(cacheRoot, Path.Combine(cacheRoot, StringTable.GetString86()), latest);
-                if (stagedPath == null) return LaunchWhenUnlocked(normalized, result, language);
+                if (stagedPath == null) return LaunchWhenUnlocked(normalized, latestVersion, language);
                 while (DateTime.UtcNow < deadline)
                 {
-                    using (FileStream statusGate = TryOpenStatusGate(cacheRoot))
+                    using (FileStream updaterFlag = TryOpenUpdaterFlag(cacheRoot))
                     {
-                        if (statusGate != null)
+                        if (updaterFlag != null)
                         {
                             while (DateTime.UtcNow < deadline)
                             {
-                                if (TryStartIfUnlocked(normalized, result, language)) return 0;
+                                if (TryStartIfUnlocked(normalized, latestVersion, language)) return 0;
                                 if (IsInstallationIdle(normalized))
                                 {
                                     // The feed is verified again right before installing, because
                                     // it may have expired while this method was waiting.
                                     VerifyFeed(manifest, signature, DateTime.UtcNow);
                                     Publish(cacheRoot, StringTable.GetString151(), latest.Version, latest.PackageBytes, latest.PackageBytes);
-                                    int handoffResult = RunInstallerAndUpdate(normalized, stagedPath, StringTable.GetString16(), latest.Version);
-                                    Publish(cacheRoot, handoffResult == 0 ? StringTable.GetString24() : StringTable.GetString152(), latest.Version, latest.PackageBytes, latest.PackageBytes);
+                                    int installResult = RunInstallerAndUpdate(normalized, stagedPath, StringTable.GetString16(), latest.Version);
+                                    Publish(cacheRoot, installResult == 0 ? StringTable.GetString24() : StringTable.GetString152(), latest.Version, latest.PackageBytes, latest.PackageBytes);
                                     // The installed copy is launched whether the install succeeded
                                     // or failed.
-                                    return LaunchWhenUnlocked(normalized, result, language);
+                                    return LaunchWhenUnlocked(normalized, latestVersion, language);
                                 }
                                 Thread.Sleep(250);
                             }
                         }
                     }
-                    if (TryStartIfUnlocked(normalized, result, language)) return 0;
+                    if (TryStartIfUnlocked(normalized, latestVersion, language)) return 0;
                     Thread.Sleep(250);
                 }
                 // Reaching the deadline without an idle installation is published as a failure and
                 // then followed by a normal launch.
-                Publish(cacheRoot, StringTable.GetString152(), result, latest.PackageBytes, latest.PackageBytes);
+                Publish(cacheRoot, StringTable.GetString152(), latestVersion, latest.PackageBytes, latest.PackageBytes);
             }
-            catch { Publish(cacheRoot, StringTable.GetString152(), result, 0, 0); }
-            return LaunchWhenUnlocked(normalized, result, language);
+            catch { Publish(cacheRoot, StringTable.GetString152(), latestVersion, 0, 0); }
+            return LaunchWhenUnlocked(normalized, latestVersion, language);
         }
 
         internal static int HandoffToRunningInstance(string installRoot, string language, string requestId)

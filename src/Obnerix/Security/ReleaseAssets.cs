@@ -16,8 +16,8 @@ namespace Obnerix.Security
         /// Decompressed output is capped at 1 MiB; the raw container may be up to 1 MiB larger to
         /// allow for header, salt, IV, MAC and padding.
         /// </summary>
-        private const int MaxCompressedBytes = 1024 * 1024;
-        private const int MaxCiphertextBytes = MaxCompressedBytes + 1024 * 1024;
+        private const int MaxDecompressedBytes = 1024 * 1024;
+        private const int MaxContainerBytes = MaxDecompressedBytes + 1024 * 1024;
         /// <summary>
         /// Serializes first reads so each asset is decrypted once and then served from its cached
         /// field.
@@ -48,9 +48,9 @@ namespace Obnerix.Security
                 using (var stream = typeof(ReleaseAssets).Assembly.GetManifestResourceStream(StringTable.ug() + name + StringTable.uH()))
                 {
                     if (stream == null) throw new InvalidDataException(StringTable.uh());
-                    cached = ReadUpload(stream, name);
+                    cached = ReadContainer(stream, name);
                 }
-                // Caching happens only after ReadUpload succeeds, so a failed read is retried on
+                // Caching happens only after ReadContainer succeeds, so a failed read is retried on
                 // the next call rather than cached as null.
                 if (name == StringTable.Ip()) artworkBase64 = cached; else if (name == StringTable.uf()) releaseJson = cached; else if (name == StringTable.kW()) releaseSignatureBase64 = cached; else artworkHtml = cached;
                 return cached;
@@ -73,7 +73,7 @@ namespace Obnerix.Security
                     {
                         // Checked before writing, so a compressed bomb fails as soon as the next
                         // chunk would pass the cap.
-                        if (output.Length + n > MaxCompressedBytes || (expectedLength >= 0 && output.Length + n > expectedLength)) throw new InvalidDataException(StringTable.uI());
+                        if (output.Length + n > MaxDecompressedBytes || (expectedLength >= 0 && output.Length + n > expectedLength)) throw new InvalidDataException(StringTable.uI());
                         output.Write(buffer, 0, n);
                     }
                     if (expectedLength >= 0 && output.Length != expectedLength) throw new InvalidDataException(StringTable.uI());
@@ -93,20 +93,20 @@ namespace Obnerix.Security
         /// Compares in constant time over expected's length; an out-of-range offset returns false
         /// instead of throwing.
         /// </summary>
-        private static bool Fixed(byte[] source, int offset, byte[] expected)
+        private static bool ConstantTimeEquals(byte[] source, int offset, byte[] expected)
         {
             if (source == null || expected == null || offset < 0 || offset > source.Length - expected.Length) return false;
             int diff = 0; for (int i = 0; i < expected.Length; i++) diff |= source[offset + i] ^ expected[i]; return diff == 0;
         }
 
         /// <summary>
-        /// Reads a little-endian 32-bit value; anything above the ciphertext cap, including values
+        /// Reads a little-endian 32-bit value; anything above the container cap, including values
         /// with the top bit set, is refused before the int cast.
         /// </summary>
         private static int ReadInt32(byte[] source, int offset)
         {
             uint value = (uint)(source[offset] | (source[offset + 1] << 8) | (source[offset + 2] << 16) | (source[offset + 3] << 24));
-            if (value > MaxCiphertextBytes) throw new InvalidDataException(StringTable.ui());
+            if (value > MaxContainerBytes) throw new InvalidDataException(StringTable.ui());
             return (int)value;
         }
 
@@ -114,47 +114,44 @@ namespace Obnerix.Security
         /// The layout is magic(8), four int32 fields(16), asset name, SHA-256 of plaintext(32),
         /// IV(16), ciphertext, then HMAC(32).
         /// </summary>
-        private static string ReadUpload(Stream input, string expectedAssetName)
+        private static string ReadContainer(Stream input, string expectedAssetName)
         {
             if (!Has(expectedAssetName)) throw new InvalidDataException(StringTable.uJ());
-            byte[] container = null; byte[] salt = null; byte[] material = null; byte[] plaintext = null; byte[] gzip = null;
+            byte[] container = null; byte[] aesKey = null; byte[] macKey = null; byte[] plaintext = null; byte[] decompressed = null;
             try
             {
-                using (var container_stream = new MemoryStream())
+                using (var containerStream = new MemoryStream())
                 {
                     var buffer = new byte[4096]; int n;
                     while ((n = input.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        if (container_stream.Length + n > MaxCiphertextBytes) throw new InvalidDataException(StringTable.uj());
-                        container_stream.Write(buffer, 0, n);
+                        if (containerStream.Length + n > MaxContainerBytes) throw new InvalidDataException(StringTable.uj());
+                        containerStream.Write(buffer, 0, n);
                     }
-                    container = container_stream.ToArray();
+                    container = containerStream.ToArray();
                 }
-                var magic = Encoding.ASCII.GetBytes(StringTable.uK());
                 // 121 bytes is the fixed overhead: 24 header, 32 hash, 16 IV, one 16-byte block
                 // and 32 MAC, plus at least one name byte.
-                if (container.Length < 121 || !Fixed(container, 0, magic)) throw new InvalidDataException(StringTable.uk());
-                // The field named version holds the asset name's byte length and iterations holds
-                // the exact decompressed length.
-                int version = ReadInt32(container, 8), iterations = ReadInt32(container, 12), ciphertextLength = ReadInt32(container, 16), paddedLength = ReadInt32(container, 20);
+                if (container.Length < 121 || !ConstantTimeEquals(container, 0, Encoding.ASCII.GetBytes(StringTable.uK()))) throw new InvalidDataException(StringTable.uk());
+                int nameLength = ReadInt32(container, 8), decompressedLength = ReadInt32(container, 12), compressedLength = ReadInt32(container, 16), paddedLength = ReadInt32(container, 20);
                 // PKCS7 always adds 1 to 16 bytes, so a 20-byte payload pads to 32 and a 32-byte
                 // payload pads to 48.
-                if (version < 1 || version > 64 || iterations < 1 || iterations > MaxCompressedBytes || ciphertextLength < 1 || ciphertextLength > MaxCompressedBytes + 64 * 1024 || paddedLength != ((ciphertextLength / 16) + 1) * 16) throw new InvalidDataException(StringTable.uL());
-                int versionStart = 24, saltStart = versionStart + version, ivStart = saltStart + 32, cipherStart = ivStart + 16, macStart = cipherStart + paddedLength;
+                if (nameLength < 1 || nameLength > 64 || decompressedLength < 1 || decompressedLength > MaxDecompressedBytes || compressedLength < 1 || compressedLength > MaxDecompressedBytes + 64 * 1024 || paddedLength != ((compressedLength / 16) + 1) * 16) throw new InvalidDataException(StringTable.uL());
+                int nameStart = 24, hashStart = nameStart + nameLength, ivStart = hashStart + 32, cipherStart = ivStart + 16, macStart = cipherStart + paddedLength;
                 // The total length must match exactly, so no trailing bytes can sit outside the
                 // MAC.
                 if (container.Length != macStart + 32) throw new InvalidDataException(StringTable.ul());
-                var derivedAssetName = Encoding.UTF8.GetBytes(expectedAssetName);
+                var expectedNameBytes = Encoding.UTF8.GetBytes(expectedAssetName);
                 // Binding the name stops one asset's container from being served under another
                 // name.
-                if (derivedAssetName.Length != version || !Fixed(container, versionStart, derivedAssetName)) throw new InvalidDataException(StringTable.uM());
-                KeyMaterialProvider.A(out salt, out material);
-                if (salt == null || salt.Length != 32 || material == null || material.Length != 32) throw new InvalidDataException(StringTable.um());
-                using (var hmac = new HMACSHA256(material))
+                if (expectedNameBytes.Length != nameLength || !ConstantTimeEquals(container, nameStart, expectedNameBytes)) throw new InvalidDataException(StringTable.uM());
+                KeyMaterialProvider.A(out aesKey, out macKey);
+                if (aesKey == null || aesKey.Length != 32 || macKey == null || macKey.Length != 32) throw new InvalidDataException(StringTable.um());
+                using (var hmac = new HMACSHA256(macKey))
                 {
                     // The MAC covers everything before it, so it is checked before any decryption.
                     var expected = hmac.ComputeHash(container, 0, macStart);
-                    try { if (!Fixed(container, macStart, expected)) throw new InvalidDataException(StringTable.uN()); }
+                    try { if (!ConstantTimeEquals(container, macStart, expected)) throw new InvalidDataException(StringTable.uN()); }
                     finally { Array.Clear(expected, 0, expected.Length); }
                 }
                 using (var aes = Aes.Create())
@@ -162,30 +159,30 @@ namespace Obnerix.Security
                     aes.KeySize = 256; aes.BlockSize = 128; aes.Mode = CipherMode.CBC; aes.Padding = PaddingMode.PKCS7;
                     // The first 32-byte value from the provider is the AES key; the second keys
                     // the HMAC.
-                    aes.Key = salt;
+                    aes.Key = aesKey;
                     var iv = new byte[16]; Buffer.BlockCopy(container, ivStart, iv, 0, iv.Length); aes.IV = iv;
                     using (var decryptor = aes.CreateDecryptor()) plaintext = decryptor.TransformFinalBlock(container, cipherStart, paddedLength);
                 }
                 // The decrypted length must equal the declared compressed length.
-                if (plaintext.Length != ciphertextLength) throw new InvalidDataException(StringTable.un());
-                using (var compressed = new MemoryStream(plaintext, false)) gzip = Decompress(compressed, iterations);
+                if (plaintext.Length != compressedLength) throw new InvalidDataException(StringTable.un());
+                using (var compressed = new MemoryStream(plaintext, false)) decompressed = Decompress(compressed, decompressedLength);
                 using (var digest = SHA256.Create())
                 {
-                    var actual = digest.ComputeHash(gzip);
+                    var actual = digest.ComputeHash(decompressed);
                     // The 32 bytes after the name hold the SHA-256 of the decompressed text.
-                    try { if (!Fixed(container, saltStart, actual)) throw new InvalidDataException(StringTable.uO()); }
+                    try { if (!ConstantTimeEquals(container, hashStart, actual)) throw new InvalidDataException(StringTable.uO()); }
                     finally { Array.Clear(actual, 0, actual.Length); }
                 }
-                return new UTF8Encoding(false, true).GetString(gzip);
+                return new UTF8Encoding(false, true).GetString(decompressed);
             }
             catch (System.Security.Cryptography.CryptographicException) { throw new InvalidDataException(StringTable.uo()); }
             finally
             {
                 if (container != null) Array.Clear(container, 0, container.Length);
-                if (salt != null) Array.Clear(salt, 0, salt.Length);
-                if (material != null) Array.Clear(material, 0, material.Length);
+                if (aesKey != null) Array.Clear(aesKey, 0, aesKey.Length);
+                if (macKey != null) Array.Clear(macKey, 0, macKey.Length);
                 if (plaintext != null) Array.Clear(plaintext, 0, plaintext.Length);
-                if (gzip != null) Array.Clear(gzip, 0, gzip.Length);
+                if (decompressed != null) Array.Clear(decompressed, 0, decompressed.Length);
             }
         }
 

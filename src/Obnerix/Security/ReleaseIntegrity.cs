@@ -86,7 +86,7 @@ namespace Obnerix.Security
             }
         }
 
-        private static string Normalize(string input)
+        private static string ValidateRelativePath(string input)
         {
             if (string.IsNullOrEmpty(input) || input.Length > 180 || !Regex.IsMatch(input, StringTable.Pu()) || input.StartsWith(StringTable.Ca(), StringComparison.Ordinal)) throw Fail(StringTable.uT());
             foreach (var segment in input.Split('/')) if (segment.Length == 0 || segment == StringTable.Cb() || segment == StringTable.CC() || segment.EndsWith(StringTable.Cb(), StringComparison.Ordinal) || Regex.IsMatch(segment, StringTable.Pv(), RegexOptions.IgnoreCase)) throw Fail(StringTable.ut());
@@ -146,7 +146,7 @@ namespace Obnerix.Security
                 {
                     var entry = value as Dictionary<string, object>;
                     if (entry == null) throw Fail(StringTable.uz());
-                    var rel = Normalize(Text(entry, StringTable.VA()));
+                    var rel = ValidateRelativePath(Text(entry, StringTable.VA()));
                     var digest = Text(entry, StringTable.Va());
                     if (!covered.Add(rel) || digest == null || !Regex.IsMatch(digest, StringTable.oz())) throw Fail(StringTable.VB());
                     // One named file may be up to 128 MiB; every other file is limited to 64 MiB.
@@ -182,8 +182,7 @@ namespace Obnerix.Security
                 foreach (var required in isolated ? new[]{StringTable.VJ()} : new[]{StringTable.ph(), StringTable.Vi()}) if (!covered.Contains(required)) throw Fail(StringTable.Vj());
                 // Runs last so every listed file is already open and locked.
                 ScanForUnexpectedFiles(root, root, covered, 0);
-                var result = new ReleaseVerification { Ok = true, Product = StringTable.oQ(), Version = expectedVersion, Flavor = flavor, KeyId = StringTable.oT(), FileCount = files.Length };
-                return new ReleaseLease(leases, result);
+                return new ReleaseLease(leases, new ReleaseVerification { Ok = true, Product = StringTable.oQ(), Version = expectedVersion, Flavor = flavor, KeyId = StringTable.oT(), FileCount = files.Length });
             }
             catch { foreach (var stream in leases) stream.Dispose(); throw; }
         }
