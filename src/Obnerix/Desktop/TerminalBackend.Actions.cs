@@ -278,7 +278,7 @@ namespace Obnerix.Desktop
         private string connectionStatus = StringTable.StatusNotRun();
         private string expectedHash = StringTable.Empty();
         private string endpointUrl = StringTable.Empty();
-        private string chainLabel2 = StringTable.Empty();
+        private string walletCommand = StringTable.Empty();
         private string expectedOrigin = StringTable.Empty();
         private string sessionKey = StringTable.Empty();
         private string previousWalletAddress = StringTable.Empty();
@@ -294,8 +294,8 @@ namespace Obnerix.Desktop
         private string expectedId = StringTable.Empty();
         private string artworkTitle = StringTable.Empty();
         private string artworkOwner = StringTable.Empty();
-        private EnergyLedger energyLedger2 = new EnergyLedger();
-        private string errorText2 = StringTable.Empty();
+        private EnergyLedger workloadEnergyLedger = new EnergyLedger();
+        private string workloadError = StringTable.Empty();
         private DateTime lastCheckpointUtc = DateTime.MinValue;
         private readonly string cacheDirectory;
         private readonly string binaryPath;
@@ -319,7 +319,7 @@ namespace Obnerix.Desktop
         private double? energyWh;
         private int attemptCount;
         private long completedWorkItems;
-        private double accumulatedSeconds2;
+        private double priorAttemptSeconds;
         private Obnerix.ComputeV1.LongComputeJob computeJob;
         private System.Threading.Tasks.Task<Obnerix.ComputeV1.WorkloadCalibration> calibrationTask;
 
@@ -404,7 +404,7 @@ namespace Obnerix.Desktop
                 action == StringTable.ActionWalletCredit() ||
                 action == StringTable.ActionWalletClaim() ||
                 action == StringTable.ActionWalletRefresh() ||
-                IsActiveStatus(action))
+                IsWalletWriteCommand(action))
             {
                 if (!chainMonitor.WalletIntegrationEnabled)
                 {
@@ -500,9 +500,9 @@ namespace Obnerix.Desktop
                     else if (actionKey == StringTable.ActionStartJob()) { PollJob(); StartJob(args); }
                     else if (actionKey == StringTable.ActionStartLongCompute())
                     {
-                        // Marks the request as long compute before it is handed to StartJob2.
+                        // Marks the request as long compute before it is handed to StartLongComputeJob.
                         args[StringTable.ActionStartLongCompute()] = true;
-                        PollJob(); StartJob2(args);
+                        PollJob(); StartLongComputeJob(args);
                     }
                     else if (actionKey == StringTable.ActionCalibrate()) { PollJob(); StartCalibration(); }
                     else if (actionKey == StringTable.StatusKey()) { PollJob(); }
@@ -583,14 +583,14 @@ namespace Obnerix.Desktop
         }
 
         /// <summary>
-        /// Requests without an iterations value are sent to StartJob2. An existing record is reused
-        /// unless recalibration was asked for and the record is still valid.
+        /// Requests without an iterations value are sent to StartLongComputeJob. An existing record
+        /// is reused unless recalibration was asked for and the record is still valid.
         /// </summary>
         private void StartJob(Dictionary<string, object> args)
         {
             if (!args.ContainsKey(StringTable.IterationsKey()))
             {
-                StartJob2(args);
+                StartLongComputeJob(args);
                 return;
             }
             GpuInfo selected = SelectIdleGpu();
@@ -612,7 +612,7 @@ namespace Obnerix.Desktop
             // retry counts cover this run only.
             bestScore = null; energyWh = null; jobProgress = null; workloadProgress = null; lastPowerSampleUtc = DateTime.MinValue;
             isJobFinished = false; cancelRequested = false;
-            attemptCount = 0; completedWorkItems = 0L; accumulatedSeconds2 = 0d;
+            attemptCount = 0; completedWorkItems = 0L; priorAttemptSeconds = 0d;
             // The job keeps a copy of the device, so changes to the device list during the run do
             // not affect it.
             activeDevice = CloneGpu(selected);
@@ -623,7 +623,7 @@ namespace Obnerix.Desktop
 
         private void PollJob()
         {
-            PollJob2();
+            PollLongComputeJob();
             if (activeJob == null)
             {
                 return;
@@ -641,10 +641,10 @@ namespace Obnerix.Desktop
                 if (sample != null && sample.Power.HasValue)
                 {
                     bestScore = sample.Power;
-                    // Time is counted from the first attempt, because accumulatedSeconds2 includes
+                    // Time is counted from the first attempt, because priorAttemptSeconds includes
                     // attempts that ended as duplicates. The samples stay in time order across
                     // retries.
-                    double elapsed = accumulatedSeconds2 + activeJob.Poll().ElapsedSeconds;
+                    double elapsed = priorAttemptSeconds + activeJob.Poll().ElapsedSeconds;
                     iterationTimings.Add(new IterationSample { Seconds = elapsed, Watts = sample.Power.Value });
                     if (iterationTimings.Count >= 2)
                     {
@@ -701,7 +701,7 @@ namespace Obnerix.Desktop
                 catch (Obnerix.ComputeV1.DuplicateArtworkException)
                 {
                     completedWorkItems += result.WorkItems;
-                    accumulatedSeconds2 += result.ElapsedSeconds;
+                    priorAttemptSeconds += result.ElapsedSeconds;
                     if (++attemptCount > 8)
                     {
                         activeJob = null;
@@ -808,7 +808,7 @@ namespace Obnerix.Desktop
         /// </summary>
         private bool IsWalletReady()
         {
-            return aB() && balanceDocument != null && GetString(balanceDocument, StringTable.CachedString549()) == StringTable.CachedString550();
+            return HasWalletSession() && balanceDocument != null && GetString(balanceDocument, StringTable.CachedString549()) == StringTable.CachedString550();
         }
 
         /// <summary>
@@ -820,7 +820,7 @@ namespace Obnerix.Desktop
         {
             RequireCondition(!canResume && CanSubmit(), StringTable.Mn());
             pendingRequest = new Dictionary<string, object>(args);
-            chainLabel2 = command;
+            walletCommand = command;
             authorizedDeviceId = GetDeviceId();
             lastDeviceVersion = deviceVersion;
             currentRevision = expectedRevision;

@@ -180,7 +180,7 @@ namespace Obnerix.Desktop
         {
             // This makes a field-by-field copy, so changing the clone's telemetry never alters the
             // listed device.
-            return new GpuInfo { Index = source.Index, Name = source.Name, DeviceId = source.DeviceId, LegacyDeviceId = source.LegacyDeviceId, MemoryMB = source.MemoryMB, TemperatureC = source.TemperatureC, UtilizationPct = source.UtilizationPct, PowerW = source.PowerW, DriverVersion = source.DriverVersion, ComputeDeviceKey = source.ComputeDeviceKey, PciBusId = source.PciBusId, OpenClUuid = source.OpenClUuid, IdSource = source.IdSource, Attestation = source.Attestation, TelemetryStatus = source.TelemetryStatus, TelemetrySource = source.TelemetrySource, TelemetrySampledUtc = source.TelemetrySampledUtc, A = source.A };
+            return new GpuInfo { Index = source.Index, Name = source.Name, DeviceId = source.DeviceId, LegacyDeviceId = source.LegacyDeviceId, MemoryMB = source.MemoryMB, TemperatureC = source.TemperatureC, UtilizationPct = source.UtilizationPct, PowerW = source.PowerW, DriverVersion = source.DriverVersion, ComputeDeviceKey = source.ComputeDeviceKey, PciBusId = source.PciBusId, OpenClUuid = source.OpenClUuid, IdSource = source.IdSource, Attestation = source.Attestation, TelemetryStatus = source.TelemetryStatus, TelemetrySource = source.TelemetrySource, TelemetrySampledUtc = source.TelemetrySampledUtc, TelemetrySampleTick = source.TelemetrySampleTick };
         }
 
         private static void ApplyTelemetry(GpuInfo gpu, GpuSample sample)
@@ -193,7 +193,7 @@ namespace Obnerix.Desktop
             gpu.PowerW = sample.Power;
             gpu.TelemetrySource = Resources.StringTable.Hy();
             gpu.TelemetrySampledUtc = sample.SampledUtc;
-            gpu.A = sample.SampleTick;
+            gpu.TelemetrySampleTick = sample.SampleTick;
             // The status depends on temperature, load and power: all three present, only some
             // present, or none present.
             gpu.TelemetryStatus = sample.Temperature != null && sample.Load != null && sample.Power != null ? Resources.StringTable.Hz() : sample.Temperature != null || sample.Load != null || sample.Power != null ? Resources.StringTable.hA() : Resources.StringTable.bN();
@@ -545,11 +545,11 @@ namespace Obnerix.Desktop
             /// Stopwatch tick of the sample the telemetry came from; 0 when none was applied.
             /// </summary>
             [ScriptIgnore]
-            public long A { get; set; }
+            public long TelemetrySampleTick { get; set; }
             /// <summary>
             /// Seconds since the applied sample was taken, or null when no sample was applied.
             /// </summary>
-            public double? TelemetryAgeSeconds { get { return A == 0 ? (double?)null : (Stopwatch.GetTimestamp() - A) / (double)Stopwatch.Frequency; } }
+            public double? TelemetryAgeSeconds { get { return TelemetrySampleTick == 0 ? (double?)null : (Stopwatch.GetTimestamp() - TelemetrySampleTick) / (double)Stopwatch.Frequency; } }
             public bool IsUnavailable { get { return TelemetryStatus == Resources.StringTable.StatusUnavailable(); } }
         }
 

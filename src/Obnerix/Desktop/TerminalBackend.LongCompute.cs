@@ -289,7 +289,7 @@ namespace Obnerix.Desktop
             return new Dictionary<string, object>
             {
                 { StringTable.bK(), state },
-                { StringTable.bp(), canResume && IsActiveStatus(chainLabel2) && CanSubmit() },
+                { StringTable.bp(), canResume && IsWalletWriteCommand(walletCommand) && CanSubmit() },
                 { StringTable.bn(), authorized ? jobOwner : StringTable.m() },
                 { StringTable.nq(), leaseCurrent ? chainStatus : null },
                 { StringTable.nO(), authorized ? nodeStatus : null }
@@ -319,7 +319,7 @@ namespace Obnerix.Desktop
             catch (Exception ex)
             {
                 workloadPolicy = null;
-                errorText2 = ex.Message;
+                workloadError = ex.Message;
             }
             pollTimer = new Timer(OnPollTimer, null, 1000, 1000);
         }
@@ -387,7 +387,7 @@ namespace Obnerix.Desktop
             return profile;
         }
 
-        private void StartJob2(Dictionary<string, object> verification)
+        private void StartLongComputeJob(Dictionary<string, object> args)
         {
             // Only one job or calibration may run at a time. The device list is filled on first
             // use.
@@ -410,7 +410,7 @@ namespace Obnerix.Desktop
             // Resume counts as verified only if a policy is loaded and a checkpoint exists for
             // this device.
             bool computeAssetsVerified = workloadPolicy != null && File.Exists(Path.Combine(GetDeviceDirectory(gpu), StringTable.ac()));
-            if (GetBool(verification, StringTable.hG()) && !computeAssetsVerified)
+            if (GetBool(args, StringTable.hG()) && !computeAssetsVerified)
             {
                 throw new InvalidOperationException(PickMessage(StringTable.nW(), StringTable.nw()));
             }
@@ -419,9 +419,9 @@ namespace Obnerix.Desktop
                 // With a saved record, starting needs either the first flag with a valid record,
                 // or the second flag with verified assets and a valid record. Otherwise a status
                 // is set and nothing starts.
-                if (!GetBool(verification, StringTable.In()) || !IsWalletRecordValid(profile))
+                if (!GetBool(args, StringTable.In()) || !IsWalletRecordValid(profile))
                 {
-                    if (!GetBool(verification, StringTable.hG()) || !computeAssetsVerified || !IsWalletRecordValid(profile))
+                    if (!GetBool(args, StringTable.hG()) || !computeAssetsVerified || !IsWalletRecordValid(profile))
                     {
                         SetStatus(StringTable.If(), PickMessage(StringTable.nX(), StringTable.nx()));
                         return;
@@ -429,7 +429,7 @@ namespace Obnerix.Desktop
                 }
             }
             ValidatePolicy();
-            errorText2 = StringTable.m();
+            workloadError = StringTable.m();
             string computeDirectory = GetDeviceDirectory(gpu);
             Directory.CreateDirectory(computeDirectory);
             try
@@ -445,10 +445,10 @@ namespace Obnerix.Desktop
             }
             try
             {
-                energyLedger2 = LoadComputeEnergy(computeDirectory);
+                workloadEnergyLedger = LoadComputeEnergy(computeDirectory);
                 // Run time continues from the time saved in the ledger, so the energy counts span
                 // resumed sessions.
-                baseRunSeconds = energyLedger2.ObservedRunSeconds;
+                baseRunSeconds = workloadEnergyLedger.ObservedRunSeconds;
                 runStopwatch = Stopwatch.StartNew();
                 artworkTitle = StringTable.m();
                 runDirectory = computeDirectory;
@@ -461,7 +461,7 @@ namespace Obnerix.Desktop
                 iterationTimings.Clear();
                 attemptCount = 0;
                 completedWorkItems = 0;
-                accumulatedSeconds2 = 0;
+                priorAttemptSeconds = 0;
                 lastPowerSampleUtc = DateTime.MinValue;
                 bestScore = null;
                 energyWh = null;
@@ -483,7 +483,7 @@ namespace Obnerix.Desktop
                     computeJob = LongComputeJob.Start(gpu.ComputeDeviceKey, activeDevice.DeviceId, kernelText, artworkText, name, workloadPolicy, computeDirectory, null);
                 }
                 SetStatus(StringTable.de(), PickMessage(StringTable.nz(), StringTable.OA()));
-                PollJob2();
+                PollLongComputeJob();
             }
             catch
             {
@@ -508,9 +508,9 @@ namespace Obnerix.Desktop
             computeJob.Cancel();
             // The energy interval is broken and saved before polling, so no time is counted while
             // the job is stopped.
-            energyLedger2.BreakInterval();
+            workloadEnergyLedger.BreakInterval();
             SaveEnergyCheckpoint();
-            PollJob2();
+            PollLongComputeJob();
         }
 
         private void StartCalibration()
@@ -553,7 +553,7 @@ namespace Obnerix.Desktop
         /// advances the compute job, samples power at most about every 0.7 seconds, saves energy
         /// every 10 seconds, and handles the end states.
         /// </summary>
-        private void PollJob2()
+        private void PollLongComputeJob()
         {
             if (calibrationTask != null && calibrationTask.IsCompleted)
             {
@@ -627,7 +627,7 @@ namespace Obnerix.Desktop
                     GpuSample sample = FindMatchingSample(activeDevice, samples);
                     bestScore = sample != null ? sample.Power : null;
                     UpdateEnergyClock();
-                    energyLedger2.Sample(energyLedger2.ObservedRunSeconds, bestScore, sample != null ? sample.Temperature : null);
+                    workloadEnergyLedger.Sample(workloadEnergyLedger.ObservedRunSeconds, bestScore, sample != null ? sample.Temperature : null);
                     if (sample != null)
                     {
                         foreach (GpuInfo device in devices)
@@ -646,13 +646,13 @@ namespace Obnerix.Desktop
                     workloadProgress = progress;
                 }
             }
-            energyWh = energyLedger2.MeasuredWh;
+            energyWh = workloadEnergyLedger.MeasuredWh;
             // On failure the energy checkpoint is saved and the lease released in finally before
             // the error is thrown, so the caller sees the error and the device is freed.
             if (progress.State == StringTable.IU())
             {
                 StopEnergyClock();
-                energyLedger2.BreakInterval();
+                workloadEnergyLedger.BreakInterval();
                 try
                 {
                     SaveEnergyCheckpoint();
@@ -667,7 +667,7 @@ namespace Obnerix.Desktop
             if (progress.State == StringTable.ad())
             {
                 StopEnergyClock();
-                energyLedger2.BreakInterval();
+                workloadEnergyLedger.BreakInterval();
                 bestScore = null;
                 try
                 {
@@ -699,13 +699,13 @@ namespace Obnerix.Desktop
                     isApplyingResult = false;
                 }
                 isCalibrating = true;
-                energyLedger2.BreakInterval();
+                workloadEnergyLedger.BreakInterval();
                 bestScore = null;
                 computeJob = null;
                 try
                 {
                     SaveEnergyCheckpoint();
-                    errorText2 = StringTable.m();
+                    workloadError = StringTable.m();
                 }
                 finally
                 {
@@ -743,7 +743,7 @@ namespace Obnerix.Desktop
             }
             workloadProgress = WorkloadEngine.ReadCheckpoint(directory, workloadPolicy, ResolveDeviceId(gpu), ReleaseAssets.ReadText(StringTable.kW()));
             runDirectory = directory;
-            energyLedger2 = LoadComputeEnergy(directory);
+            workloadEnergyLedger = LoadComputeEnergy(directory);
         }
 
         private double? GetCalibratedUnitsPerSecond(GpuInfo gpu)
@@ -825,7 +825,7 @@ namespace Obnerix.Desktop
                 { StringTable.ky(), workloadProgress == null ? 0L : workloadProgress.CompletedWorkUnits },
                 { StringTable.Or(), workloadProgress == null ? 0d : workloadProgress.ProgressPercent },
                 { StringTable.CachedString471(), StringTable.OS() },
-                { StringTable.Om(), errorText2 }
+                { StringTable.Om(), workloadError }
             };
         }
 
@@ -860,13 +860,13 @@ namespace Obnerix.Desktop
                 { StringTable.iS(), progress.ActiveSeconds },
                 { StringTable.it(), progress.CompletedWorkUnits },
                 { StringTable.JQ(), bestScore },
-                { StringTable.CachedString446(), energyLedger2.MeasuredWh },
-                { StringTable.CachedString447(), energyLedger2.SampleCount },
-                { StringTable.CachedString448(), energyLedger2.CoveredSeconds },
-                { StringTable.CachedString439(), energyLedger2.ObservedRunSeconds },
-                { StringTable.CachedString440(), GetEnergyGapSeconds(energyLedger2.ObservedRunSeconds) },
-                { StringTable.CachedString441(), energyLedger2.AveragePowerW },
-                { StringTable.Ou(), energyLedger2.PeakTemperatureC },
+                { StringTable.CachedString446(), workloadEnergyLedger.MeasuredWh },
+                { StringTable.CachedString447(), workloadEnergyLedger.SampleCount },
+                { StringTable.CachedString448(), workloadEnergyLedger.CoveredSeconds },
+                { StringTable.CachedString439(), workloadEnergyLedger.ObservedRunSeconds },
+                { StringTable.CachedString440(), GetEnergyGapSeconds(workloadEnergyLedger.ObservedRunSeconds) },
+                { StringTable.CachedString441(), workloadEnergyLedger.AveragePowerW },
+                { StringTable.Ou(), workloadEnergyLedger.PeakTemperatureC },
                 { StringTable.OV(), progress.HasCheckpoint },
                 { StringTable.iU(), progress.ComputeDeviceName },
                 { StringTable.kx(), progress.WorkDigest },
@@ -901,7 +901,7 @@ namespace Obnerix.Desktop
                 return;
             }
             UpdateEnergyClock();
-            WriteJsonAtomically(Path.Combine(runDirectory, StringTable.CachedString465()), energyLedger2);
+            WriteJsonAtomically(Path.Combine(runDirectory, StringTable.CachedString465()), workloadEnergyLedger);
             lastCheckpointUtc = DateTime.UtcNow;
         }
 
@@ -909,7 +909,7 @@ namespace Obnerix.Desktop
         {
             if (runStopwatch != null)
             {
-                energyLedger2.ObservedRunSeconds = baseRunSeconds + runStopwatch.Elapsed.TotalSeconds;
+                workloadEnergyLedger.ObservedRunSeconds = baseRunSeconds + runStopwatch.Elapsed.TotalSeconds;
             }
         }
 
@@ -923,7 +923,7 @@ namespace Obnerix.Desktop
                 return;
             }
             UpdateEnergyClock();
-            baseRunSeconds = energyLedger2.ObservedRunSeconds;
+            baseRunSeconds = workloadEnergyLedger.ObservedRunSeconds;
             runStopwatch = null;
         }
 
@@ -932,7 +932,7 @@ namespace Obnerix.Desktop
         /// </summary>
         private double GetEnergyGapSeconds(double observedRunSeconds)
         {
-            return Math.Max(0d, observedRunSeconds - energyLedger2.CoveredSeconds);
+            return Math.Max(0d, observedRunSeconds - workloadEnergyLedger.CoveredSeconds);
         }
 
         private void ReleaseComputeDeviceLease()
@@ -981,11 +981,11 @@ namespace Obnerix.Desktop
                 }
                 try
                 {
-                    PollJob2();
+                    PollLongComputeJob();
                 }
                 catch (Exception ex)
                 {
-                    errorText2 = ex.Message;
+                    workloadError = ex.Message;
                 }
             }
         }

@@ -380,7 +380,7 @@ namespace Obnerix.Desktop {
         { StringTable.CachedString566(), complete && record != null }, { StringTable.CachedString195(), record == null ? null : GetString(record, StringTable.bG()) },
         { StringTable.CachedString396(), record == null ? null : GetString(record, StringTable.bf()) }, { StringTable.CachedString176(), complete ? StringTable.CachedString178() : state },
         { StringTable.CachedString629(), progress != null && !string.IsNullOrEmpty(progress.RecoveryNote) }, { StringTable.CachedString635(), (progress == null ? 0L : progress.CompletedWorkUnits).ToString(CultureInfo.InvariantCulture) },
-        { StringTable.CachedString637(), complete }, { StringTable.CachedString643(), energyLedger2.SampleCount > 0 }, { StringTable.CachedString672(), isApplyingResult }
+        { StringTable.CachedString637(), complete }, { StringTable.CachedString643(), workloadEnergyLedger.SampleCount > 0 }, { StringTable.CachedString672(), isApplyingResult }
       };
     }
     /// <summary>

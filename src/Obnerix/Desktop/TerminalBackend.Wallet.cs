@@ -37,8 +37,8 @@ namespace Obnerix.Desktop {
 
         private Dictionary<string, object> BuildStatus() {
             Dictionary<string, object> record = FindSavedRecord();
-            string recordKey = k(record);
-            bool connected = aB();
+            string recordKey = ComputeRecordDigest(record);
+            bool connected = HasWalletSession();
             bool isCurrent = this.IsCurrentSession(record);
             Dictionary<string, object> balance = isCurrent ? balanceDocument : null;
             string operationId = GetString(balance, StringTable.bt());
@@ -46,29 +46,29 @@ namespace Obnerix.Desktop {
             bool statusUsable = status != StringTable.bm() && status != StringTable.Hu();
             // The wallet counts as ready only if the balance has the ready status, a stored record
             // exists for its operation, and, where required, syncing is done.
-            bool walletReady = balance != null && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString550() && walletCrypto.Exists(this.E(StringTable.MN(), operationId)) && (!K(balance) || isSynced);
+            bool walletReady = balance != null && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString550() && walletCrypto.Exists(this.ResolveDataPath(StringTable.MN(), operationId)) && (!RequiresWalletGrant(balance) || isSynced);
             bool originMatches = false;
             if (connected && balance != null) {
                 originMatches = !string.IsNullOrEmpty(expectedOrigin) && expectedOrigin == GetString(balance, StringTable.lf());
             }
             // Retry needs the retry flag plus either the retry status or a ready balance whose
             // wallet is not ready.
-            bool canRetry = balance != null && isRetryAllowed && (GetString(balance, StringTable.CachedString549()) == StringTable.CachedString552() || K(balance) && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString550() && !walletReady);
+            bool canRetry = balance != null && isRetryAllowed && (GetString(balance, StringTable.CachedString549()) == StringTable.CachedString552() || RequiresWalletGrant(balance) && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString550() && !walletReady);
             Dictionary<string, object> walletRecord = balance == null ? null : BuildWalletRecord(balance);
             Dictionary<string, object> result = new Dictionary<string, object> {
                 { StringTable.my(), connected },
                 { StringTable.bK(), status },
                 { StringTable.bp(), canResume },
-                { StringTable.CachedString554(), chainLabel2 },
+                { StringTable.CachedString554(), walletCommand },
                 { StringTable.bn(), agreementState },
-                { StringTable.CachedString542(), sessionInfo == null ? null : (object)Z() },
+                { StringTable.CachedString542(), sessionInfo == null ? null : (object)IsClientReadOnly() },
                 { StringTable.CachedString553(), sessionInfo == null ? null : chainMonitor.IsMainnet ? StringTable.CachedString483() : StringTable.CachedString478() },
                 { StringTable.mZ(), false },
                 { StringTable.mz(), ResolveStatus(connected, balance != null) },
                 { StringTable.NA(), balance != null || isAwaitingData && IsDeviceUnchanged() },
                 { StringTable.Kb(), GetDeviceId() },
                 { StringTable.CachedString454(), canResume && CanSubmit() },
-                { StringTable.Na(), j(StringTable.hZ()) && !canResume && statusUsable && walletReady },
+                { StringTable.Na(), IsWalletActionAvailable(StringTable.hZ()) && !canResume && statusUsable && walletReady },
                 { StringTable.LT(), BuildResponse(balance) },
                 { StringTable.Lz(), balance == null ? GetString(sessionInfo, StringTable.Lz()) : GetString(balance, StringTable.Lz()) },
                 { StringTable.CachedString451(), balance == null ? null : GetValue(balance, StringTable.CachedString451()) },
@@ -78,24 +78,24 @@ namespace Obnerix.Desktop {
                 { StringTable.CachedString549(), balance == null ? null : GetString(balance, StringTable.CachedString549()) },
                 { StringTable.Ml(), balance != null && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString550() ? GetValue(balance, StringTable.Hx()) : null },
                 { StringTable.NB(), balance == null ? null : lastResponse },
-                { StringTable.CachedString673(), j(StringTable.hj()) && !canResume && balance == null && !string.IsNullOrEmpty(recordKey) && hasPrevious && hasError && !GetBool(record, StringTable.BH()) && GetString(record, StringTable.BG()) == StringTable.Bg() },
-                { StringTable.Nb(), j(StringTable.hk()) && !canResume && statusUsable && (K(balance) ? ab() : GetBool(accountState, StringTable.CachedString570())) && (originMatches && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString551() || canRetry) },
-                { StringTable.NC(), j(StringTable.hL()) && !canResume && statusUsable && walletReady && GetString(walletRecord, StringTable.HM()) != StringTable.HN() && GetString(walletRecord, StringTable.HS()) != StringTable.CI() },
-                { StringTable.Nc(), j(StringTable.LT()) && !canResume && statusUsable && originMatches },
-                { StringTable.ND(), j(StringTable.LU()) && !canResume && statusUsable && walletReady },
-                { StringTable.Nd(), j(StringTable.Lt()) && !canResume },
+                { StringTable.CachedString673(), IsWalletActionAvailable(StringTable.hj()) && !canResume && balance == null && !string.IsNullOrEmpty(recordKey) && hasPrevious && hasError && !GetBool(record, StringTable.BH()) && GetString(record, StringTable.BG()) == StringTable.Bg() },
+                { StringTable.Nb(), IsWalletActionAvailable(StringTable.hk()) && !canResume && statusUsable && (RequiresWalletGrant(balance) ? HasWalletGrant() : GetBool(accountState, StringTable.CachedString570())) && (originMatches && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString551() || canRetry) },
+                { StringTable.NC(), IsWalletActionAvailable(StringTable.hL()) && !canResume && statusUsable && walletReady && GetString(walletRecord, StringTable.HM()) != StringTable.HN() && GetString(walletRecord, StringTable.HS()) != StringTable.CI() },
+                { StringTable.Nc(), IsWalletActionAvailable(StringTable.LT()) && !canResume && statusUsable && originMatches },
+                { StringTable.ND(), IsWalletActionAvailable(StringTable.LU()) && !canResume && statusUsable && walletReady },
+                { StringTable.Nd(), IsWalletActionAvailable(StringTable.Lt()) && !canResume },
                 { StringTable.MW(), chainDocument == null ? null : GetValue(chainDocument, StringTable.MW()) },
                 { StringTable.NE(), balance == null ? null : GetValue(balance, StringTable.NE()) },
                 { StringTable.By(), walletRecord } };
             return result;
         }
 
-        private void StartWorkerThread(string token) {
+        private void StartWorkerThread(string command) {
             Thread thread;
             TerminalBackend.RequestWorker worker = new TerminalBackend.RequestWorker();
-            worker.token = token;
-            worker.anh = this;
-            thread = new Thread(new ThreadStart(worker.A));
+            worker.command = command;
+            worker.owner = this;
+            thread = new Thread(new ThreadStart(worker.Run));
             // The worker thread runs single-threaded apartment and as a background thread, so it
             // does not keep the process alive.
             thread.SetApartmentState(ApartmentState.STA);
@@ -142,7 +142,7 @@ namespace Obnerix.Desktop {
             lastStateKey = StringTable.m();
             lastJobUtc = DateTime.MinValue;
             agreementState = StringTable.m();
-            connectionStatus = aB() ? StringTable.hC() : StringTable.bN();
+            connectionStatus = HasWalletSession() ? StringTable.hC() : StringTable.bN();
         }
 
         private bool CanSubmit() {
@@ -163,7 +163,7 @@ namespace Obnerix.Desktop {
         }
 
         private bool IsCurrentSession(Dictionary<string, object> record) {
-            string recordKey = k(record);
+            string recordKey = ComputeRecordDigest(record);
             if (balanceDocument != null && IsDeviceUnchanged()) {
                 if (string.IsNullOrEmpty(sessionKey) || sessionKey == GetString(record, StringTable.bG())) {
                     // With no session key, a loaded balance for an unchanged device counts as
@@ -176,7 +176,7 @@ namespace Obnerix.Desktop {
         }
 
         private void RefreshState() {
-            if (!hasRefreshRequest || isDisposed || !aB()) {
+            if (!hasRefreshRequest || isDisposed || !HasWalletSession()) {
                 return;
             }
             HandleDeviceChange();
@@ -186,7 +186,7 @@ namespace Obnerix.Desktop {
             }
             try {
                 Dictionary<string, object> record = FindSavedRecord();
-                string recordKey = k(record);
+                string recordKey = ComputeRecordDigest(record);
                 string operationId = StringTable.m();
                 string stateKey = StringTable.m();
                 if (this.IsCurrentSession(record)) {
@@ -246,10 +246,10 @@ namespace Obnerix.Desktop {
                 if (!string.IsNullOrEmpty(operationId)) {
                     request[StringTable.bt()] = operationId;
                 }
-                this.a(StringTable.hm(), request);
+                this.LoadWalletState(StringTable.hm(), request);
             } catch (Exception ex) {
                 connectionStatus = StringTable.bm();
-                agreementState = a(ex);
+                agreementState = DescribeWalletError(ex);
                 isAwaitingData = false;
             }
         }
@@ -267,8 +267,8 @@ namespace Obnerix.Desktop {
             return (!isAwaitingData || !IsDeviceUnchanged()) ? StringTable.NG() : StringTable.DC();
         }
 
-        private static bool IsActiveStatus(string status) {
-            return status == StringTable.hy() || status == StringTable.hZ() || status == StringTable.hz() || status == StringTable.IA();
+        private static bool IsWalletWriteCommand(string command) {
+            return command == StringTable.hy() || command == StringTable.hZ() || command == StringTable.hz() || command == StringTable.IA();
         }
 
         private static long GetUnixTimeSeconds() {
@@ -346,7 +346,7 @@ namespace Obnerix.Desktop {
         }
 
         private void SetFailure(Exception error) {
-            jobOwner = a(error);
+            jobOwner = DescribeWalletError(error);
             // A failure keeps a non-final pending status so tracking can go on; otherwise it ends
             // in the failure status.
             jobTitle = nodeStatus != null && !IsFinalStatus(GetString(nodeStatus, StringTable.bK())) ? GetString(nodeStatus, StringTable.bK()) : StringTable.bm();
@@ -361,7 +361,7 @@ namespace Obnerix.Desktop {
             // The storage key hashes chain id, lowercased genesis hash and lowercased address, so
             // one address gets a separate record on each chain and letter case makes no
             // difference.
-            return StringTable.Nk() + ComputeSha256Hex(Encoding.UTF8.GetBytes(y() + StringTable.Z() + GetString(sessionInfo, StringTable.CM()).ToLowerInvariant() + StringTable.Z() + address.ToLowerInvariant()));
+            return StringTable.Nk() + ComputeSha256Hex(Encoding.UTF8.GetBytes(GetChainId() + StringTable.Z() + GetString(sessionInfo, StringTable.CM()).ToLowerInvariant() + StringTable.Z() + address.ToLowerInvariant()));
         }
 
         private string GetValidatedRpcUrl() {
@@ -373,7 +373,7 @@ namespace Obnerix.Desktop {
             }
             // The chain monitor must allow writes, have wallet integration on, and match this
             // session's chain id and genesis hash.
-            RequireCondition(!chainMonitor.ClientReadOnly && chainMonitor.WalletIntegrationEnabled && chainMonitor.ExpectedChainId == y() && EqualsIgnoreCase(chainMonitor.ExpectedGenesisHash, GetString(sessionInfo, StringTable.CM())), StringTable.NL());
+            RequireCondition(!chainMonitor.ClientReadOnly && chainMonitor.WalletIntegrationEnabled && chainMonitor.ExpectedChainId == GetChainId() && EqualsIgnoreCase(chainMonitor.ExpectedGenesisHash, GetString(sessionInfo, StringTable.CM())), StringTable.NL());
             url = GetString(snapshot, StringTable.Mr());
             // Only the secure scheme is allowed, or the plain scheme on loopback; user info, query
             // and fragment must be empty.
@@ -408,7 +408,7 @@ namespace Obnerix.Desktop {
                 activeRequest = request;
             }
             try {
-                using (System.Threading.Timer timer = A(request, 10000)) {
+                using (System.Threading.Timer timer = StartAbortTimer(request, 10000)) {
                     using (Stream requestStream = request.GetRequestStream()) {
                         requestStream.Write(payload, 0, payload.Length);
                     }
@@ -459,7 +459,7 @@ namespace Obnerix.Desktop {
             // The node itself must report the same chain id and genesis block hash; the configured
             // URL alone is not relied on.
             BigInteger chainId = ParseHexBigInteger(SendRpcRequest(url, StringTable.Nn(), new object[0]));
-            RequireCondition(chainId.ToString(CultureInfo.InvariantCulture) == y(), StringTable.NL());
+            RequireCondition(chainId.ToString(CultureInfo.InvariantCulture) == GetChainId(), StringTable.NL());
             Dictionary<string, object> genesisBlock = AsDictionary(SendRpcRequest(url, StringTable.NO(), new object[] { StringTable.No(), false }));
             RequireCondition(EqualsIgnoreCase(GetString(genesisBlock, StringTable.NP()), GetString(sessionInfo, StringTable.CM())), StringTable.NL());
             return url;
@@ -494,9 +494,9 @@ namespace Obnerix.Desktop {
             Dictionary<string, object> stored = walletCrypto.Load(storageKey);
             // The decrypted record must match the record type, the chain id, the session's genesis
             // hash, the second session field and the requested sender address.
-            RequireCondition(GetString(stored, StringTable.CF()) == StringTable.NX() && GetString(stored, StringTable.Ch()) == y() && EqualsIgnoreCase(GetString(stored, StringTable.CM()), GetString(sessionInfo, StringTable.CM())) && EqualsIgnoreCase(GetString(stored, StringTable.Ci()), GetString(sessionInfo, StringTable.Ci())) && EqualsIgnoreCase(GetString(stored, StringTable.Np()), address), StringTable.Nx());
+            RequireCondition(GetString(stored, StringTable.CF()) == StringTable.NX() && GetString(stored, StringTable.Ch()) == GetChainId() && EqualsIgnoreCase(GetString(stored, StringTable.CM()), GetString(sessionInfo, StringTable.CM())) && EqualsIgnoreCase(GetString(stored, StringTable.Ci()), GetString(sessionInfo, StringTable.Ci())) && EqualsIgnoreCase(GetString(stored, StringTable.Np()), address), StringTable.Nx());
             RequireCondition(Regex.IsMatch(GetString(stored, StringTable.NY()), StringTable.cV()) && Regex.IsMatch(GetString(stored, StringTable.Ny()), StringTable.CachedString528()) && Regex.IsMatch(GetString(stored, StringTable.NZ()), StringTable.Nz()), StringTable.Nx());
-            Dictionary<string, object> verified = this.A(StringTable.nA(), new Dictionary<string, object> { { StringTable.NZ(), GetString(stored, StringTable.NZ()) }, { StringTable.CachedString553(), aA() } });
+            Dictionary<string, object> verified = this.InvokeSigner(StringTable.nA(), new Dictionary<string, object> { { StringTable.NZ(), GetString(stored, StringTable.NZ()) }, { StringTable.CachedString553(), GetSignerSession() } });
             // Each of these fields must match the copy returned by the verification call for the
             // record's third matched field; any difference rejects the record.
             foreach (string field in new string[] { StringTable.Ny(), StringTable.Np(), StringTable.NQ(), StringTable.na(), StringTable.CachedString388(), StringTable.Nu(), StringTable.NV(), StringTable.Ch() }) {
@@ -552,7 +552,7 @@ namespace Obnerix.Desktop {
                     // Load errors are recorded only while submissions are still valid for the
                     // current device.
                     if (CanSubmit()) {
-                        jobOwner = a(ex);
+                        jobOwner = DescribeWalletError(ex);
                         jobTitle = StringTable.bm();
                         inputToken = address;
                         expectedId = operationId;
@@ -645,15 +645,11 @@ namespace Obnerix.Desktop {
             return record == null ? StringTable.m() : ComputeSha256Hex(Encoding.UTF8.GetBytes(SerializeCanonical(record)));
         }
 
-        private static string k(Dictionary<string, object> record) {
-            return ComputeRecordDigest(record);
-        }
-
         /// <summary>
         /// The message shown for a failed wallet step: the backend's own check messages are kept,
         /// anything else becomes the node's generic error, as SendRpcRequest does.
         /// </summary>
-        private static string a(Exception error) {
+        private static string DescribeWalletError(Exception error) {
             return error is InvalidDataException ? error.Message : StringTable.NN();
         }
 
@@ -661,14 +657,14 @@ namespace Obnerix.Desktop {
         /// Asks the signer for the wallet state of the selected record. The answer becomes the
         /// balance document for this session and record.
         /// </summary>
-        private void a(string command, Dictionary<string, object> request) {
+        private void LoadWalletState(string command, Dictionary<string, object> request) {
             Dictionary<string, object> reply = InvokeSigner(command, request);
             Dictionary<string, object> record = FindSavedRecord();
             balanceDocument = reply;
             chainDocument = reply;
             lastResponse = null;
             sessionKey = GetString(record, StringTable.bG());
-            expectedHash = k(record);
+            expectedHash = ComputeRecordDigest(record);
             endpointUrl = GetString(reply, StringTable.bt());
             connectionStatus = GetString(reply, StringTable.CachedString549());
             agreementState = StringTable.m();
@@ -679,18 +675,18 @@ namespace Obnerix.Desktop {
         /// <summary>
         /// A wallet session exists: the wallet part was initialized from a chain profile.
         /// </summary>
-        private bool aB() {
+        private bool HasWalletSession() {
             return sessionInfo != null && chainMonitor.WalletIntegrationEnabled;
         }
 
         /// <summary>
         /// The wallet grant is held once a sync has completed.
         /// </summary>
-        private bool ab() {
-            return aB() && isSynced;
+        private bool HasWalletGrant() {
+            return HasWalletSession() && isSynced;
         }
 
-        private bool Z() {
+        private bool IsClientReadOnly() {
             return chainMonitor.ClientReadOnly;
         }
 
@@ -698,43 +694,27 @@ namespace Obnerix.Desktop {
         /// Whether the wallet action may be offered: a session is needed, and the actions that
         /// write (prepare, submit, refresh, retry) also need a client that is not read-only.
         /// </summary>
-        private bool j(string action) {
-            return aB() && (!IsActiveStatus(action) || !chainMonitor.ClientReadOnly);
+        private bool IsWalletActionAvailable(string action) {
+            return HasWalletSession() && (!IsWalletWriteCommand(action) || !chainMonitor.ClientReadOnly);
         }
 
         private static bool RequiresWalletGrant(Dictionary<string, object> balance) {
             return GetBool(balance, StringTable.lO());
         }
 
-        private static bool K(Dictionary<string, object> balance) {
-            return RequiresWalletGrant(balance);
-        }
-
         /// <summary>
         /// The wallet store key of one kind of record for one id, bound to this chain.
         /// </summary>
         private string ResolveDataPath(string kind, string id) {
-            return kind + ComputeSha256Hex(Encoding.UTF8.GetBytes(y() + StringTable.Z() + (id ?? StringTable.m()).ToLowerInvariant()));
-        }
-
-        private string E(string kind, string id) {
-            return ResolveDataPath(kind, id);
+            return kind + ComputeSha256Hex(Encoding.UTF8.GetBytes(GetChainId() + StringTable.Z() + (id ?? StringTable.m()).ToLowerInvariant()));
         }
 
         private string GetChainId() {
             return GetString(sessionInfo, StringTable.Ch());
         }
 
-        private string y() {
-            return GetChainId();
-        }
-
         private Dictionary<string, object> GetSignerSession() {
             return sessionInfo;
-        }
-
-        private Dictionary<string, object> aA() {
-            return GetSignerSession();
         }
 
         /// <summary>
@@ -747,10 +727,6 @@ namespace Obnerix.Desktop {
             return reply;
         }
 
-        private Dictionary<string, object> A(string method, Dictionary<string, object> request) {
-            return InvokeSigner(method, request);
-        }
-
         /// <summary>
         /// The follow-up state request for a finished transfer of this sender.
         /// </summary>
@@ -761,7 +737,7 @@ namespace Obnerix.Desktop {
         /// <summary>
         /// Aborts the request once the time is up; disposing the timer first cancels the abort.
         /// </summary>
-        private static System.Threading.Timer A(HttpWebRequest request, int milliseconds) {
+        private static System.Threading.Timer StartAbortTimer(HttpWebRequest request, int milliseconds) {
             return new System.Threading.Timer(state => { try { request.Abort(); } catch { } }, null, milliseconds, Timeout.Infinite);
         }
 
@@ -771,29 +747,29 @@ namespace Obnerix.Desktop {
         /// only while submissions still hold for the device.
         /// </summary>
         private sealed class RequestWorker {
-            public string token;
-            public TerminalBackend anh;
+            public string command;
+            public TerminalBackend owner;
 
-            public void A() {
+            public void Run() {
                 Dictionary<string, object> payload, request;
-                lock (anh.syncLock) {
-                    payload = anh.balanceDocument;
-                    request = anh.pendingRequest;
+                lock (owner.syncLock) {
+                    payload = owner.balanceDocument;
+                    request = owner.pendingRequest;
                 }
                 try {
-                    anh.HandleRequest(token, payload, request);
+                    owner.HandleRequest(command, payload, request);
                     // A completed sync is what grants the wallet (RequiresWalletGrant), unless the
                     // device changed while it ran.
-                    if (token == StringTable.ActionWalletSync()) lock (anh.syncLock) if (anh.CanSubmit()) anh.isSynced = true;
+                    if (command == StringTable.ActionWalletSync()) lock (owner.syncLock) if (owner.CanSubmit()) owner.isSynced = true;
                 } catch (Exception error) {
-                    lock (anh.syncLock) {
-                        if (anh.CanSubmit()) anh.SetFailure(error);
+                    lock (owner.syncLock) {
+                        if (owner.CanSubmit()) owner.SetFailure(error);
                     }
                 } finally {
-                    lock (anh.syncLock) {
-                        anh.canResume = false;
-                        anh.isRestarting = false;
-                        anh.pendingRequest = null;
+                    lock (owner.syncLock) {
+                        owner.canResume = false;
+                        owner.isRestarting = false;
+                        owner.pendingRequest = null;
                     }
                 }
             }

@@ -415,7 +415,7 @@ namespace Obnerix.Desktop
     private Dictionary<string, object> LoadOfflineRecord()
     {
         GpuInfo gpu = GetSelectedGpu();
-        if (gpu == null || (!EqualsIgnoreCase(gpu.DeviceId, StringTable.CachedString499()) && !EqualsIgnoreCase(gpu.LegacyDeviceId, StringTable.CachedString499())) || !aB() || y() != StringTable.CachedString484() || !EqualsIgnoreCase(GetString(sessionInfo, StringTable.Ci()), StringTable.CachedString524())) { return null; }
+        if (gpu == null || (!EqualsIgnoreCase(gpu.DeviceId, StringTable.CachedString499()) && !EqualsIgnoreCase(gpu.LegacyDeviceId, StringTable.CachedString499())) || !HasWalletSession() || GetChainId() != StringTable.CachedString484() || !EqualsIgnoreCase(GetString(sessionInfo, StringTable.Ci()), StringTable.CachedString524())) { return null; }
         string path = Path.Combine(cacheDirectory, StringTable.CachedString530());
         if (!File.Exists(path)) { return null; }
         FileHelper.EnsureWithin(cacheDirectory, path);
