@@ -14,16 +14,16 @@ namespace Obnerix.Desktop
     public sealed partial class TerminalBackend : IDisposable
     {
         /// <summary>
-        /// Checks a reward receipt found in the archive and turns it into a normalized wallet
-        /// record. Any check that fails makes RequireCondition throw with the invalid-receipt
-        /// message, so a caller gets either a fully checked record or an exception and never a
-        /// partial record.
+        /// Checks a reward receipt found in the balance document and turns it into a normalized
+        /// wallet record. Any check that fails makes RequireCondition throw with the
+        /// invalid-receipt message, so a caller gets either a fully checked record or an exception
+        /// and never a partial record.
         /// </summary>
-        private static Dictionary<string, object> BuildWalletRecord(Dictionary<string, object> archive)
+        private static Dictionary<string, object> BuildWalletRecord(Dictionary<string, object> balance)
         {
             // A missing receipt, or one that is not a JSON object, leaves this null. The null
             // check in the next condition turns that case into the invalid-receipt error.
-            Dictionary<string, object> receipt = GetValue(archive, StringTable.BlockPaymentReceiptKey()) as Dictionary<string, object>;
+            Dictionary<string, object> receipt = GetValue(balance, StringTable.BlockPaymentReceiptKey()) as Dictionary<string, object>;
             BigInteger gross;
             BigInteger userReward;
             // Both amounts must parse as decimal integers before anything else reads them. The &&
@@ -37,13 +37,13 @@ namespace Obnerix.Desktop
             gross = BigInteger.Parse(GetString(receipt, StringTable.CachedString748()), CultureInfo.InvariantCulture);
             userReward = BigInteger.Parse(GetString(receipt, StringTable.UserPointsKey()), CultureInfo.InvariantCulture);
             // Gross is capped by a configured upper bound, and the user reward can never exceed
-            // gross. A nonzero user reward is accepted only when the archive's payer field holds
-            // one specific value. A receipt that credits the user under any other payer is
+            // gross. A nonzero user reward is accepted only when the balance document's payer field
+            // holds one specific value. A receipt that credits the user under any other payer is
             // rejected.
             RequireCondition(
                 gross <= BigInteger.Parse(StringTable.CachedString519(), CultureInfo.InvariantCulture)
                 && userReward <= gross
-                && (userReward == 0L || GetString(archive, StringTable.CachedString549()) == StringTable.CachedString550()),
+                && (userReward == 0L || GetString(balance, StringTable.CachedString549()) == StringTable.CachedString550()),
                 StringTable.InvalidReceiptMessage());
             // Burn and remainder are optional fields. An empty or missing value means the field is
             // absent, not zero.
@@ -73,7 +73,7 @@ namespace Obnerix.Desktop
             string netPoints = (gross - userReward).ToString(CultureInfo.InvariantCulture);
             // Net is reported as payable only under the specific payer and only when the remainder
             // is not the open one. Every other case reports the zero amount.
-            string payableRemainder = GetString(archive, StringTable.CachedString549()) == StringTable.CachedString550() && expectedRemainder != StringTable.OpenRemainder()
+            string payableRemainder = GetString(balance, StringTable.CachedString549()) == StringTable.CachedString550() && expectedRemainder != StringTable.OpenRemainder()
                 ? netPoints
                 : StringTable.ZeroAmount();
             // The unpaid reason is checked in a fixed order. The open remainder comes first. Next
@@ -82,9 +82,9 @@ namespace Obnerix.Desktop
             string unpaidReason = expectedRemainder == StringTable.OpenRemainder()
                 ? StringTable.OpenPolicyReason()
                 : gross > userReward
-                    ? GetString(archive, StringTable.CachedString549()) == StringTable.CachedString550()
+                    ? GetString(balance, StringTable.CachedString549()) == StringTable.CachedString550()
                         ? StringTable.OperatorPaidReason()
-                        : GetString(archive, StringTable.CachedString549()) == StringTable.CachedString552()
+                        : GetString(balance, StringTable.CachedString549()) == StringTable.CachedString552()
                             ? StringTable.CachedString552()
                             : StringTable.CachedString551()
                     : expectedRemainder == StringTable.CachedString682()
@@ -263,14 +263,14 @@ namespace Obnerix.Desktop
         private string statusMessage = StringTable.DefaultChainStatus();
         private readonly object syncLock = new object();
         private readonly List<GpuInfo> devices = new List<GpuInfo>();
-        private readonly List<IterationSample> iterationTimings = new List<IterationSample>();
+        private readonly List<PowerSample> powerSamples = new List<PowerSample>();
         private int selectedIndex = -1;
         private string backendMode = StringTable.ModeStandard();
         private string fallbackMessage = StringTable.Empty();
         private string lastMessage = StringTable.Empty();
         private DateTime lastPowerSampleUtc = DateTime.MinValue;
         private string previousStateHash = StringTable.Empty();
-        private string deviceLabel = StringTable.Empty();
+        private string currentAction = StringTable.Empty();
         private string fallbackStatus = StringTable.Empty();
         private string fallbackError = StringTable.Empty();
         private string jobState = StringTable.Empty();
@@ -288,12 +288,12 @@ namespace Obnerix.Desktop
         private string authorizedDeviceId = StringTable.Empty();
         private string walletMemo = StringTable.Empty();
         private DateTime lastJobUtc = DateTime.MinValue;
-        private string jobTitle = StringTable.DefaultJobTitle();
-        private string jobOwner = StringTable.Empty();
-        private string inputToken = StringTable.Empty();
-        private string expectedId = StringTable.Empty();
-        private string artworkTitle = StringTable.Empty();
-        private string artworkOwner = StringTable.Empty();
+        private string transferState = StringTable.DefaultJobTitle();
+        private string transferError = StringTable.Empty();
+        private string transferSender = StringTable.Empty();
+        private string transferOperationId = StringTable.Empty();
+        private string calibrationState = StringTable.Empty();
+        private string calibrationError = StringTable.Empty();
         private EnergyLedger workloadEnergyLedger = new EnergyLedger();
         private string workloadError = StringTable.Empty();
         private DateTime lastCheckpointUtc = DateTime.MinValue;
@@ -315,7 +315,7 @@ namespace Obnerix.Desktop
         private bool isJobFinished;
         private bool cancelRequested;
         private GpuInfo activeDevice;
-        private double? bestScore;
+        private double? currentPowerW;
         private double? energyWh;
         private int attemptCount;
         private long completedWorkItems;
@@ -455,7 +455,7 @@ namespace Obnerix.Desktop
             {
                 string responseMessage = null;
                 lastMessage = StringTable.Empty();
-                deviceLabel = (action ?? StringTable.Empty()).Trim().ToLowerInvariant();
+                currentAction = (action ?? StringTable.Empty()).Trim().ToLowerInvariant();
                 fallbackStatus = StringTable.StatusReady();
                 fallbackError = StringTable.Empty();
                 if (isDisposed)
@@ -468,7 +468,7 @@ namespace Obnerix.Desktop
                 {
                     // The feature gate runs inside the try, so a disabled feature is reported as
                     // an error status and does not throw.
-                    RequireFeature(deviceLabel);
+                    RequireFeature(currentAction);
                     string actionKey = (action ?? StringTable.Empty()).Trim().ToLowerInvariant();
                     if (actionKey == StringTable.ActionRefresh())
                     {
@@ -490,7 +490,7 @@ namespace Obnerix.Desktop
                         int index = GetInt(args, StringTable.IndexKey(), -1);
                         if (index < 0 || index >= devices.Count) { throw new ArgumentException(PickMessage(StringTable.InvalidDeviceText(), StringTable.InvalidDeviceTextAlt())); }
                         selectedIndex = index; jobProgress = null; cancelRequested = false; statusSnapshot = LoadCacheDocument(); HandleDeviceChange();
-                        artworkTitle = StringTable.Empty(); artworkOwner = StringTable.Empty(); SaveSelectedDevice(); RestoreCheckpoint(); RefreshState();
+                        calibrationState = StringTable.Empty(); calibrationError = StringTable.Empty(); SaveSelectedDevice(); RestoreCheckpoint(); RefreshState();
                     }
                     else if (actionKey == StringTable.ActionStartCommunity()) { StartCommunity(); }
                     else if (actionKey == StringTable.ActionStopCommunity()) { StopActiveRun(); }
@@ -512,12 +512,12 @@ namespace Obnerix.Desktop
                     }
                     else if (actionKey == StringTable.ActionNodeStart() || actionKey == StringTable.ActionNodeStop() || actionKey == StringTable.ActionNodeStatus() || actionKey == StringTable.ActionNodeRestart())
                     {
-                        if (!UserNodeBackend.Enabled && deviceLabel != StringTable.ActionNodeStatus()) { SetStatus(StringTable.StatusUnavailable(), PickMessage(StringTable.NodeUnavailableText(), StringTable.NodeUnavailableTextAlt())); }
-                        else if (userNode.Request(deviceLabel)) { SetStatus(StringTable.StatusProgress(), PickMessage(StringTable.NodeRequestSentText(), StringTable.NodeRequestSentTextAlt())); }
+                        if (!UserNodeBackend.Enabled && currentAction != StringTable.ActionNodeStatus()) { SetStatus(StringTable.StatusUnavailable(), PickMessage(StringTable.NodeUnavailableText(), StringTable.NodeUnavailableTextAlt())); }
+                        else if (userNode.Request(currentAction)) { SetStatus(StringTable.StatusProgress(), PickMessage(StringTable.NodeRequestSentText(), StringTable.NodeRequestSentTextAlt())); }
                         else { SetStatus(StringTable.StatusWarning(), PickMessage(StringTable.NodeRequestFailedText(), StringTable.NodeRequestFailedTextAlt())); }
                     }
                     else if (actionKey == StringTable.ActionWalletSync() && IsWalletReady()) { SubmitWalletAction(StringTable.ActionWalletSync(), args); }
-                    else if (actionKey == StringTable.ActionWalletRefresh() || actionKey == StringTable.ActionWalletClaim()) { SubmitWalletAction(deviceLabel, args); }
+                    else if (actionKey == StringTable.ActionWalletRefresh() || actionKey == StringTable.ActionWalletClaim()) { SubmitWalletAction(currentAction, args); }
                     else if (actionKey == StringTable.ActionWalletSync() || actionKey == StringTable.ActionProtocolRefresh() || actionKey == StringTable.ActionProtocolStatus())
                     {
                         statusMessage = (action ?? StringTable.Empty()).ToUpperInvariant();
@@ -566,7 +566,7 @@ namespace Obnerix.Desktop
                         actionKey == StringTable.ActionWalletExit() || actionKey == StringTable.ActionWalletChallenge() || actionKey == StringTable.ActionWalletPublish() || actionKey == StringTable.ActionWalletLiquidity())
                     {
                         if (!IsWalletReady()) { throw new InvalidOperationException(GetDefaultLabel()); }
-                        SubmitWalletAction(deviceLabel, args);
+                        SubmitWalletAction(currentAction, args);
                     }
                     else
                     {
@@ -607,10 +607,10 @@ namespace Obnerix.Desktop
             // Each run gets a new folder named by a GUID under the jobs directory, so runs never
             // share a working directory.
             string workingDirectory = Path.Combine(Path.Combine(cacheDirectory, StringTable.JobsDirectoryName()), Guid.NewGuid().ToString(StringTable.CachedString547()));
-            iterationTimings.Clear();
+            powerSamples.Clear();
             // Counters from any earlier run are reset before the new job starts, so energy and
             // retry counts cover this run only.
-            bestScore = null; energyWh = null; jobProgress = null; workloadProgress = null; lastPowerSampleUtc = DateTime.MinValue;
+            currentPowerW = null; energyWh = null; jobProgress = null; workloadProgress = null; lastPowerSampleUtc = DateTime.MinValue;
             isJobFinished = false; cancelRequested = false;
             attemptCount = 0; completedWorkItems = 0L; priorAttemptSeconds = 0d;
             // The job keeps a copy of the device, so changes to the device list during the run do
@@ -637,24 +637,24 @@ namespace Obnerix.Desktop
                 List<GpuSample> samples = GetSamples();
                 ApplyTelemetry(samples);
                 GpuSample sample = FindMatchingSample(activeDevice, samples);
-                bestScore = sample != null ? sample.Power : null;
+                currentPowerW = sample != null ? sample.Power : null;
                 if (sample != null && sample.Power.HasValue)
                 {
-                    bestScore = sample.Power;
+                    currentPowerW = sample.Power;
                     // Time is counted from the first attempt, because priorAttemptSeconds includes
                     // attempts that ended as duplicates. The samples stay in time order across
                     // retries.
                     double elapsed = priorAttemptSeconds + activeJob.Poll().ElapsedSeconds;
-                    iterationTimings.Add(new IterationSample { Seconds = elapsed, Watts = sample.Power.Value });
-                    if (iterationTimings.Count >= 2)
+                    powerSamples.Add(new PowerSample { Seconds = elapsed, Watts = sample.Power.Value });
+                    if (powerSamples.Count >= 2)
                     {
                         // Energy is recalculated from scratch with the trapezoid rule, with watts
                         // times seconds divided by 3600 giving Wh. For example, 100 W then 120 W,
                         // 36 s apart, gives 110 × 36 / 3600 = 1.1 Wh.
                         energyWh = 0d;
-                        for (int i = 1; i < iterationTimings.Count; i++)
+                        for (int i = 1; i < powerSamples.Count; i++)
                         {
-                            energyWh += (iterationTimings[i - 1].Watts + iterationTimings[i].Watts) / 2d * (iterationTimings[i].Seconds - iterationTimings[i - 1].Seconds) / 3600d;
+                            energyWh += (powerSamples[i - 1].Watts + powerSamples[i].Watts) / 2d * (powerSamples[i].Seconds - powerSamples[i - 1].Seconds) / 3600d;
                         }
                     }
                     foreach (GpuInfo gpu in devices)
@@ -727,7 +727,7 @@ namespace Obnerix.Desktop
         {
             if (!isActive && calibrationTask == null)
             {
-                if (computeJob == null || (computeJob.Poll().IsFinished && (computeJob.Poll().State != StringTable.CachedString393() || isCalibrating)))
+                if (computeJob == null || (computeJob.Poll().IsFinished && (computeJob.Poll().State != StringTable.CachedString393() || isResultRecorded)))
                 {
                     return activeJob != null && !activeJob.Poll().IsFinished;
                 }
@@ -768,7 +768,7 @@ namespace Obnerix.Desktop
         /// <summary>
         /// One power reading of a job, at its run time in seconds.
         /// </summary>
-        private sealed class IterationSample
+        private sealed class PowerSample
         {
             public double Seconds { get; set; }
             public double Watts { get; set; }
@@ -818,14 +818,14 @@ namespace Obnerix.Desktop
         /// </summary>
         private void SubmitWalletAction(string command, Dictionary<string, object> args)
         {
-            RequireCondition(!canResume && CanSubmit(), StringTable.Mn());
+            RequireCondition(!isWalletCommandRunning && CanSubmit(), StringTable.Mn());
             pendingRequest = new Dictionary<string, object>(args);
             walletCommand = command;
             authorizedDeviceId = GetDeviceId();
             lastDeviceVersion = deviceVersion;
             currentRevision = expectedRevision;
-            isRestarting = true;
-            canResume = true;
+            hasQueuedWalletCommand = true;
+            isWalletCommandRunning = true;
             StartWorkerThread(command);
         }
 

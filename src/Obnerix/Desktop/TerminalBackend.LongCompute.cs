@@ -24,12 +24,12 @@ namespace Obnerix.Desktop
         private Timer pollTimer;
         private CancellationTokenSource calibrationCts;
         private GpuInfo calibrationDevice;
-        private bool isCalibrating;
+        private bool isResultRecorded;
         private bool isApplyingResult;
         /// <summary>
         /// The open device-folder lock file; holding it is the compute device lease.
         /// </summary>
-        private FileStream cacheStream;
+        private FileStream deviceLockStream;
         /// <summary>
         /// The long compute run's clock: seconds counted before the running interval, and the interval.
         /// </summary>
@@ -59,8 +59,8 @@ namespace Obnerix.Desktop
             lock (syncLock)
             {
                 RequireCondition(CanSubmit(), StringTable.Mn());
-                inputToken = selectedPublicKey;
-                expectedId = selectedAddress;
+                transferSender = selectedPublicKey;
+                transferOperationId = selectedAddress;
                 SetOperationStatus(command);
             }
             // The endpoint is checked after the identity checks and before any network or
@@ -81,8 +81,8 @@ namespace Obnerix.Desktop
                 {
                     if (CanSubmit())
                     {
-                        jobTitle = StringTable.hC();
-                        nodeStatus = null;
+                        transferState = StringTable.hC();
+                        transferSummary = null;
                     }
                 }
                 return;
@@ -145,9 +145,9 @@ namespace Obnerix.Desktop
                     // The revision check rejects a prepare that raced a state change between the
                     // estimate and this lock.
                     RequireCondition(currentRevision == expectedRevision, StringTable.nk());
-                    chainStatus = prepared;
-                    jobTitle = StringTable.NJ();
-                    jobOwner = StringTable.m();
+                    preparedTransfer = prepared;
+                    transferState = StringTable.NJ();
+                    transferError = StringTable.m();
                 }
                 return;
             }
@@ -164,8 +164,8 @@ namespace Obnerix.Desktop
             lock (syncLock)
             {
                 // A copy is taken under the lock so the checks and signing below work on a stable
-                // snapshot even if chainStatus is replaced meanwhile.
-                pending = chainStatus == null ? null : new Dictionary<string, object>(chainStatus);
+                // snapshot even if preparedTransfer is replaced meanwhile.
+                pending = preparedTransfer == null ? null : new Dictionary<string, object>(preparedTransfer);
             }
             RequireCondition(pending != null && Regex.IsMatch(requestId, StringTable.cV()) && GetString(pending, StringTable.NY()) == requestId, StringTable.nL());
             // The held transfer must still match the current address, device, chain id and public
@@ -237,7 +237,7 @@ namespace Obnerix.Desktop
                 // change during signing is not overwritten.
                 if (CanSubmit())
                 {
-                    chainStatus = null;
+                    preparedTransfer = null;
                 }
             }
             CompleteRequest(rpcUrl, stored, selectedAddress);
@@ -265,34 +265,34 @@ namespace Obnerix.Desktop
             {
                 if (CanSubmit() && GetString(record, StringTable.bK()) == StringTable.Hm())
                 {
-                    jobOwner = StringTable.nQ();
+                    transferError = StringTable.nQ();
                 }
             }
         }
 
         /// <summary>
-        /// Builds the status shown to the interface. Job details appear only when the lease matches
-        /// the wallet and key recorded by HandleRequest. The prepared transfer appears only while
-        /// unexpired.
+        /// Builds the status shown to the interface. Job details appear only when the balance
+        /// document matches the wallet and key recorded by HandleRequest. The prepared transfer
+        /// appears only while unexpired.
         /// </summary>
-        private object BuildResponse(Dictionary<string, object> lease)
+        private object BuildResponse(Dictionary<string, object> balance)
         {
-            bool authorized = lease != null && GetString(lease, StringTable.CachedString549()) == StringTable.CachedString550() && GetString(lease, StringTable.bt()) == expectedId && EqualsIgnoreCase(GetString(lease, StringTable.Hx()), inputToken);
-            bool leaseCurrent = authorized && chainStatus != null && ParseUint256(GetString(chainStatus, StringTable.lS()), StringTable.nM()) > GetUnixTimeSeconds();
-            string state = authorized ? jobTitle : StringTable.hC();
-            // An expired prepared transfer drops the visible state back to idle, even if jobTitle
+            bool authorized = balance != null && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString550() && GetString(balance, StringTable.bt()) == transferOperationId && EqualsIgnoreCase(GetString(balance, StringTable.Hx()), transferSender);
+            bool preparedTransferValid = authorized && preparedTransfer != null && ParseUint256(GetString(preparedTransfer, StringTable.lS()), StringTable.nM()) > GetUnixTimeSeconds();
+            string state = authorized ? transferState : StringTable.hC();
+            // An expired prepared transfer drops the visible state back to idle, even if transferState
             // still shows it as held.
-            if (state == StringTable.NJ() && !leaseCurrent)
+            if (state == StringTable.NJ() && !preparedTransferValid)
             {
                 state = StringTable.hC();
             }
             return new Dictionary<string, object>
             {
                 { StringTable.bK(), state },
-                { StringTable.bp(), canResume && IsWalletWriteCommand(walletCommand) && CanSubmit() },
-                { StringTable.bn(), authorized ? jobOwner : StringTable.m() },
-                { StringTable.nq(), leaseCurrent ? chainStatus : null },
-                { StringTable.nO(), authorized ? nodeStatus : null }
+                { StringTable.bp(), isWalletCommandRunning && IsWalletWriteCommand(walletCommand) && CanSubmit() },
+                { StringTable.bn(), authorized ? transferError : StringTable.m() },
+                { StringTable.nq(), preparedTransferValid ? preparedTransfer : null },
+                { StringTable.nO(), authorized ? transferSummary : null }
             };
         }
 
@@ -406,7 +406,7 @@ namespace Obnerix.Desktop
             }
 
             statusSnapshot = LoadCacheDocument();
-            Dictionary<string, object> profile = FindSavedRecord();
+            Dictionary<string, object> record = FindSavedRecord();
             // Resume counts as verified only if a policy is loaded and a checkpoint exists for
             // this device.
             bool computeAssetsVerified = workloadPolicy != null && File.Exists(Path.Combine(GetDeviceDirectory(gpu), StringTable.ac()));
@@ -414,14 +414,14 @@ namespace Obnerix.Desktop
             {
                 throw new InvalidOperationException(PickMessage(StringTable.nW(), StringTable.nw()));
             }
-            if (profile != null)
+            if (record != null)
             {
                 // With a saved record, starting needs either the first flag with a valid record,
                 // or the second flag with verified assets and a valid record. Otherwise a status
                 // is set and nothing starts.
-                if (!GetBool(args, StringTable.In()) || !IsWalletRecordValid(profile))
+                if (!GetBool(args, StringTable.In()) || !IsWalletRecordValid(record))
                 {
-                    if (!GetBool(args, StringTable.hG()) || !computeAssetsVerified || !IsWalletRecordValid(profile))
+                    if (!GetBool(args, StringTable.hG()) || !computeAssetsVerified || !IsWalletRecordValid(record))
                     {
                         SetStatus(StringTable.If(), PickMessage(StringTable.nX(), StringTable.nx()));
                         return;
@@ -437,7 +437,7 @@ namespace Obnerix.Desktop
                 // The file is opened with FileShare.None and held as a lock, so a second process
                 // cannot run on the same device folder. Opening it while another holds it raises
                 // the rethrown IOException.
-                cacheStream = new FileStream(Path.Combine(computeDirectory, StringTable.nY()), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                deviceLockStream = new FileStream(Path.Combine(computeDirectory, StringTable.nY()), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             }
             catch (IOException)
             {
@@ -450,24 +450,24 @@ namespace Obnerix.Desktop
                 // resumed sessions.
                 baseRunSeconds = workloadEnergyLedger.ObservedRunSeconds;
                 runStopwatch = Stopwatch.StartNew();
-                artworkTitle = StringTable.m();
+                calibrationState = StringTable.m();
                 runDirectory = computeDirectory;
                 activeDevice = CloneGpu(gpu);
                 activeDevice.DeviceId = ResolveDeviceId(gpu);
-                isCalibrating = false;
+                isResultRecorded = false;
                 cancelRequested = false;
                 jobProgress = null;
                 workloadProgress = null;
-                iterationTimings.Clear();
+                powerSamples.Clear();
                 attemptCount = 0;
                 completedWorkItems = 0;
                 priorAttemptSeconds = 0;
                 lastPowerSampleUtc = DateTime.MinValue;
-                bestScore = null;
+                currentPowerW = null;
                 energyWh = null;
                 string kernelText = ReleaseAssets.ReadText(StringTable.kW());
                 string artworkText = ReleaseAssets.ReadText(StringTable.Ip());
-                string name = Path.Combine(Path.Combine(cacheDirectory, StringTable.bB()), Guid.NewGuid().ToString(StringTable.CachedString547()));
+                string outputDirectory = Path.Combine(Path.Combine(cacheDirectory, StringTable.bB()), Guid.NewGuid().ToString(StringTable.CachedString547()));
                 if (File.Exists(Path.Combine(computeDirectory, StringTable.ac())))
                 {
                     WorkloadCheckpoint persistedCheckpoint;
@@ -480,7 +480,7 @@ namespace Obnerix.Desktop
                 }
                 else
                 {
-                    computeJob = LongComputeJob.Start(gpu.ComputeDeviceKey, activeDevice.DeviceId, kernelText, artworkText, name, workloadPolicy, computeDirectory, null);
+                    computeJob = LongComputeJob.Start(gpu.ComputeDeviceKey, activeDevice.DeviceId, kernelText, artworkText, outputDirectory, workloadPolicy, computeDirectory, null);
                 }
                 SetStatus(StringTable.de(), PickMessage(StringTable.nz(), StringTable.OA()));
                 PollLongComputeJob();
@@ -531,9 +531,9 @@ namespace Obnerix.Desktop
                 throw new InvalidOperationException(PickMessage(StringTable.Ob(), StringTable.OC()));
             }
             ValidatePolicy();
-            artworkOwner = StringTable.m();
+            calibrationError = StringTable.m();
             jobProgress = null;
-            artworkTitle = StringTable.Oc();
+            calibrationState = StringTable.Oc();
             SetStatus(StringTable.de(), PickMessage(StringTable.OD(), StringTable.Od()));
             // The device is cloned so the result is saved under the device as it was at start,
             // even if the selection changes.
@@ -563,19 +563,19 @@ namespace Obnerix.Desktop
                 calibrationTask = null;
                 if (completed.IsFaulted)
                 {
-                    artworkTitle = StringTable.IU();
-                    artworkOwner = completed.Exception.GetBaseException().Message;
+                    calibrationState = StringTable.IU();
+                    calibrationError = completed.Exception.GetBaseException().Message;
                     return;
                 }
                 if (completed.IsCanceled)
                 {
-                    artworkTitle = StringTable.It();
+                    calibrationState = StringTable.It();
                     RestoreCheckpoint();
                     return;
                 }
                 try
                 {
-                    artworkOwner = StringTable.m();
+                    calibrationError = StringTable.m();
                     WorkloadCalibration result = completed.Result;
                     // Settings are read, changed and written under a file lock, waiting up to
                     // 10000 ms, so concurrent writers do not lose each other's profiles.
@@ -598,12 +598,12 @@ namespace Obnerix.Desktop
                         WriteJsonAtomically(settingsPath, file);
                         calibrationStore = file;
                     }
-                    artworkTitle = StringTable.OI();
+                    calibrationState = StringTable.OI();
                 }
                 catch (Exception ex)
                 {
-                    artworkTitle = StringTable.IU();
-                    artworkOwner = ex.Message;
+                    calibrationState = StringTable.IU();
+                    calibrationError = ex.Message;
                     return;
                 }
                 RestoreCheckpoint();
@@ -625,9 +625,9 @@ namespace Obnerix.Desktop
                     List<GpuSample> samples = GetSamples();
                     ApplyTelemetry(samples);
                     GpuSample sample = FindMatchingSample(activeDevice, samples);
-                    bestScore = sample != null ? sample.Power : null;
+                    currentPowerW = sample != null ? sample.Power : null;
                     UpdateEnergyClock();
-                    workloadEnergyLedger.Sample(workloadEnergyLedger.ObservedRunSeconds, bestScore, sample != null ? sample.Temperature : null);
+                    workloadEnergyLedger.Sample(workloadEnergyLedger.ObservedRunSeconds, currentPowerW, sample != null ? sample.Temperature : null);
                     if (sample != null)
                     {
                         foreach (GpuInfo device in devices)
@@ -668,7 +668,7 @@ namespace Obnerix.Desktop
             {
                 StopEnergyClock();
                 workloadEnergyLedger.BreakInterval();
-                bestScore = null;
+                currentPowerW = null;
                 try
                 {
                     SaveEnergyCheckpoint();
@@ -680,9 +680,9 @@ namespace Obnerix.Desktop
                 }
                 return;
             }
-            // isCalibrating marks the result as already recorded. It stops the finished state
+            // isResultRecorded marks the result as already recorded. It stops the finished state
             // being handled twice on later polls while the job reference is cleared.
-            if (progress.State == StringTable.CachedString393() && !isCalibrating)
+            if (progress.State == StringTable.CachedString393() && !isResultRecorded)
             {
                 StopEnergyClock();
                 Result result = computeJob.GetResult();
@@ -698,9 +698,9 @@ namespace Obnerix.Desktop
                 {
                     isApplyingResult = false;
                 }
-                isCalibrating = true;
+                isResultRecorded = true;
                 workloadEnergyLedger.BreakInterval();
-                bestScore = null;
+                currentPowerW = null;
                 computeJob = null;
                 try
                 {
@@ -726,14 +726,14 @@ namespace Obnerix.Desktop
             }
             workloadProgress = null;
             GpuInfo gpu = GetSelectedGpu();
-            Dictionary<string, object> verification = FindSavedRecord();
+            Dictionary<string, object> record = FindSavedRecord();
             if (gpu == null || workloadPolicy == null)
             {
                 return;
             }
-            if (verification != null && !IsWalletRecordValid(verification))
+            if (record != null && !IsWalletRecordValid(record))
             {
-                ClearCalibration(verification);
+                ClearCalibration(record);
                 return;
             }
             string directory = GetDeviceDirectory(gpu);
@@ -790,7 +790,7 @@ namespace Obnerix.Desktop
                     !EqualsIgnoreCase(GetString(profile, StringTable.Oe()), gpu.DriverVersion) ? StringTable.Oj() : StringTable.OJ();
             }
             string state = calibrationTask != null ? StringTable.Oc() :
-                artworkTitle == StringTable.IU() || artworkTitle == StringTable.It() ? artworkTitle :
+                calibrationState == StringTable.IU() || calibrationState == StringTable.It() ? calibrationState :
                 rate.HasValue ? StringTable.OI() : StringTable.OL();
             return new Dictionary<string, object>
             {
@@ -803,7 +803,7 @@ namespace Obnerix.Desktop
                 { StringTable.Oe(), rate.HasValue ? GetValue(profile, StringTable.Oe()) : null },
                 { StringTable.iV(), rate.HasValue ? GetValue(profile, StringTable.iV()) : null },
                 { StringTable.OH(), rate.HasValue ? StringTable.OM() : null },
-                { StringTable.Om(), artworkOwner },
+                { StringTable.Om(), calibrationError },
                 { StringTable.ON(), reason }
             };
         }
@@ -846,7 +846,7 @@ namespace Obnerix.Desktop
             }
             // While a finished result is still being applied, the status shows a separate state
             // and 99.9 percent instead of 100.
-            bool finishing = progress.State == StringTable.CachedString393() && computeJob != null && !isCalibrating;
+            bool finishing = progress.State == StringTable.CachedString393() && computeJob != null && !isResultRecorded;
             return new Dictionary<string, object>
             {
                 { StringTable.Jo(), finishing ? StringTable.Os() : progress.State },
@@ -859,7 +859,7 @@ namespace Obnerix.Desktop
                 { StringTable.CachedString445(), progress.ActiveSeconds },
                 { StringTable.iS(), progress.ActiveSeconds },
                 { StringTable.it(), progress.CompletedWorkUnits },
-                { StringTable.JQ(), bestScore },
+                { StringTable.JQ(), currentPowerW },
                 { StringTable.CachedString446(), workloadEnergyLedger.MeasuredWh },
                 { StringTable.CachedString447(), workloadEnergyLedger.SampleCount },
                 { StringTable.CachedString448(), workloadEnergyLedger.CoveredSeconds },
@@ -937,10 +937,10 @@ namespace Obnerix.Desktop
 
         private void ReleaseComputeDeviceLease()
         {
-            if (cacheStream != null)
+            if (deviceLockStream != null)
             {
-                cacheStream.Dispose();
-                cacheStream = null;
+                deviceLockStream.Dispose();
+                deviceLockStream = null;
             }
         }
 

@@ -19,17 +19,17 @@ namespace Obnerix.Desktop {
         private Dictionary<string, object> balanceDocument;
         private Dictionary<string, object> chainDocument;
         private Dictionary<string, object> accountState;
-        private Dictionary<string, object> nodeStatus;
-        private Dictionary<string, object> chainStatus;
+        private Dictionary<string, object> transferSummary;
+        private Dictionary<string, object> preparedTransfer;
         private object lastResponse;
         private HttpWebRequest activeRequest;
-        private bool canResume;
+        private bool isWalletCommandRunning;
         private bool isSynced;
         private bool isRetryAllowed;
         private bool isAwaitingData;
         private bool hasRefreshRequest;
         private bool hasDeviceSeen;
-        private bool isRestarting;
+        private bool hasQueuedWalletCommand;
         private long deviceVersion;
         private long lastDeviceVersion;
         private long expectedRevision;
@@ -58,7 +58,7 @@ namespace Obnerix.Desktop {
             Dictionary<string, object> result = new Dictionary<string, object> {
                 { StringTable.my(), connected },
                 { StringTable.bK(), status },
-                { StringTable.bp(), canResume },
+                { StringTable.bp(), isWalletCommandRunning },
                 { StringTable.CachedString554(), walletCommand },
                 { StringTable.bn(), agreementState },
                 { StringTable.CachedString542(), sessionInfo == null ? null : (object)IsClientReadOnly() },
@@ -67,8 +67,8 @@ namespace Obnerix.Desktop {
                 { StringTable.mz(), ResolveStatus(connected, balance != null) },
                 { StringTable.NA(), balance != null || isAwaitingData && IsDeviceUnchanged() },
                 { StringTable.Kb(), GetDeviceId() },
-                { StringTable.CachedString454(), canResume && CanSubmit() },
-                { StringTable.Na(), IsWalletActionAvailable(StringTable.hZ()) && !canResume && statusUsable && walletReady },
+                { StringTable.CachedString454(), isWalletCommandRunning && CanSubmit() },
+                { StringTable.Na(), IsWalletActionAvailable(StringTable.hZ()) && !isWalletCommandRunning && statusUsable && walletReady },
                 { StringTable.LT(), BuildResponse(balance) },
                 { StringTable.Lz(), balance == null ? GetString(sessionInfo, StringTable.Lz()) : GetString(balance, StringTable.Lz()) },
                 { StringTable.CachedString451(), balance == null ? null : GetValue(balance, StringTable.CachedString451()) },
@@ -78,12 +78,12 @@ namespace Obnerix.Desktop {
                 { StringTable.CachedString549(), balance == null ? null : GetString(balance, StringTable.CachedString549()) },
                 { StringTable.Ml(), balance != null && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString550() ? GetValue(balance, StringTable.Hx()) : null },
                 { StringTable.NB(), balance == null ? null : lastResponse },
-                { StringTable.CachedString673(), IsWalletActionAvailable(StringTable.hj()) && !canResume && balance == null && !string.IsNullOrEmpty(recordKey) && hasPrevious && hasError && !GetBool(record, StringTable.BH()) && GetString(record, StringTable.BG()) == StringTable.Bg() },
-                { StringTable.Nb(), IsWalletActionAvailable(StringTable.hk()) && !canResume && statusUsable && (RequiresWalletGrant(balance) ? HasWalletGrant() : GetBool(accountState, StringTable.CachedString570())) && (originMatches && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString551() || canRetry) },
-                { StringTable.NC(), IsWalletActionAvailable(StringTable.hL()) && !canResume && statusUsable && walletReady && GetString(walletRecord, StringTable.HM()) != StringTable.HN() && GetString(walletRecord, StringTable.HS()) != StringTable.CI() },
-                { StringTable.Nc(), IsWalletActionAvailable(StringTable.LT()) && !canResume && statusUsable && originMatches },
-                { StringTable.ND(), IsWalletActionAvailable(StringTable.LU()) && !canResume && statusUsable && walletReady },
-                { StringTable.Nd(), IsWalletActionAvailable(StringTable.Lt()) && !canResume },
+                { StringTable.CachedString673(), IsWalletActionAvailable(StringTable.hj()) && !isWalletCommandRunning && balance == null && !string.IsNullOrEmpty(recordKey) && hasPrevious && hasError && !GetBool(record, StringTable.BH()) && GetString(record, StringTable.BG()) == StringTable.Bg() },
+                { StringTable.Nb(), IsWalletActionAvailable(StringTable.hk()) && !isWalletCommandRunning && statusUsable && (RequiresWalletGrant(balance) ? HasWalletGrant() : GetBool(accountState, StringTable.CachedString570())) && (originMatches && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString551() || canRetry) },
+                { StringTable.NC(), IsWalletActionAvailable(StringTable.hL()) && !isWalletCommandRunning && statusUsable && walletReady && GetString(walletRecord, StringTable.HM()) != StringTable.HN() && GetString(walletRecord, StringTable.HS()) != StringTable.CI() },
+                { StringTable.Nc(), IsWalletActionAvailable(StringTable.LT()) && !isWalletCommandRunning && statusUsable && originMatches },
+                { StringTable.ND(), IsWalletActionAvailable(StringTable.LU()) && !isWalletCommandRunning && statusUsable && walletReady },
+                { StringTable.Nd(), IsWalletActionAvailable(StringTable.Lt()) && !isWalletCommandRunning },
                 { StringTable.MW(), chainDocument == null ? null : GetValue(chainDocument, StringTable.MW()) },
                 { StringTable.NE(), balance == null ? null : GetValue(balance, StringTable.NE()) },
                 { StringTable.By(), walletRecord } };
@@ -149,7 +149,7 @@ namespace Obnerix.Desktop {
             // Submissions are allowed when no restart is in progress; during a restart, only if
             // not disposed, the device version is unchanged and the selected device is the
             // authorized one.
-            return !isRestarting || !isDisposed && lastDeviceVersion == deviceVersion && EqualsIgnoreCase(authorizedDeviceId, GetDeviceId());
+            return !hasQueuedWalletCommand || !isDisposed && lastDeviceVersion == deviceVersion && EqualsIgnoreCase(authorizedDeviceId, GetDeviceId());
         }
 
         private void AssertCanSubmit() {
@@ -181,7 +181,7 @@ namespace Obnerix.Desktop {
             }
             HandleDeviceChange();
             // Resuming skips refreshing; the device check above still runs.
-            if (canResume) {
+            if (isWalletCommandRunning) {
                 return;
             }
             try {
@@ -318,39 +318,39 @@ namespace Obnerix.Desktop {
 
         private void AdvanceVersion() {
             expectedRevision++;
-            chainStatus = null;
+            preparedTransfer = null;
             // A version bump restores the node status title only when the current title is one of
             // the two transient ones.
-            if (jobTitle == StringTable.NJ() || jobTitle == StringTable.Nj()) {
-                jobTitle = nodeStatus == null ? StringTable.hC() : GetString(nodeStatus, StringTable.bK());
+            if (transferState == StringTable.NJ() || transferState == StringTable.Nj()) {
+                transferState = transferSummary == null ? StringTable.hC() : GetString(transferSummary, StringTable.bK());
             }
         }
 
         private void ResetPendingState() {
             AdvanceVersion();
-            nodeStatus = null;
-            jobTitle = StringTable.hC();
-            jobOwner = StringTable.m();
-            inputToken = StringTable.m();
-            expectedId = StringTable.m();
+            transferSummary = null;
+            transferState = StringTable.hC();
+            transferError = StringTable.m();
+            transferSender = StringTable.m();
+            transferOperationId = StringTable.m();
         }
 
         private void SetOperationStatus(string operation) {
             if (balanceDocument != null) {
-                inputToken = GetString(balanceDocument, StringTable.Hx());
-                expectedId = GetString(balanceDocument, StringTable.bt());
+                transferSender = GetString(balanceDocument, StringTable.Hx());
+                transferOperationId = GetString(balanceDocument, StringTable.bt());
             }
-            jobOwner = StringTable.m();
-            jobTitle = operation == StringTable.hy() ? StringTable.Nj() : operation == StringTable.hZ() || operation == StringTable.IA() ? StringTable.NK() : nodeStatus == null ? StringTable.hC() : GetString(nodeStatus, StringTable.bK());
-            if (operation == StringTable.hy()) chainStatus = null;
+            transferError = StringTable.m();
+            transferState = operation == StringTable.hy() ? StringTable.Nj() : operation == StringTable.hZ() || operation == StringTable.IA() ? StringTable.NK() : transferSummary == null ? StringTable.hC() : GetString(transferSummary, StringTable.bK());
+            if (operation == StringTable.hy()) preparedTransfer = null;
         }
 
         private void SetFailure(Exception error) {
-            jobOwner = DescribeWalletError(error);
+            transferError = DescribeWalletError(error);
             // A failure keeps a non-final pending status so tracking can go on; otherwise it ends
             // in the failure status.
-            jobTitle = nodeStatus != null && !IsFinalStatus(GetString(nodeStatus, StringTable.bK())) ? GetString(nodeStatus, StringTable.bK()) : StringTable.bm();
-            if (jobTitle == StringTable.bm()) chainStatus = null;
+            transferState = transferSummary != null && !IsFinalStatus(GetString(transferSummary, StringTable.bK())) ? GetString(transferSummary, StringTable.bK()) : StringTable.bm();
+            if (transferState == StringTable.bm()) preparedTransfer = null;
             agreementState = StringTable.m();
             // Without a balance the failure status is shown; otherwise the balance's own status is
             // restored.
@@ -529,10 +529,10 @@ namespace Obnerix.Desktop {
                 if (!CanSubmit()) {
                     return;
                 }
-                nodeStatus = MapWalletSummary(wallet);
-                jobTitle = GetString(nodeStatus, StringTable.bK());
-                inputToken = GetString(wallet, StringTable.Np());
-                expectedId = operationId;
+                transferSummary = MapWalletSummary(wallet);
+                transferState = GetString(transferSummary, StringTable.bK());
+                transferSender = GetString(wallet, StringTable.Np());
+                transferOperationId = operationId;
             }
         }
 
@@ -552,10 +552,10 @@ namespace Obnerix.Desktop {
                     // Load errors are recorded only while submissions are still valid for the
                     // current device.
                     if (CanSubmit()) {
-                        jobOwner = DescribeWalletError(ex);
-                        jobTitle = StringTable.bm();
-                        inputToken = address;
-                        expectedId = operationId;
+                        transferError = DescribeWalletError(ex);
+                        transferState = StringTable.bm();
+                        transferSender = address;
+                        transferOperationId = operationId;
                     }
                 }
             }
@@ -631,7 +631,7 @@ namespace Obnerix.Desktop {
                 if (GetString(wallet, StringTable.bK()) == StringTable.bm()) {
                     lock (syncLock) {
                         if (CanSubmit()) {
-                            jobOwner = StringTable.nH();
+                            transferError = StringTable.nH();
                         }
                     }
                 }
@@ -767,8 +767,8 @@ namespace Obnerix.Desktop {
                     }
                 } finally {
                     lock (owner.syncLock) {
-                        owner.canResume = false;
-                        owner.isRestarting = false;
+                        owner.isWalletCommandRunning = false;
+                        owner.hasQueuedWalletCommand = false;
                         owner.pendingRequest = null;
                     }
                 }
