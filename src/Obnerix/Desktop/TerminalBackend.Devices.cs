@@ -33,7 +33,7 @@ namespace Obnerix.Desktop
                 {
                     if (device.DeviceType == Resources.StringTable.P())
                     {
-                        var created = new GpuInfo
+                        var gpu = new GpuInfo
                         {
                             Name = device.Name,
                             DeviceId = !string.IsNullOrWhiteSpace(device.DeviceUuid) ? Resources.StringTable.IX() + device.DeviceUuid : !string.IsNullOrWhiteSpace(device.PciBusId) ? Resources.StringTable.Iw() + device.PciBusId : device.DeviceKey,
@@ -45,7 +45,6 @@ namespace Obnerix.Desktop
                             IdSource = !string.IsNullOrWhiteSpace(device.DeviceUuid) ? Resources.StringTable.Iy() : !string.IsNullOrWhiteSpace(device.PciBusId) ? Resources.StringTable.IY() : Resources.StringTable.Ix(),
                             Attestation = Resources.StringTable.CachedString736()
                         };
-                        var gpu = created;
                         var sample = FindMatchingSample(gpu, samples);
                         if (sample != null)
                         {
@@ -449,7 +448,7 @@ namespace Obnerix.Desktop
                 return matches[matches.Count - 1];
             }
             var keyMatches = records.Where(r => RecordMatchesComputeKey(r, device.ComputeDeviceKey)).ToList();
-            return keyMatches.Count <= 0 ? (Dictionary<string, object>)null : keyMatches[keyMatches.Count - 1];
+            return keyMatches.Count <= 0 ? null : keyMatches[keyMatches.Count - 1];
         }
 
         private bool RecordMatchesDevice(Dictionary<string, object> record, GpuInfo device)

@@ -55,7 +55,7 @@ namespace Obnerix.Desktop {
             // wallet is not ready.
             bool canRetry = balance != null && isRetryAllowed && (GetString(balance, StringTable.CachedString549()) == StringTable.CachedString552() || RequiresWalletGrant(balance) && GetString(balance, StringTable.CachedString549()) == StringTable.CachedString550() && !walletReady);
             Dictionary<string, object> walletRecord = balance == null ? null : BuildWalletRecord(balance);
-            Dictionary<string, object> result = new Dictionary<string, object> {
+            return new Dictionary<string, object> {
                 { StringTable.my(), connected },
                 { StringTable.bK(), status },
                 { StringTable.bp(), isWalletCommandRunning },
@@ -87,7 +87,6 @@ namespace Obnerix.Desktop {
                 { StringTable.MW(), chainDocument == null ? null : GetValue(chainDocument, StringTable.MW()) },
                 { StringTable.NE(), balance == null ? null : GetValue(balance, StringTable.NE()) },
                 { StringTable.By(), walletRecord } };
-            return result;
         }
 
         private void StartWorkerThread(string command) {
@@ -433,8 +432,7 @@ namespace Obnerix.Desktop {
                                 // transfer can be told apart from other node errors.
                                 RequireCondition(!reply.ContainsKey(StringTable.bU()), method == StringTable.Nl() ? StringTable.Nm() : StringTable.NM());
                                 RequireCondition(reply.ContainsKey(StringTable.MG()), StringTable.NH());
-                                object resultValue = GetValue(reply, StringTable.MG());
-                                return resultValue;
+                                return GetValue(reply, StringTable.MG());
                             }
                         }
                     }

@@ -4,7 +4,7 @@ using System.Web.Script.Serialization;
 
 namespace Obnerix.Desktop
 {
-    // Quando a GUI informa o idioma, o mesmo canal define o idioma do recibo local.
+    // When the GUI reports the language, the same channel sets the language of the local receipt.
     public sealed class TerminalMessageBridge : IDisposable
     {
         /// <summary>
