@@ -277,7 +277,7 @@ namespace Obnerix.Desktop
         private string agreementState = StringTable.Empty();
         private string connectionStatus = StringTable.StatusNotRun();
         private string expectedHash = StringTable.Empty();
-        private string endpointUrl = StringTable.Empty();
+        private string loadedOperationId = StringTable.Empty();
         private string walletCommand = StringTable.Empty();
         private string expectedOrigin = StringTable.Empty();
         private string sessionKey = StringTable.Empty();
@@ -370,7 +370,7 @@ namespace Obnerix.Desktop
             }
             if (chainMonitor.CommunityComputeEnabled)
             {
-                LoadSettings();
+                LoadCommunityBaseline();
             }
             if (chainMonitor.WalletIntegrationEnabled)
             {
@@ -843,7 +843,7 @@ namespace Obnerix.Desktop
         /// baseline that fails its checks is kept as the community error. The code does not name
         /// the baseline's file; it is read under the key SaveDeviceRecord reads from it.
         /// </summary>
-        private void LoadSettings()
+        private void LoadCommunityBaseline()
         {
             activeRoot = Path.Combine(cacheDirectory, StringTable.Cd());
             backupRoot = activeRoot;

@@ -131,7 +131,7 @@ namespace Obnerix.Desktop {
             balanceDocument = null;
             lastResponse = null;
             chainDocument = null;
-            endpointUrl = StringTable.m();
+            loadedOperationId = StringTable.m();
             expectedHash = StringTable.m();
             sessionKey = StringTable.m();
             previousWalletAddress = StringTable.m();
@@ -196,14 +196,14 @@ namespace Obnerix.Desktop {
                     balanceDocument = null;
                     lastResponse = null;
                     chainDocument = null;
-                    endpointUrl = StringTable.m();
+                    loadedOperationId = StringTable.m();
                     isAwaitingData = false;
                 }
                 Dictionary<string, object> offlineRecord = LoadOfflineRecord();
                 // The endpoint source is used only when no session key is set, then the offline
                 // record, then the saved record's key; if none exists, refreshing waits.
-                if (!string.IsNullOrEmpty(endpointUrl) && string.IsNullOrEmpty(sessionKey)) {
-                    operationId = endpointUrl;
+                if (!string.IsNullOrEmpty(loadedOperationId) && string.IsNullOrEmpty(sessionKey)) {
+                    operationId = loadedOperationId;
                     stateKey = StringTable.Ne() + operationId;
                 } else if (offlineRecord != null) {
                     operationId = StringTable.aN();
@@ -663,7 +663,7 @@ namespace Obnerix.Desktop {
             lastResponse = null;
             sessionKey = GetString(record, StringTable.bG());
             expectedHash = ComputeRecordDigest(record);
-            endpointUrl = GetString(reply, StringTable.bt());
+            loadedOperationId = GetString(reply, StringTable.bt());
             connectionStatus = GetString(reply, StringTable.CachedString549());
             agreementState = StringTable.m();
             isAwaitingData = true;
